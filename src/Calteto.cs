@@ -192,7 +192,7 @@ public sealed class Cell
     /// <param name="locale">An explicit BCP-47 Excel locale tag, e.g. "de-DE" or "pt-BR".</param>
     public void SetLocalizedFormula(string formula, string locale)
     {
-        var canonical = CaltetoNative.LocalizeFormula(formula, locale, toUs: true);
+        var canonical = CaltetoNative.LocalizeFormula(formula, locale, toCanonical: true);
         // The translated text may carry a leading '='. Formula stores source without it.
         if (canonical.StartsWith('=')) canonical = canonical[1..];
         Formula = canonical;
@@ -209,7 +209,7 @@ public sealed class Cell
         var f = Formula;
         // The stored formula is the canonical en-US form, and it is translated outward to the
         // locale here.
-        return f is null ? null : CaltetoNative.LocalizeFormula(f, locale, toUs: false);
+        return f is null ? null : CaltetoNative.LocalizeFormula(f, locale, toCanonical: false);
     }
 
     /// <summary>Removes value and formula, keeping the style.</summary>

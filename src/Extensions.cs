@@ -10,7 +10,7 @@ namespace Calteto.Sheets;
 /// The order of these members carries no meaning, because Code maps each one by name rather than by
 /// position.
 /// </summary>
-internal enum DynamicFilterType
+public enum DynamicFilterType
 {
     Today, Yesterday, Tomorrow,
     ThisWeek, LastWeek, NextWeek,

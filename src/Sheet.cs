@@ -2,6 +2,7 @@ namespace Calteto.Sheets;
 
 using System.Diagnostics.CodeAnalysis;
 using Calteto.Sheets.Internal;
+using Calteto.Sheets.IO;
 
 /// <summary>
 /// One worksheet of a <see cref="Workbook"/>. Live view.

@@ -635,22 +635,22 @@ public sealed class Workbook : IDisposable
             // A new list is decoded on every read, preserving the order the native side returns.
             var fields = Json.DecodeList(CaltetoNative.CustomPropertiesJson(Handle), "custom properties");
             var result = new List<CustomProperty>(fields.Count);
-            foreach (var field in fields)
+            foreach (var property in fields)
             {
-                var name = Json.Str(field, "name");
-                var type = Json.Str(field, "type");
+                var name = Json.Str(property, "name");
+                var type = Json.Str(property, "type");
                 // Unrecognised types are kept as Raw with their tag, so reading the list never
                 // fails on a type this switch does not know. For "bool", only a JSON true counts;
                 // a missing or non-boolean value reads as false.
                 CustomProperty.PropertyValue value = type switch
                 {
-                    "text" => new CustomProperty.Text(Json.Str(field, "value")),
-                    "number" => new CustomProperty.Number(Json.Num(field, "value")!.Value),
-                    "bool" => new CustomProperty.Bool(field["value"] is bool b && b),
+                    "text" => new CustomProperty.Text(Json.Str(property, "value")),
+                    "number" => new CustomProperty.Number(Json.Num(property, "value")!.Value),
+                    "bool" => new CustomProperty.Bool(property["value"] is bool b && b),
                     "date" => new CustomProperty.Date(DateOnly.ParseExact(
-                        Json.Str(field, "value").Length >= 10 ? Json.Str(field, "value")[..10] : Json.Str(field, "value"),
+                        Json.Str(property, "value").Length >= 10 ? Json.Str(property, "value")[..10] : Json.Str(property, "value"),
                         "yyyy-MM-dd", CultureInfo.InvariantCulture)),
-                    _ => new CustomProperty.Raw(Json.Str(field, "tag"), Json.Str(field, "value")),
+                    _ => new CustomProperty.Raw(Json.Str(property, "tag"), Json.Str(property, "value")),
                 };
                 result.Add(new CustomProperty(name, value));
             }

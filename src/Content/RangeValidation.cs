@@ -68,7 +68,7 @@ public sealed class ValidationCollection
 
     /// <summary>
     /// Adds a rule over a range: <c>sheet.Validations.Add("B2:B10",
-    /// Validation.WholeNumber(ValidationOperator.Between, "0", "150"))</c>.
+    /// Validation.WholeNumber(ComparisonOperator.Between, "0", "150"))</c>.
     /// </summary>
     /// <exception cref="ArgumentNullException"><paramref name="range"/> or
     /// <paramref name="rule"/> is null.</exception>

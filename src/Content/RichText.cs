@@ -16,7 +16,7 @@ public sealed record TextRun
     public string? FontName { get; init; }
     public double? FontSize { get; init; }
     public Color? Color { get; init; }
-    public TextScript Script { get; init; }
+    public FontVertical Script { get; init; }
     public void Deconstruct(out string Text) => Text = this.Text;
     /// <summary>
     /// Only non-default values are written. FromMap restores the defaults when a key is absent, so
@@ -45,11 +45,11 @@ public sealed record TextRun
             else if (c.IsIndexed) m["colorIndexed"] = c.IndexedValue;
             else m["color"] = c.ToHex();
         }
-        if (Script != TextScript.Normal)
+        if (Script != FontVertical.Baseline)
             m["vertAlign"] = Script switch
             {
-                TextScript.Superscript => "superscript",
-                TextScript.Subscript => "subscript",
+                FontVertical.Superscript => "superscript",
+                FontVertical.Subscript => "subscript",
                 var o => throw new ArgumentOutOfRangeException(nameof(Script), o, "unknown script"),
             };
         return m;
@@ -57,7 +57,7 @@ public sealed record TextRun
     /// <summary>
     /// Colour precedence is RGB, then theme, then indexed, the reverse of how ToMap picks one. A
     /// hex value without '#' gets one added. Both "strike" and "strikethrough" are accepted. A
-    /// missing text becomes "", and an unknown vertAlign becomes Normal.
+    /// missing text becomes "", and an unknown vertAlign becomes Baseline.
     /// </summary>
     internal static TextRun FromMap(IReadOnlyDictionary<string, object?> m)
     {
@@ -79,9 +79,9 @@ public sealed record TextRun
             Color = color,
             Script = Json.Str(m, "vertAlign") switch
             {
-                "superscript" => TextScript.Superscript,
-                "subscript" => TextScript.Subscript,
-                _ => TextScript.Normal,
+                "superscript" => FontVertical.Superscript,
+                "subscript" => FontVertical.Subscript,
+                _ => FontVertical.Baseline,
             },
         };
     }

@@ -20,7 +20,7 @@ public sealed record Validation
     public ValidationType Type { get; init; }
 
     /// <summary>The comparison, for the typed kinds.</summary>
-    public ValidationOperator Operator { get; init; }
+    public ComparisonOperator Operator { get; init; }
 
     /// <summary>
     /// The first formula: for a list, a comma separated list or a range; for a
@@ -99,23 +99,23 @@ public sealed record Validation
     }
 
     /// <summary>A whole number under a comparison.</summary>
-    public static Validation WholeNumber(ValidationOperator op, string formula1, string? formula2 = null)
+    public static Validation WholeNumber(ComparisonOperator op, string formula1, string? formula2 = null)
         => Compared(ValidationType.WholeNumber, op, formula1, formula2);
 
     /// <summary>A decimal number under a comparison.</summary>
-    public static Validation Decimal(ValidationOperator op, string formula1, string? formula2 = null)
+    public static Validation Decimal(ComparisonOperator op, string formula1, string? formula2 = null)
         => Compared(ValidationType.Decimal, op, formula1, formula2);
 
     /// <summary>A date under a comparison.</summary>
-    public static Validation Date(ValidationOperator op, string formula1, string? formula2 = null)
+    public static Validation Date(ComparisonOperator op, string formula1, string? formula2 = null)
         => Compared(ValidationType.Date, op, formula1, formula2);
 
     /// <summary>A time of day under a comparison.</summary>
-    public static Validation Time(ValidationOperator op, string formula1, string? formula2 = null)
+    public static Validation Time(ComparisonOperator op, string formula1, string? formula2 = null)
         => Compared(ValidationType.Time, op, formula1, formula2);
 
     /// <summary>A text length under a comparison.</summary>
-    public static Validation TextLength(ValidationOperator op, string formula1, string? formula2 = null)
+    public static Validation TextLength(ComparisonOperator op, string formula1, string? formula2 = null)
         => Compared(ValidationType.TextLength, op, formula1, formula2);
 
     /// <summary>
@@ -135,10 +135,10 @@ public sealed record Validation
     /// Only Between and NotBetween require the second formula. For other operators, formula2 is
     /// still stored as given.
     /// </summary>
-    private static Validation Compared(ValidationType type, ValidationOperator op, string formula1, string? formula2)
+    private static Validation Compared(ValidationType type, ComparisonOperator op, string formula1, string? formula2)
     {
         ArgumentException.ThrowIfNullOrEmpty(formula1);
-        if (op is (ValidationOperator.Between or ValidationOperator.NotBetween)
+        if (op is (ComparisonOperator.Between or ComparisonOperator.NotBetween)
             && string.IsNullOrEmpty(formula2))
         {
             throw new ArgumentException($"{op} needs a second formula", nameof(formula2));
@@ -167,14 +167,14 @@ public sealed record Validation
         },
         ["operator"] = Operator switch
         {
-            ValidationOperator.NotBetween => "notBetween",
-            ValidationOperator.Equal => "equal",
-            ValidationOperator.NotEqual => "notEqual",
-            ValidationOperator.GreaterThan => "greaterThan",
-            ValidationOperator.LessThan => "lessThan",
-            ValidationOperator.GreaterThanOrEqual => "greaterThanOrEqual",
-            ValidationOperator.LessThanOrEqual => "lessThanOrEqual",
-            ValidationOperator.Between => "between",
+            ComparisonOperator.NotBetween => "notBetween",
+            ComparisonOperator.Equal => "equal",
+            ComparisonOperator.NotEqual => "notEqual",
+            ComparisonOperator.GreaterThan => "greaterThan",
+            ComparisonOperator.LessThan => "lessThan",
+            ComparisonOperator.GreaterThanOrEqual => "greaterThanOrEqual",
+            ComparisonOperator.LessThanOrEqual => "lessThanOrEqual",
+            ComparisonOperator.Between => "between",
             _ => throw new ArgumentOutOfRangeException(nameof(Operator), Operator, "unknown comparison"),
         },
         ["formula1"] = Formula1,
@@ -216,14 +216,14 @@ public sealed record Validation
         {
             Operator = Str(m, "operator") switch
             {
-                "notBetween" => ValidationOperator.NotBetween,
-                "equal" => ValidationOperator.Equal,
-                "notEqual" => ValidationOperator.NotEqual,
-                "greaterThan" => ValidationOperator.GreaterThan,
-                "lessThan" => ValidationOperator.LessThan,
-                "greaterThanOrEqual" => ValidationOperator.GreaterThanOrEqual,
-                "lessThanOrEqual" => ValidationOperator.LessThanOrEqual,
-                _ => ValidationOperator.Between,
+                "notBetween" => ComparisonOperator.NotBetween,
+                "equal" => ComparisonOperator.Equal,
+                "notEqual" => ComparisonOperator.NotEqual,
+                "greaterThan" => ComparisonOperator.GreaterThan,
+                "lessThan" => ComparisonOperator.LessThan,
+                "greaterThanOrEqual" => ComparisonOperator.GreaterThanOrEqual,
+                "lessThanOrEqual" => ComparisonOperator.LessThanOrEqual,
+                _ => ComparisonOperator.Between,
             },
             Formula1 = Text(m, "formula1"),
             Formula2 = Text(m, "formula2"),

@@ -1,3 +1,5 @@
+using Calteto.Sheets.Internal;
+
 namespace Calteto.Sheets.Content;
 
 /// <summary>A VBA module of the workbook's embedded project.</summary>
@@ -7,6 +9,6 @@ public sealed record VbaModule(string Name, string Kind, string Source)
     /// A module missing a field gets an empty name or source, and the kind "standard".
     /// </summary>
     internal static VbaModule FromMap(IReadOnlyDictionary<string, object?> m)
-        => new(MapValues.StringOr(m, "name", ""), MapValues.StringOr(m, "kind", "standard"),
-            MapValues.StringOr(m, "source", ""));
+        => new(Json.Str(m, "name") ?? "", Json.Str(m, "kind") ?? "standard",
+            Json.Str(m, "source") ?? "");
 }

@@ -42,11 +42,11 @@ public sealed record XmlMap(
         // Missing keys become 0 or the empty string, so a sparse map still yields a complete
         // record.
         return new XmlMap(
-            MapValues.IntOr(m, "id", 0),
-            MapValues.StringOr(m, "name", ""),
-            MapValues.StringOr(m, "rootElement", ""),
-            MapValues.StringOr(m, "schemaId", ""),
-            MapValues.StringOr(m, "schema", ""),
+            Json.Int(m, "id") ?? 0,
+            Json.Str(m, "name") ?? "",
+            Json.Str(m, "rootElement") ?? "",
+            Json.Str(m, "schemaId") ?? "",
+            Json.Str(m, "schema") ?? "",
             bindings);
     }
 
@@ -76,9 +76,9 @@ public sealed record XmlMapBinding(
     string CellRef)
 {
     internal static XmlMapBinding FromMap(IReadOnlyDictionary<string, object> m) => new(
-        MapValues.StringOr(m, "column", ""),
-        MapValues.StringOr(m, "xpath", ""),
-        MapValues.StringOr(m, "dataType", ""),
-        MapValues.StringOr(m, "tableName", ""),
-        MapValues.StringOr(m, "cellRef", ""));
+        Json.Str(m, "column") ?? "",
+        Json.Str(m, "xpath") ?? "",
+        Json.Str(m, "dataType") ?? "",
+        Json.Str(m, "tableName") ?? "",
+        Json.Str(m, "cellRef") ?? "");
 }

@@ -41,7 +41,7 @@ public sealed class FunctionCollection : IReadOnlyCollection<string>
         string key = Key(name);
         // The delegate is stored before the name is registered with the engine.
         Table().Functions.Put(key, function);
-        CaltetoNative.RegisterUdfName(_workbook.Handle, key, FunctionKind.Formula);
+        CaltetoNative.RegisterUdfName(_workbook.Handle, key, CaltetoNative.UdfKindTyped);
         _names.Add(key);
     }
 
@@ -51,7 +51,7 @@ public sealed class FunctionCollection : IReadOnlyCollection<string>
         ArgumentNullException.ThrowIfNull(function);
         string key = Key(name);
         Table().Functions.Put(key, function);
-        CaltetoNative.RegisterUdfName(_workbook.Handle, key, FunctionKind.Numeric);
+        CaltetoNative.RegisterUdfName(_workbook.Handle, key, CaltetoNative.UdfKindNumeric);
         _names.Add(key);
     }
 

@@ -1394,6 +1394,24 @@ internal static partial class CaltetoNative
         return newIndex;
     }
 
+    /// <summary>
+    /// Installs UdfCallback as the workbook's resolver for user functions; the table's cookie
+    /// comes back to it as userData on every call.
+    /// </summary>
+    internal static unsafe void InstallUdfResolver(NativeHandle handle, UdfTable table)
+    {
+        bool addedRef = false;
+        try
+        {
+            handle.DangerousAddRef(ref addedRef);
+            Check(calteto_udf_install(handle.Value, &UdfCallback, table.Cookie));
+        }
+        finally
+        {
+            if (addedRef) handle.DangerousRelease();
+        }
+    }
+
     /// <summary>Intern a style; returns its style id.</summary>
     internal static unsafe int InternStyle(NativeHandle handle, string json)
     {

@@ -100,6 +100,30 @@ internal static partial class CaltetoNative
     }
 
     /// <summary>
+    /// Both spans cross with their byte counts. The signed package comes back as bytes, taken
+    /// after the handle reference is dropped.
+    /// </summary>
+    internal static unsafe byte[] SignSaveBytes(NativeHandle handle, byte[] privateKey, byte[] certificate)
+    {
+        CaltetoBuf raw;
+        bool lockTaken = false;
+        try
+        {
+            handle.DangerousAddRef(ref lockTaken);
+            fixed (byte* pKey = privateKey)
+            fixed (byte* pCert = certificate)
+            {
+                Check(calteto_sign_save_bytes(handle.Value, pKey, (nuint)privateKey.Length, pCert, (nuint)certificate.Length, &raw));
+            }
+        }
+        finally
+        {
+            if (lockTaken) handle.DangerousRelease();
+        }
+        return TakeBytes(raw) ?? [];
+    }
+
+    /// <summary>
     /// The buffer goes to TakeString after the handle reference is dropped, and TakeString is the
     /// only place raw is consumed. Reading it twice or skipping it breaks that single point of
     /// ownership.
@@ -427,6 +451,31 @@ internal static partial class CaltetoNative
                 // Like every string argument, the sheet name is pinned only while the native call
                 // runs.
                 Check(calteto_stream_start_sheet(handle.Value, pName, Utf8Len(nameBytes)));
+            }
+        }
+        finally
+        {
+            if (lockTaken) handle.DangerousRelease();
+        }
+    }
+
+    /// <summary>
+    /// meta holds three ints per cell and the payloads are consumed in cell order; the arrays are
+    /// reused, so only the first cellCount cells are live and the rest is ignored by the engine.
+    /// </summary>
+    internal static unsafe void StreamWriteRow(NativeHandle handle, int row, int[] meta, double[] numbers, string?[] strings, int cellCount)
+    {
+        byte[]? stringBlock = EncodeStrings(strings);
+        bool lockTaken = false;
+        try
+        {
+            handle.DangerousAddRef(ref lockTaken);
+            fixed (int* pMeta = meta)
+            fixed (double* pNumbers = numbers)
+            fixed (byte* pStrings = stringBlock)
+            {
+                Check(calteto_stream_write_row(handle.Value, row, pMeta, (nuint)meta.Length, pNumbers, (nuint)numbers.Length,
+                    pStrings, (nuint)(stringBlock?.Length ?? 0), cellCount));
             }
         }
         finally
@@ -1012,7 +1061,7 @@ internal static partial class CaltetoNative
 
     /// <summary>
     /// kind is passed through unchanged. When the engine calls back, kind equal to
-    /// CaltetoUdfKind.TypedResult routes to CallTyped, and every other value routes to
+    /// UdfKindTyped routes to CallTyped, and every other value routes to
     /// CallNumeric.
     /// </summary>
     internal static unsafe void RegisterUdfName(NativeHandle handle, string name, int kind)
@@ -1047,41 +1096,41 @@ internal static partial class CaltetoNative
         try
         {
             // A zero cookie, or a handle whose target is not a UdfFunctions, is reported as
-            // ValueError. No function table is available to call.
+            // UdfNotFound. No function table is available to call.
             if (userData == IntPtr.Zero || GCHandle.FromIntPtr(userData).Target is not UdfFunctions functions)
             {
-                return CaltetoUdfCallbackStatus.ValueError;
+                return UdfNotFound;
             }
             // The casts are checked. A length above int.MaxValue throws OverflowException, which
-            // the catch below turns into InternalError.
+            // the catch below turns into UdfFailed.
             string formula = Encoding.UTF8.GetString(name, checked((int)nameLen));
             // The span aliases native memory. It is valid only during this callback and must not
             // be stored past the return.
             ReadOnlySpan<byte> arguments = new(args, checked((int)argsLen));
-            // Any kind other than TypedResult takes the numeric path.
-            byte[]? encoded = kind == CaltetoUdfKind.TypedResult
+            // Any kind other than UdfKindTyped takes the numeric path.
+            byte[]? encoded = kind == UdfKindTyped
                 ? functions.CallTyped(formula, arguments)
                 : functions.CallNumeric(formula, arguments);
-            // A null result from the function table becomes ValueError, not InternalError.
+            // A null result from the function table becomes UdfNotFound, not UdfFailed.
             if (encoded is null)
             {
-                return CaltetoUdfCallbackStatus.ValueError;
+                return UdfNotFound;
             }
             // An empty result pins to a null pointer with length 0. The encoded array stays pinned
             // until set_result returns.
             fixed (byte* pEncoded = encoded)
             {
-                // Any nonzero status from set_result becomes InternalError.
+                // Any nonzero status from set_result becomes UdfFailed.
                 return calteto_udf_set_result(result, pEncoded, (nuint)encoded.Length) == 0
-                    ? CaltetoUdfCallbackStatus.Ok
-                    : CaltetoUdfCallbackStatus.InternalError;
+                    ? UdfOk
+                    : UdfFailed;
             }
         }
         // Nothing thrown may unwind into native code.
 #pragma warning disable CA1031
         catch
         {
-            return CaltetoUdfCallbackStatus.InternalError;
+            return UdfFailed;
         }
 #pragma warning restore CA1031
     }

@@ -671,6 +671,30 @@ internal static partial class CaltetoNative
         return changed != 0;
     }
 
+    /// <summary>
+    /// The three blocks are parallel, one slot per cell of the range, row-major: tags and nums
+    /// cross with their element counts, strs as a string block with its byte length.
+    /// </summary>
+    internal static unsafe void SetValues(NativeHandle handle, int sheet, int r1, int c1, int r2, int c2, byte[] tags, double[] nums, string[] strs)
+    {
+        byte[]? strsBlock = EncodeStrings(strs);
+        bool held = false;
+        try
+        {
+            handle.DangerousAddRef(ref held);
+            fixed (byte* t = tags)
+            fixed (double* n = nums)
+            fixed (byte* s = strsBlock)
+            {
+                Check(calteto_set_values(handle.Value, sheet, r1, c1, r2, c2, t, (nuint)tags.Length, n, (nuint)nums.Length, s, (nuint)(strsBlock?.Length ?? 0)));
+            }
+        }
+        finally
+        {
+            if (held) handle.DangerousRelease();
+        }
+    }
+
     internal static void SetWorkbookProtection(NativeHandle handle, bool lockStructure, bool lockWindows)
     {
         bool held = false;

@@ -15,9 +15,9 @@
 //   4. Status results travel as plain int VALUES, never as an enum. The native
 //      side's numeric width is never the contract — only the values are.
 //
-// Every native method is declared [DllImport("calteto")] and resolves through the
-// runtime's ordinary P/Invoke lookup. There is deliberately no
-// NativeLibrary.SetDllImportResolver and no CALTETO_NATIVE_PATH probing.
+// Every native method is declared [DllImport("calteto")]. The resolver installed in
+// CaltetoNative.2.cs loads the file CALTETO_NATIVE_PATH names, if set, and otherwise
+// leaves the runtime's ordinary P/Invoke lookup to find the library.
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -37,8 +37,8 @@ internal static partial class CaltetoNative
     /// <summary>The native library name.</summary>
     private const string Lib = "calteto";
 
-    /// <summary>Retained as a NO-OP so existing callers still compile; it has
-    /// no effect — there is nothing to probe and nothing to override.</summary>
+    /// <summary>The environment variable that, when set, names the native library file
+    /// to load instead of probing for it.</summary>
     internal const string NativePathVariable = "CALTETO_NATIVE_PATH";
 
     /// <summary>The runtime configuration switch that controls license
@@ -65,14 +65,25 @@ internal static partial class CaltetoNative
     /// </summary>
     private static bool _loaded;
 
-    /// <summary>Marks the native surface as loaded (cheap; the runtime
-    /// resolves at first call).</summary>
-    public static void EnsureLoaded()
+    /// <summary>Loads the native library once: checks that it speaks this ABI and registers
+    /// the licence enforcement query.</summary>
+    /// <exception cref="CaltetoException">The library answers another ABI version.</exception>
+    public static unsafe void Load()
     {
         // Storing a bool is atomic. The lock gives ordering with other holders of LoadLock.
         lock (LoadLock)
         {
-            // This is idempotent: repeated calls store true again.
+            // This is idempotent: only the first call talks to the library.
+            if (_loaded)
+            {
+                return;
+            }
+            ulong abi = calteto_abi_version();
+            if (abi != SpecHash)
+            {
+                throw new CaltetoException($"the native calteto library speaks ABI {abi}, not {SpecHash}");
+            }
+            Check(calteto_set_enforce_query(&EnforceQuery));
             _loaded = true;
         }
     }
