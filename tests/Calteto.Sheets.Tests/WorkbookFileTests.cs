@@ -1,0 +1,136 @@
+using System.Text;
+using Calteto.Sheets.IO;
+
+namespace Calteto.Sheets.Tests;
+
+/// <summary>Creating, opening and saving workbooks in their file formats (J01-J04, J06, J09).</summary>
+public class WorkbookFileTests
+{
+    internal static string TempFile(string name) => Path.Combine(Directory.CreateTempSubdirectory("calteto-").FullName, name);
+
+    internal static (int, int, int, int) Bounds(CellRange? range) => (range!.FirstRow, range.FirstColumn, range.LastRow, range.LastColumn);
+
+    [Fact]
+    public void CreateWriteAndSave()
+    {
+        var path = TempFile("book.xlsx");
+        using (var workbook = new Workbook())
+        {
+            var data = workbook.Sheets.Add("Data");
+            data[0, 0].Value = "Name";
+            data["B1:C1"].Value = 7.5;
+            data.GetRange(1, 0, 1, 2).SetValues(new object?[,] { { "x", true, null } });
+            data[0, 2].Clear();
+            Assert.Equal(CellValue.Of(7.5), data[0, 1].Value);
+            Assert.Equal(CellValue.Empty, data[0, 2].Value);
+            Assert.Throws<ArgumentException>(() => data["A1:B1"].SetValues(new CellValue[,] { { 1 } }));
+            workbook.Save(path);
+        }
+        using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+        Assert.NotNull(zip.GetEntry("xl/workbook.xml"));
+        Assert.NotNull(zip.GetEntry("xl/worksheets/sheet2.xml"));
+    }
+
+    [Fact]
+    public void OpenAndRead()
+    {
+        var path = TempFile("read.xlsx");
+        using (var workbook = new Workbook())
+        {
+            workbook.Sheets[0]["A1:B2"].SetValues(new CellValue[,] { { 3, "three" }, { false, CellValue.OfError(CellError.DivideByZero) } });
+            workbook.Save(path);
+        }
+        using var opened = Workbook.Open(path);
+        Assert.True(opened.Sheets.TryGet("SHEET1", out var sheet));
+        Assert.Equal(0, opened.Sheets.IndexOf("Sheet1"));
+        Assert.Equal(3, sheet!["A1"].GetValue<int>());
+        Assert.Equal("three", sheet[0, 1].GetValue<string>());
+        Assert.Equal(CellValue.False, sheet[1, 0].Value);
+        Assert.Equal("#DIV/0!", Assert.IsType<CellValue.Error>(sheet[1, 1].Value).Display);
+        Assert.Equal((0, 0, 1, 1), Bounds(sheet.UsedRange));
+        Assert.Throws<InvalidCastException>(() => sheet[0, 1].GetValue<int>());
+        Assert.Throws<FileNotFoundException>(() => Workbook.Open(TempFile("missing.xlsx")));
+    }
+
+    [Fact]
+    public async Task BytesStreamsAndAsync()
+    {
+        using var workbook = new Workbook();
+        workbook.Sheets[0][0, 0].Value = "round trip";
+        using (var copy = Workbook.Open(workbook.ToByteArray(WorkbookFormat.Xlsx), WorkbookFormat.Xlsx))
+            Assert.Equal("round trip", copy.Sheets[0][0, 0].GetValue<string>());
+
+        var stream = new MemoryStream();
+        workbook.Save(stream, WorkbookFormat.Csv);
+        stream.Position = 0;
+        using (var csv = Workbook.Open(stream, WorkbookFormat.Csv))
+            Assert.Equal("round trip", csv.Sheets[0][0, 0].GetValue<string>());
+
+        var path = TempFile("async.ods");
+        await workbook.SaveAsync(path);
+        using (var opened = await Workbook.OpenAsync(path))
+            Assert.Equal("round trip", opened.Sheets[0][0, 0].GetValue<string>());
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Workbook.OpenAsync(path, null, new CancellationToken(true)));
+    }
+
+    [Fact]
+    public void PasswordOnSaveAndOpen()
+    {
+        var path = TempFile("secret.xlsx");
+        using (var workbook = new Workbook())
+        {
+            workbook.Sheets[0][0, 0].Value = 42;
+            workbook.Save(path, new SaveOptions { Password = "pa55" });
+            Assert.Throws<ArgumentException>(() => workbook.Save(path, new SaveOptions { Password = "" }));
+            var bytes = workbook.ToByteArray(WorkbookFormat.Xlsx, new SaveOptions { Password = "b" });
+            using var fromBytes = Workbook.Open(bytes, WorkbookFormat.Xlsx, new OpenOptions { Password = "b" });
+            Assert.Equal(42, fromBytes.Sheets[0][0, 0].GetValue<int>());
+        }
+        Assert.Throws<CaltetoIoException>(() => Workbook.Open(path));
+        Assert.Throws<CaltetoIoException>(() => Workbook.Open(path, new OpenOptions { Password = "wrong" }));
+        using var opened = Workbook.Open(path, new OpenOptions { Password = "pa55" });
+        Assert.Equal(42, opened.Sheets[0][0, 0].GetValue<int>());
+    }
+
+    [Fact]
+    public void CsvAndHtml()
+    {
+        using var workbook = new Workbook();
+        var sheet = workbook.Sheets.Add("Out");
+        sheet["A1:B2"].SetValues(new CellValue[,] { { "a;b", 1.5 }, { true, "plain" } });
+        var csv = TempFile("out.csv");
+        workbook.SaveCsv(csv, new CsvOptions { SheetName = "Out", Delimiter = ';', Values = CsvValues.Raw, Utf8Bom = true });
+        Assert.Equal("\uFEFF\"a;b\";1.5\r\nTRUE;plain\r\n", Encoding.UTF8.GetString(File.ReadAllBytes(csv)));
+        Assert.Throws<ArgumentException>(() => workbook.SaveCsv(csv, new CsvOptions { SheetName = "Nope" }));
+
+        var page = TempFile("page.html");
+        workbook.SaveHtml(page);
+        Assert.Contains("href=\"page.css\"", File.ReadAllText(page));
+        Assert.True(File.Exists(Path.ChangeExtension(page, ".css")));
+        var single = TempFile("single.html");
+        workbook.SaveHtml(single, new HtmlOptions { SingleFile = true });
+        Assert.Contains("<td>plain</td>", File.ReadAllText(single));
+        Assert.False(File.Exists(Path.ChangeExtension(single, ".css")));
+    }
+
+    [Fact]
+    public void StreamingWriter()
+    {
+        var path = TempFile("stream.xlsx");
+        using (var writer = new StreamWorkbook(path))
+        {
+            var money = writer.AddStyle(new StreamStyle { NumberFormat = "0.00", Bold = true });
+            Assert.Throws<InvalidOperationException>(() => writer.StartRow(0));
+            writer.StartSheet("Big");
+            for (var row = 0; row < 3; row++)
+                writer.StartRow(row).AddText("r" + row).AddNumber(row * 2.5, money).SetFormula(3, "=B1*2", 5, 0).Commit();
+            Assert.Throws<ArgumentOutOfRangeException>(() => writer.StartRow(3).AddNumber(1, 99));
+            writer.Finish();
+        }
+        using var opened = Workbook.Open(path);
+        var sheet = opened.Sheets["Big"];
+        Assert.Equal((0, 0, 2, 3), Bounds(sheet.UsedRange));
+        Assert.Equal(5.0, sheet[2, 1].GetValue<double>());
+        Assert.Equal(5.0, sheet[0, 3].GetValue<double>());
+    }
+}
