@@ -1,0 +1,112 @@
+// A stand-in for the native calteto engine: how a worksheet splits into printed pages. The area is
+// the print area or the used range; the paper, orientation, margins, scale or fit-to and the manual
+// breaks decide where pages end, with the row heights and column widths of the sheet.
+namespace Calteto.Engine;
+
+/// <summary>An inclusive block of cells.</summary>
+public readonly record struct Area(int R1, int C1, int R2, int C2);
+
+/// <summary>One printed page: the cells it shows (none for a chart sheet) and the scale they print at.</summary>
+public sealed record PrintPage(Sheet Sheet, Area Cells, double Scale);
+
+public static class Pagination
+{
+    private const int LastRow = 1048575, LastColumn = 16383;
+
+    /// <summary>Row height in points (the default until the model keeps its own).</summary>
+    public static double RowHeight(Sheet sheet, int row) => 15;
+
+    /// <summary>Column width in points (the default 64 pixels until the model keeps its own).</summary>
+    public static double ColumnWidth(Sheet sheet, int col) => 48;
+
+    /// <summary>
+    /// Parses "A1:B2", "$A$1", "Sheet1!$A:$B", "$1:$3", several comma-separated; whole rows or
+    /// columns reach the grid's ends. Status 3 for text that is none of these.
+    /// </summary>
+    public static List<Area> Areas(string text)
+    {
+        var areas = new List<Area>();
+        foreach (var part in text.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
+        {
+            var corners = part[(part.LastIndexOf('!') + 1)..].Replace("$", "").Split(':');
+            if (corners.Length > 2) throw Fail.Api($"'{part}' is not an area");
+            var (a, b) = (Corner(corners[0], true), Corner(corners[^1], false));
+            areas.Add(new Area(Math.Min(a.Row, b.Row), Math.Min(a.Col, b.Col), Math.Max(a.Row, b.Row), Math.Max(a.Col, b.Col)));
+        }
+        return areas.Count > 0 ? areas : throw Fail.Api($"'{text}' names no area");
+    }
+
+    private static (int Row, int Col) Corner(string text, bool first)
+    {
+        if (text.Length > 0 && text.All(char.IsAsciiLetter)) return (first ? 0 : LastRow, Ref.ParseCell(text + "1").Col);
+        if (text.Length > 0 && text.All(char.IsAsciiDigit)) return (Ref.ParseCell("A" + text).Row, first ? 0 : LastColumn);
+        return Ref.ParseCell(text);
+    }
+
+    /// <summary>The printed pages of a tab, in print order; a chart sheet prints as one page, an empty sheet as none.</summary>
+    public static List<PrintPage> Pages(Sheet sheet)
+    {
+        var pages = new List<PrintPage>();
+        if (sheet.Type != "worksheet")
+        {
+            pages.Add(new PrintPage(sheet, new Area(0, 0, -1, -1), 1));
+            return pages;
+        }
+        var used = sheet.UsedBounds();
+        List<Area> areas = sheet.Page.PrintArea is { } text ? Areas(text) : used is { } u ? [new Area(u.R1, u.C1, u.R2, u.C2)] : [];
+        foreach (var area in areas)
+        {
+            // Whole rows or columns print only as far as the used range reaches.
+            var a = area;
+            if (a.R1 == 0 && a.R2 == LastRow) a = a with { R2 = used?.R2 ?? 0 };
+            if (a.C1 == 0 && a.C2 == LastColumn) a = a with { C2 = used?.C2 ?? 0 };
+            Paginate(sheet, a, pages);
+        }
+        return pages;
+    }
+
+    private static void Paginate(Sheet sheet, Area area, List<PrintPage> pages)
+    {
+        var setup = sheet.Page;
+        var (paperWidth, paperHeight) = setup.PaperPoints();
+        var m = setup.Margins;
+        double roomWidth = Math.Max(paperWidth - (m[0] + m[1]) * 72, 36), roomHeight = Math.Max(paperHeight - (m[2] + m[3]) * 72, 36);
+        var scale = setup.Scale > 0 ? setup.Scale / 100.0 : 1;
+        if (setup.FitToPage)
+        {
+            scale = 1;
+            var width = Enumerable.Range(area.C1, area.C2 - area.C1 + 1).Sum(c => ColumnWidth(sheet, c));
+            var height = Enumerable.Range(area.R1, area.R2 - area.R1 + 1).Sum(r => RowHeight(sheet, r));
+            if (setup.FitWidth > 0) scale = Math.Min(scale, setup.FitWidth * roomWidth / width);
+            if (setup.FitHeight > 0) scale = Math.Min(scale, setup.FitHeight * roomHeight / height);
+        }
+        // Fit-to printing ignores the manual breaks, as spreadsheet programs do.
+        var columns = Strips(area.C1, area.C2, c => ColumnWidth(sheet, c) * scale, roomWidth, setup.FitToPage ? [] : setup.ColumnBreaks);
+        var rows = Strips(area.R1, area.R2, r => RowHeight(sheet, r) * scale, roomHeight, setup.FitToPage ? [] : setup.RowBreaks);
+        if (setup.OverThenDown)
+            foreach (var (r1, r2) in rows)
+                foreach (var (c1, c2) in columns) pages.Add(new PrintPage(sheet, new Area(r1, c1, r2, c2), scale));
+        else
+            foreach (var (c1, c2) in columns)
+                foreach (var (r1, r2) in rows) pages.Add(new PrintPage(sheet, new Area(r1, c1, r2, c2), scale));
+    }
+
+    /// <summary>Splits from..to into runs that fit <paramref name="room"/>, also ending a run before each break.</summary>
+    private static List<(int From, int To)> Strips(int from, int to, Func<int, double> size, double room, List<int> breaks)
+    {
+        var strips = new List<(int, int)>();
+        var (start, used) = (from, 0.0);
+        for (var i = from; i <= to; i++)
+        {
+            var length = size(i);
+            if (i > start && (used + length > room + 0.001 || breaks.BinarySearch(i) >= 0))
+            {
+                strips.Add((start, i - 1));
+                (start, used) = (i, 0);
+            }
+            used += length;
+        }
+        strips.Add((start, to));
+        return strips;
+    }
+}
