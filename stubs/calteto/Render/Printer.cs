@@ -11,14 +11,11 @@ public static class Printer
 {
     private const double FontSize = 10;
 
-    /// <summary>The text a cell shows.</summary>
-    private static string CellText(Book book, Sheet sheet, int row, int col, Cell cell) => cell.Value.Display;
-
     /// <summary>
     /// The PDF of a workbook under the options of PdfOptions.ToJson (null: every sheet, every page).
-    /// Title, author, page range, sheet selection, watermark and bookmarks are honoured; every page
-    /// already fits its printable area, so fitTo changes nothing; PDF/A is not claimed; passwords
-    /// and font directories that do not exist fail with status 3 (the stand-in does not encrypt).
+    /// Title, author, page range, sheet selection, fitTo, watermark and bookmarks are honoured; PDF/A
+    /// is not claimed; passwords and font directories that do not exist fail with status 3 (the
+    /// stand-in does not encrypt).
     /// </summary>
     public static byte[] Pdf(Book book, JsonNode? options)
     {
@@ -29,6 +26,7 @@ public static class Printer
         var tabs = SelectedTabs(book, options);
         var wanted = PageRange((string?)options?["pageRange"]);
         var watermark = (string?)options?["watermark"];
+        var fit = (string?)options?["fitTo"];
         var bookmarks = options?["bookmarks"] is JsonValue flag && (bool)flag;
         var number = 0;
         foreach (var sheet in tabs)
@@ -38,7 +36,7 @@ public static class Printer
             for (var i = 0; i < pages.Count; i++)
             {
                 if (wanted is not null && !wanted(++number)) continue;
-                var page = Draw(doc, book, pages[i], i, pages.Count);
+                var page = Draw(doc, book, pages[i], i, pages.Count, fit);
                 if (!string.IsNullOrEmpty(watermark))
                     page.Text(page.Width / 4, page.Height * 0.7, 60, watermark, 0.85, 45);
                 if (!marked) doc.AddBookmark(sheet.Name, page);
@@ -85,8 +83,11 @@ public static class Printer
         return n => spans.Any(s => n >= s.From && n <= s.To);
     }
 
-    /// <summary>Draws page <paramref name="index"/> of <paramref name="total"/> pages of its sheet.</summary>
-    private static PdfDocument.Page Draw(PdfDocument doc, Book book, PrintPage printPage, int index, int total)
+    /// <summary>
+    /// Draws page <paramref name="index"/> of <paramref name="total"/> pages of its sheet; a page
+    /// larger than the printable area shrinks to its width (fit "width") or to fit whole ("page").
+    /// </summary>
+    private static PdfDocument.Page Draw(PdfDocument doc, Book book, PrintPage printPage, int index, int total, string? fit)
     {
         var (sheet, cells, scale) = printPage;
         var setup = sheet.Page;
@@ -97,11 +98,19 @@ public static class Printer
         {
             var xs = Offsets(cells.C1, cells.C2, c => Pagination.ColumnWidth(sheet, c) * scale);
             var ys = Offsets(cells.R1, cells.R2, r => Pagination.RowHeight(sheet, r) * scale);
+            double roomWidth = width - (m[0] + m[1]) * 72, roomHeight = height - (m[2] + m[3]) * 72;
+            var shrink = fit switch
+            {
+                "width" => Math.Min(1, roomWidth / xs[^1]),
+                "page" => Math.Min(1, Math.Min(roomWidth / xs[^1], roomHeight / ys[^1])),
+                _ => 1,
+            };
+            (scale, xs, ys) = (scale * shrink, [.. xs.Select(x => x * shrink)], [.. ys.Select(y => y * shrink)]);
             var left = setup.CenterHorizontally ? (width - xs[^1]) / 2 : m[0] * 72;
             var top = setup.CenterVertically ? (height - ys[^1]) / 2 : m[2] * 72;
             foreach (var (row, col, cell) in sheet.CellsIn(cells.R1, cells.C1, cells.R2, cells.C2))
             {
-                var text = CellText(book, sheet, row, col, cell);
+                var text = Files.CellText(book, sheet, cell);
                 if (text.Length > 0)
                     page.Text(left + xs[col - cells.C1] + 2 * scale, top + ys[row - cells.R1 + 1] - 4 * scale, FontSize * scale, text);
             }
@@ -215,7 +224,7 @@ public static class Printer
             var ys = Offsets(a.R1, a.R2, r => Pagination.RowHeight(sheet, r) * px * zoom);
             foreach (var (row, col, cell) in sheet.CellsIn(a.R1, a.C1, a.R2, a.C2))
             {
-                var text = CellText(book, sheet, row, col, cell).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
+                var text = Files.CellText(book, sheet, cell).Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;");
                 svg.Append(CultureInfo.InvariantCulture,
                     $"<text x=\"{xs[col - a.C1] + 3 * zoom:0.##}\" y=\"{ys[row - a.R1 + 1] - 5 * zoom:0.##}\" font-family=\"Helvetica, Arial, sans-serif\" font-size=\"{FontSize * px * zoom:0.##}\">{text}</text>");
             }
