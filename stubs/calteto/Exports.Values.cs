@@ -22,23 +22,24 @@ public static unsafe class ValueExports
         return values;
     }
 
-    private static void Write(Sheet sheet, int r1, int c1, int r2, int c2, IReadOnlyList<Value> values)
+    private static void Write(Book book, Sheet sheet, int r1, int c1, int r2, int c2, IReadOnlyList<Value> values)
     {
         var width = c2 - c1 + 1;
         for (var i = 0; i < values.Count; i++) sheet.SetValue(r1 + i / width, c1 + i % width, values[i]);
+        book.CellsChanged(sheet);
     }
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_set_values")]
     public static int SetValues(long handle, int sheet, int r1, int c1, int r2, int c2,
         byte* tags, nuint tagsLen, double* nums, nuint numsLen, byte* strs, nuint strsLen)
-        => Abi.Run(handle, sheet, (_, s) => Write(s, r1, c1, r2, c2, Abi.InValues(Area(r1, c1, r2, c2), tags, tagsLen, nums, numsLen, strs, strsLen)));
+        => Abi.Run(handle, sheet, (book, s) => Write(book, s, r1, c1, r2, c2, Abi.InValues(Area(r1, c1, r2, c2), tags, tagsLen, nums, numsLen, strs, strsLen)));
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_set_numbers")]
-    public static int SetNumbers(long handle, int sheet, int r1, int c1, int r2, int c2, double* data, nuint dataLen) => Abi.Run(handle, sheet, (_, s) =>
+    public static int SetNumbers(long handle, int sheet, int r1, int c1, int r2, int c2, double* data, nuint dataLen) => Abi.Run(handle, sheet, (book, s) =>
     {
         var n = Area(r1, c1, r2, c2);
         if ((int)dataLen != n) throw Fail.Api($"{dataLen} numbers for {n} cells");
-        Write(s, r1, c1, r2, c2, Abi.InDoubles(data, dataLen).Select(d => double.IsNaN(d) ? Value.Blank : Value.Of(d)).ToArray());
+        Write(book, s, r1, c1, r2, c2, Abi.InDoubles(data, dataLen).Select(d => double.IsNaN(d) ? Value.Blank : Value.Of(d)).ToArray());
     });
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_range_values")]

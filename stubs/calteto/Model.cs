@@ -51,6 +51,7 @@ public readonly record struct Value(Kind Kind, double Num = 0, string? Str = nul
     };
 
     /// <summary>The plain (General) text of the value: invariant numbers, TRUE/FALSE, error names.</summary>
+    [JsonIgnore]
     public string Display => Kind switch
     {
         Kind.Number => Num.ToString("R", System.Globalization.CultureInfo.InvariantCulture),
@@ -191,6 +192,14 @@ public sealed partial class Book
     /// <summary>The registry handle (not serialized).</summary>
     [JsonIgnore]
     public long Handle { get; set; }
+
+    /// <summary>
+    /// Called by every export that writes cell values, once per call, after the writes. The formula
+    /// area implements <c>partial void OnCellsChanged(Sheet sheet)</c> (e.g. to recalculate).
+    /// </summary>
+    public void CellsChanged(Sheet sheet) => OnCellsChanged(sheet);
+
+    partial void OnCellsChanged(Sheet sheet);
 
     /// <summary>A blank workbook with one empty worksheet "Sheet1".</summary>
     public static Book CreateBlank()
