@@ -16,6 +16,12 @@ using (var workbook = new Workbook())
         { "Pear", 0.75 },
     });
 
+    // One formula over the values above, calculated by the engine.
+    prices[3, 0].Value = "Total";
+    prices[3, 1].Formula = "SUM(B2:B3)";
+    workbook.Recalculate();
+    Console.WriteLine($"Total = {prices[3, 1].Formula} = {prices[3, 1].FormattedText}");
+
     var stock = workbook.Sheets.Add("Stock");
     stock[0, 0].Value = "In stock";
     stock[0, 1].Value = true;

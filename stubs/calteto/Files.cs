@@ -30,8 +30,8 @@ public static class Files
 
     private static bool IsOoxml(string format) => format is "xlsx" or "xlsm" or "xltx" or "xltm";
 
-    /// <summary>The text of a cell as displayed (the number formatter refines this by the cell's style).</summary>
-    public static string CellText(Book book, Sheet sheet, Cell cell) => cell.Value.Display;
+    /// <summary>The text of a cell as displayed: its value through its style's number format.</summary>
+    public static string CellText(Book book, Sheet sheet, Cell cell) => FormulaTextExports.FormattedText(book, cell);
 
     // ---------- writing ----------
 

@@ -162,9 +162,9 @@ public sealed class Calc : IFormulaHost
     // ---------- precedents and dependents ----------
 
     /// <summary>The areas a formula reads, through defined names too; whole rows and columns are clipped to the used range.</summary>
-    public static List<Area> Areas(Book book, int sheet, string formula, int depth = 0)
+    public static List<RefArea> Areas(Book book, int sheet, string formula, int depth = 0)
     {
-        var areas = new List<Area>();
+        var areas = new List<RefArea>();
         List<Reference> refs;
         List<(string? Sheet, string Name)> names;
         try { (refs, names) = (FormulaText.References(formula), FormulaText.Names(formula)); }
@@ -175,7 +175,7 @@ public sealed class Calc : IFormulaHost
             int s = r.Sheet is null ? sheet : book.IndexOf(r.Sheet);
             if (s < 0) continue;
             var (r1, c1, r2, c2) = r.Bounds;
-            areas.Add(Evaluator.Clip(new Context(calc, s, 0, 0), new Area(s, r1, c1, r2, c2)));
+            areas.Add(Evaluator.Clip(new Context(calc, s, 0, 0), new RefArea(s, r1, c1, r2, c2)));
         }
         foreach (var (prefix, name) in names)
         {
@@ -202,7 +202,7 @@ public sealed class Calc : IFormulaHost
     public static List<(int Sheet, int Row, int Col)> Dependents(Book book, int sheet, int row, int col, bool all)
     {
         book.SheetAt(sheet);
-        var formulas = new List<(int S, int R, int C, List<Area> Areas)>();
+        var formulas = new List<(int S, int R, int C, List<RefArea> Areas)>();
         for (int s = 0; s < book.Sheets.Count; s++)
             foreach (var (key, cell) in book.Sheets[s].Cells)
                 if (cell.Formula is not null)

@@ -64,7 +64,7 @@ public static class Evaluator
         int sheet = r.Sheet is null ? ctx.Sheet : ctx.Host.FindSheet(r.Sheet);
         if (sheet < 0) return Value.Error(Errors.Ref);
         var (r1, c1, r2, c2) = r.Bounds;
-        return Value.OfArea(new Area(sheet, r1, c1, r2, c2));
+        return Value.OfArea(new RefArea(sheet, r1, c1, r2, c2));
     }
 
     static Value Name(Context ctx, NameNode n)
@@ -82,7 +82,7 @@ public static class Evaluator
     }
 
     /// <summary>Clips whole rows or columns to the sheet's used extent.</summary>
-    public static Area Clip(Context ctx, Area a)
+    public static RefArea Clip(Context ctx, RefArea a)
     {
         if (a.Row2 < Reference.MaxRow && a.Col2 < Reference.MaxCol) return a;
         var (rows, cols) = ctx.Host.Extent(a.Sheet);

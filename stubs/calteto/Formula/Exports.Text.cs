@@ -47,17 +47,14 @@ public static unsafe class FormulaTextExports
         Abi.OutJson(result, json);
     });
 
-    /// <summary>The cell's value through its style's number format (in the workbook's locale).</summary>
-    [UnmanagedCallersOnly(EntryPoint = "calteto_cell_formatted_text")]
-    public static int CellFormattedText(long handle, int sheet, int row, int col, CaltetoBuf* result) => Abi.Run(handle, sheet, (book, s) =>
+    /// <summary>A cell's display text: its value through its style's number format, in the workbook's locale and date system.</summary>
+    public static string FormattedText(Book book, Cell? cell)
     {
-        var cell = s.Find(row, col);
         var value = cell?.Value ?? Value.Blank;
         string code = Styles.NumberFormat(book, cell?.Style ?? 0);
-        string text;
         try
         {
-            text = value.Kind switch
+            return value.Kind switch
             {
                 Kind.Number => NumberFormat.Format(value.Num, code, FormatLocale.Find(book.Locale) ?? NumberFormat.Invariant, book.Date1904),
                 Kind.Text => NumberFormat.FormatText(value.Str ?? "", code),
@@ -66,10 +63,13 @@ public static unsafe class FormulaTextExports
         }
         catch (FormatException)
         {
-            text = value.Kind == Kind.Number ? NumberFormat.General(value.Num, NumberFormat.Invariant) : value.Display;
+            return value.Kind == Kind.Number ? NumberFormat.General(value.Num, NumberFormat.Invariant) : value.Display;
         }
-        Abi.OutStr(result, text);
-    });
+    }
+
+    [UnmanagedCallersOnly(EntryPoint = "calteto_cell_formatted_text")]
+    public static int CellFormattedText(long handle, int sheet, int row, int col, CaltetoBuf* result)
+        => Abi.Run(handle, sheet, (book, s) => Abi.OutStr(result, FormattedText(book, s.Find(row, col))));
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_function_count")]
     public static int FunctionCount(int* result) => Run(() => *result = Functions.Names.Length);

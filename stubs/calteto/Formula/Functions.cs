@@ -404,7 +404,7 @@ public static class Functions
         if (source.Kind == ValueKind.Reference)
         {
             var ar = source.Area;
-            return Value.OfArea(new Area(ar.Sheet,
+            return Value.OfArea(new RefArea(ar.Sheet,
                 row == 0 ? ar.Row1 : ar.Row1 + row - 1, col == 0 ? ar.Col1 : ar.Col1 + col - 1,
                 row == 0 ? ar.Row2 : ar.Row1 + row - 1, col == 0 ? ar.Col2 : ar.Col1 + col - 1));
         }

@@ -31,7 +31,7 @@ public static class Errors
 }
 
 /// <summary>A rectangle on one sheet, rows and columns 0-based and inclusive.</summary>
-public readonly record struct Area(int Sheet, int Row1, int Col1, int Row2, int Col2)
+public readonly record struct RefArea(int Sheet, int Row1, int Col1, int Row2, int Col2)
 {
     public int Rows => Row2 - Row1 + 1;
     public int Cols => Col2 - Col1 + 1;
@@ -45,9 +45,9 @@ public sealed class Value
     public double Number { get; }
     public string Text { get; } = "";
     public Value[,]? Array { get; }
-    public Area Area { get; }
+    public RefArea Area { get; }
 
-    Value(ValueKind kind, double number = 0, string text = "", Value[,]? array = null, Area area = default)
+    Value(ValueKind kind, double number = 0, string text = "", Value[,]? array = null, RefArea area = default)
     {
         Kind = kind; Number = number; Text = text; Array = array; Area = area;
     }
@@ -62,7 +62,7 @@ public sealed class Value
     public static Value Of(bool b) => b ? True : False;
     public static Value Error(int code) => new(ValueKind.Error, code);
     public static Value OfArray(Value[,] a) => new(ValueKind.Array, array: a);
-    public static Value OfArea(Area a) => new(ValueKind.Reference, area: a);
+    public static Value OfArea(RefArea a) => new(ValueKind.Reference, area: a);
 
     /// <summary>Builds a value from the wire codec (tag, number, string).</summary>
     public static Value FromWire(byte tag, double num, string? str) => tag switch
