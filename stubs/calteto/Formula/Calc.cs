@@ -40,8 +40,8 @@ public sealed class Calc : IFormulaHost
         {
             var calc = new Calc(book, true);
             for (int s = 0; s < book.Sheets.Count; s++)
-                foreach (var (key, cell) in book.Sheets[s].Cells.ToList())
-                    if (cell.Formula is not null) calc.Compute(s, key, cell);
+                foreach (var (key, cell) in book.Sheets[s].Cells.Where(c => c.Value.Formula is not null).ToList())
+                    calc.Compute(s, key, cell);
             if (!calc._circular || calc._change <= book.MaxChange) break;
         }
     }
@@ -158,6 +158,35 @@ public sealed class Calc : IFormulaHost
     public bool IsUserFunction(string name) => Udf.IsRegistered(_book, name);
 
     public FValue CallUserFunction(string name, FValue[] args) => Udf.Call(_book, name, args);
+
+    /// <summary>
+    /// Rewrites the workbook's formulas after rows (rows = true) or columns of one sheet were inserted (count &gt; 0,
+    /// before index <paramref name="at"/>) or deleted (count &lt; 0, starting at <paramref name="at"/>); call it after
+    /// moving the cells. Cell formulas on every sheet and defined names are shifted with
+    /// <see cref="FormulaText.ShiftReferences"/> (band: see there), array groups on the sheet move or shrink with their
+    /// cells, and the workbook recalculates per its calc mode. Text that does not parse is left as it is.
+    /// </summary>
+    public static void ShiftFormulas(Book book, int sheet, bool rows, int at, int count, int bandFirst = 0, int bandLast = int.MaxValue)
+    {
+        string changed = book.SheetAt(sheet).Name;
+        string Shift(string formula, string home)
+        {
+            try { return FormulaText.ShiftReferences(formula, home, changed, rows, at, count, bandFirst, bandLast); }
+            catch (FormulaSyntaxException) { return formula; }
+        }
+        foreach (var s in book.Sheets)
+            foreach (var cell in s.Cells.Values)
+                if (cell.Formula is { } f) cell.Formula = Shift(f, s.Name);
+        foreach (var n in book.Names) n.Formula = Shift(n.Formula, n.Scope >= 0 && n.Scope < book.Sheets.Count ? book.Sheets[n.Scope].Name : "");
+        var groups = book.Sheets[sheet].ArrayGroups;
+        foreach (var g in groups.ToList())
+        {
+            var moved = FormulaText.References(Shift(A1.Range(g.R1, g.C1, g.R2, g.C2), changed));
+            if (moved.Count == 0) { groups.Remove(g); continue; }
+            (g.R1, g.C1, g.R2, g.C2) = moved[0].Bounds;
+        }
+        Changed(book);
+    }
 
     // ---------- precedents and dependents ----------
 
