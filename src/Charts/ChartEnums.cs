@@ -115,6 +115,14 @@ public enum OfPieSplitType
     Value,
 }
 
+/// <summary>How a sparkline group draws its data: a line, columns, or win/loss blocks.</summary>
+public enum SparklineType
+{
+    Line,
+    Column,
+    WinLoss,
+}
+
 /// <summary>A manual position and size, each a fraction of the chart from 0 to 1.</summary>
 public readonly record struct ChartLayout(double X, double Y, double Width, double Height);
 

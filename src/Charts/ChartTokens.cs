@@ -257,4 +257,22 @@ internal static class ChartTokens
         "val" => OfPieSplitType.Value,
         _ => null
     };
+
+    internal static string Token(this SparklineType v) => v switch
+    {
+        SparklineType.Line => "line",
+        SparklineType.Column => "column",
+        SparklineType.WinLoss => "stacked",
+        _ => throw new System.ArgumentOutOfRangeException(nameof(v), v, "unknown sparkline type")
+    };
+
+    /// <summary>
+    /// Unknown tokens read back as Line.
+    /// </summary>
+    internal static SparklineType SparklineTypeOf(string token) => token switch
+    {
+        "column" => SparklineType.Column,
+        "stacked" => SparklineType.WinLoss,
+        _ => SparklineType.Line
+    };
 }
