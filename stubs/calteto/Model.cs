@@ -145,6 +145,7 @@ public sealed partial class Sheet
         if (cell is null) return;
         cell.Value = value;
         cell.Formula = null;
+        cell.RichText = null;
         DropIfEmpty(row, col);
     }
 
