@@ -52,14 +52,15 @@ public static unsafe class ValueExports
         => Abi.Run(handle, sheet, (_, s) => Abi.OutDoubles(result,
             Read(s, r1, c1, r2, c2).Select(v => v.Kind is Kind.Number or Kind.Bool ? v.Num : double.NaN).ToArray()));
 
-    /// <summary>One byte per cell: 1 value, 2 formula, 4 non-default style.</summary>
+    /// <summary>One byte per cell: 1 value, 2 formula, 4 non-default style, 8 note or threaded comment, 16 hyperlink.</summary>
     [UnmanagedCallersOnly(EntryPoint = "calteto_range_content_flags")]
     public static int RangeContentFlags(long handle, int sheet, int r1, int c1, int r2, int c2, CaltetoBuf* result) => Abi.Run(handle, sheet, (_, s) =>
     {
         var width = c2 - c1 + 1;
         var flags = new byte[Area(r1, c1, r2, c2)];
         foreach (var (r, c, cell) in s.CellsIn(r1, c1, r2, c2))
-            flags[(r - r1) * width + c - c1] = (byte)((cell.Value.Kind != Kind.Blank ? 1 : 0) | (cell.Formula is not null ? 2 : 0) | (cell.Style != 0 ? 4 : 0));
+            flags[(r - r1) * width + c - c1] = (byte)((cell.Value.Kind != Kind.Blank ? 1 : 0) | (cell.Formula is not null ? 2 : 0) | (cell.Style != 0 ? 4 : 0)
+                | (cell.Comment is not null || cell.ThreadedComments is not null ? 8 : 0) | (cell.Hyperlink is not null ? 16 : 0));
         Abi.OutBytes(result, flags);
     });
 

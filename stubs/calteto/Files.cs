@@ -76,23 +76,34 @@ public static class Files
 
     /// <summary>
     /// Writes a copy of the workbook transformed for export: formulas replaced by their cached values,
-    /// and/or every sheet property whose name mentions comments or hyperlinks dropped.
+    /// and/or every sheet or cell property whose name mentions comments or hyperlinks dropped.
     /// </summary>
     public static void SaveTransformed(Book book, string path, bool valuesOnly, bool skipComments, bool skipHyperlinks)
     {
         var root = JsonNode.Parse(Model.ToJson(book))!;
-        foreach (var sheet in root["sheets"]!.AsArray().Select(s => s!.AsObject()))
+        void Skip(JsonObject o)
         {
-            foreach (var name in sheet.Select(p => p.Key).ToList())
+            foreach (var name in o.Select(p => p.Key).ToList())
             {
                 var lower = name.ToLowerInvariant();
                 if ((skipComments && lower.Contains("comment")) || (skipHyperlinks && lower.Contains("hyperlink")))
-                    sheet.Remove(name);
+                    o.Remove(name);
             }
-            if (valuesOnly && sheet["cells"] is JsonObject cells)
-                foreach (var cell in cells) cell.Value!.AsObject().Remove("formula");
         }
-        Save(Model.FromJson<Book>(Encoding.UTF8.GetBytes(root.ToJsonString())), path);
+        foreach (var sheet in root["sheets"]!.AsArray().Select(s => s!.AsObject()))
+        {
+            Skip(sheet);
+            if (sheet["cells"] is JsonObject cells)
+                foreach (var cell in cells)
+                {
+                    Skip(cell.Value!.AsObject());
+                    if (valuesOnly) cell.Value!.AsObject().Remove("formula");
+                }
+        }
+        var copy = Model.FromJson<Book>(Encoding.UTF8.GetBytes(root.ToJsonString()));
+        foreach (var sheet in copy.Sheets)
+            foreach (var key in sheet.Cells.Where(c => c.Value.IsEmpty).Select(c => c.Key).ToList()) sheet.Cells.Remove(key);
+        Save(copy, path);
     }
 
     /// <summary>One sheet as delimited text (RFC 4180 quoting, CRLF), raw values or displayed text.</summary>
@@ -196,7 +207,9 @@ public static class Files
             if (data.AsSpan().StartsWith("PK"u8))
             {
                 using var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read);
-                return zip.GetEntry(ModelPart) is { } part ? Model.FromJson<Book>(Ooxml.ReadAll(part)) : Ooxml.Read(zip);
+                var book = zip.GetEntry(ModelPart) is { } part ? Model.FromJson<Book>(Ooxml.ReadAll(part)) : Ooxml.Read(zip);
+                book.Signatures = Signing.Verify(zip);
+                return book;
             }
             var text = Encoding.UTF8.GetString(data).TrimStart('\uFEFF');
             switch (format)
@@ -418,15 +431,15 @@ public static class Ooxml
         return buffer.ToArray();
     }
 
-    private static XElement Load(ZipArchive zip, string name)
+    internal static XElement Load(ZipArchive zip, string name)
         => XDocument.Parse(Encoding.UTF8.GetString(ReadAll(zip.GetEntry(name) ?? throw Fail.Io($"the package has no part {name}")))).Root!;
 
-    private static IEnumerable<XElement> All(XElement e, string name) => e.Descendants().Where(d => d.Name.LocalName == name);
+    internal static IEnumerable<XElement> All(XElement e, string name) => e.Descendants().Where(d => d.Name.LocalName == name);
 
     private static string Resolve(string dir, string target)
         => target.StartsWith('/') ? target[1..] : Path.GetFullPath(Path.Combine("/" + dir, target))[1..];
 
-    /// <summary>Reads a package without the model part: sheets, their cell values and formulas.</summary>
+    /// <summary>Reads a package without the model part: sheets, their cell values and formulas, external content.</summary>
     public static Book Read(ZipArchive zip)
     {
         var workbookPath = All(Load(zip, "_rels/.rels"), "Relationship")
@@ -455,6 +468,7 @@ public static class Ooxml
             if (sheet.Type == "worksheet") ReadCells(Load(zip, target), sheet, shared);
         }
         if (book.Sheets.Count == 0) throw Fail.Io("the workbook has no sheets");
+        ExternalContent.Read(zip, workbook, rels, book);
         var activeTab = All(workbook, "workbookView").Select(v => (int?)v.Attribute("activeTab")).FirstOrDefault() ?? 0;
         book.ActiveSheet = Math.Clamp(activeTab, 0, book.Sheets.Count - 1);
         return book;

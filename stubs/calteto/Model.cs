@@ -75,7 +75,7 @@ public sealed partial class Cell
 
     /// <summary>A cell that holds nothing is dropped from the store (extend this if you add per-cell state).</summary>
     [JsonIgnore]
-    public bool IsEmpty => Value.Kind == Kind.Blank && Formula is null && Style == 0;
+    public bool IsEmpty => Value.Kind == Kind.Blank && Formula is null && Style == 0 && NotesEmpty;
 }
 
 /// <summary>The view settings of one tab.</summary>
