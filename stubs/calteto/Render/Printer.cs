@@ -211,6 +211,8 @@ public static class Printer
             naturalWidth = Enumerable.Range(area.C1, area.C2 - area.C1 + 1).Sum(c => Pagination.ColumnWidth(sheet, c)) * px;
             naturalHeight = Enumerable.Range(area.R1, area.R2 - area.R1 + 1).Sum(r => Pagination.RowHeight(sheet, r)) * px;
         }
+        // Hidden rows and columns are 0 wide: a wholly hidden area still gives a 1-pixel image.
+        (naturalWidth, naturalHeight) = (Math.Max(naturalWidth, 1), Math.Max(naturalHeight, 1));
         var width = targetWidth ?? Math.Max(1, (int)Math.Round(naturalWidth * scale));
         var zoom = width / naturalWidth;
         var height = Math.Max(1, (int)Math.Round(naturalHeight * zoom));
