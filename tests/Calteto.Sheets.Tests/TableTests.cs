@@ -1,4 +1,5 @@
 using System.Globalization;
+using Calteto.Sheets.Charts;
 using Calteto.Sheets.Drawing;
 using Calteto.Sheets.Pivots;
 using Calteto.Sheets.Tables;
@@ -84,6 +85,7 @@ public class TableTests
         Assert.Equal("Region,Sum of Sales,Mean Qty,Sum of Sales,Mean Qty,Sum of Sales,Mean Qty", Cells(sheet, "H2:N2"));
         Assert.Equal("North,10,1,20,2,30,1.5", Cells(sheet, "H4:N4"));
         Assert.Equal("Grand Total,45,1.6666666666666667,60,3,105,2.2", Cells(sheet, "H6:N6"));
+        Assert.Equal(ChartType.Column, sheet.Charts.AddPivotChart(0, ChartType.Column, "H10:L20").Type);
 
         pivot.Layout = PivotLayout.Tabular;
         pivot.ShowColumnGrandTotals = false;

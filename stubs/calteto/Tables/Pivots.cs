@@ -161,6 +161,15 @@ public sealed partial class Sheet
     public List<Pivot> Pivots { get; set; } = [];
 }
 
+public sealed partial class Book
+{
+    /// <summary>The charts area's hook (Book.PivotChartSource): the source of a pivot that has been refreshed.</summary>
+    partial void RefreshedPivotSource(Sheet sheet, int pivot, ref string? source)
+    {
+        if (pivot >= 0 && pivot < sheet.Pivots.Count && sheet.Pivots[pivot].Output is not null) source = sheet.Pivots[pivot].SourceRef;
+    }
+}
+
 /// <summary>One refresh: the filtered records, the row and column item lines, the aggregates and the output grid.</summary>
 sealed class PivotComputation
 {
