@@ -13,11 +13,12 @@ public static class Pagination
 {
     private const int LastRow = 1048575, LastColumn = 16383;
 
-    /// <summary>Row height in points (the default until the model keeps its own).</summary>
-    public static double RowHeight(Sheet sheet, int row) => 15;
+    /// <summary>Row height in points (0 when hidden).</summary>
+    public static double RowHeight(Sheet sheet, int row) => sheet.IsHidden(true, row) ? 0 : sheet.RowHeight(row);
 
-    /// <summary>Column width in points (the default 64 pixels until the model keeps its own).</summary>
-    public static double ColumnWidth(Sheet sheet, int col) => 48;
+    /// <summary>Column width in points (0 when hidden): 7 pixels a character plus 5 of padding, at 0.75 point a pixel.</summary>
+    public static double ColumnWidth(Sheet sheet, int col) =>
+        sheet.IsHidden(false, col) || sheet.ColumnWidth(col) <= 0 ? 0 : Math.Round(sheet.ColumnWidth(col) * 7 + 5) * 0.75;
 
     /// <summary>
     /// Parses "A1:B2", "$A$1", "Sheet1!$A:$B", "$1:$3", several comma-separated; whole rows or
