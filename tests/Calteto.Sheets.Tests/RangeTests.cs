@@ -1,3 +1,5 @@
+using Calteto.Sheets.Charts;
+using Calteto.Sheets.Content;
 using Calteto.Sheets.Style;
 using static Calteto.Sheets.Tests.WorkbookFileTests;
 
@@ -114,6 +116,20 @@ public class RangeTests
         Assert.Throws<ArgumentOutOfRangeException>(() => sheet.Columns.Delete(-1));
         Assert.Throws<CaltetoException>(() => sheet.Rows.Insert(1048576));
         Assert.Throws<ArgumentException>(() => sheet["A1"].InsertCells(Shift.Up));
+    }
+
+    [Fact]
+    public void StoredObjectsFollowTheirCells()
+    {
+        using var workbook = Book(out var sheet, new object?[,] { { 1 }, { 2 } });
+        sheet[1, 0].Comment = new Comment("Ann", "note");
+        sheet.Validations.Add("A2:A3", Validation.List("a", "b"));
+        var chart = sheet.Charts.Add(ChartType.Column, "C2:E6");
+        chart.Series.Add("s", "Sheet1!$A$1:$A$2");
+        sheet.Rows.Insert(0, 2);
+        Assert.Equal("note", sheet[3, 0].Comment!.Text);
+        Assert.Equal((3, 0, 4, 0), Bounds(sheet.Validations[0].Range));
+        Assert.Equal(("C4:E8", "Sheet1!$A$3:$A$4"), (chart.Anchor.ToA1(), chart.Series[0].Values));
     }
 
     [Fact]

@@ -1,33 +1,15 @@
 // A stand-in for the native calteto engine: what sorting, finding and filtering read from a cell's
 // style (the style JSON kept in the workbook's styles table).
-using System.Globalization;
 using System.Text.Json.Nodes;
 
 namespace Calteto.Engine;
 
 public static class CellFormat
 {
-    static JsonNode? Style(Book book, int id) => JsonNode.Parse(Styles.Json(book, id));
+    public static double FontSize(Book book, int id) => Styles.Parse(book, id)["fontSize"] is JsonValue v && v.TryGetValue(out double size) ? size : 11;
 
-    public static double FontSize(Book book, int id) => Style(book, id)?["fontSize"] is JsonValue v && v.TryGetValue(out double size) ? size : 11;
-
-    /// <summary>
-    /// The fill (fill = true) or font colour of a style as the library's colour token ("RRGGBB",
-    /// "theme:N[:tint]", "indexed:N"), or null for no fill or the automatic font colour.
-    /// </summary>
-    public static string? ColorToken(Book book, int id, bool fill)
-    {
-        var style = Style(book, id);
-        if (fill && (style?["fillPattern"]?.GetValue<string>() ?? "none") == "none") return null;
-        return style?[fill ? "fillFg" : "fontColor"] switch
-        {
-            { } c when c["rgb"] is { } rgb => rgb.GetValue<string>()[^6..].ToUpperInvariant(),
-            { } c when c["theme"] is { } theme => "theme:" + theme.GetValue<int>()
-                + (c["tint"] is { } tint && tint.GetValue<double>() != 0 ? ":" + tint.GetValue<double>().ToString("R", CultureInfo.InvariantCulture) : ""),
-            { } c when c["indexed"] is { } indexed => "indexed:" + indexed.GetValue<int>(),
-            _ => null,
-        };
-    }
+    /// <summary>The fill (fill = true) or font colour token of a style ("RRGGBB", "theme:N[:tint]", "indexed:N"), or null for none or automatic.</summary>
+    public static string? ColorToken(Book book, int id, bool fill) => Styles.Token(fill ? Styles.FillColor(book, id) : Styles.FontColor(book, id));
 
     public static bool SameColor(string? a, string? b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
@@ -38,7 +20,7 @@ public static class CellFormat
     public static bool Matches(Book book, int id, JsonObject? format)
     {
         if (format is null) return true;
-        var style = Style(book, id);
+        var style = Styles.Parse(book, id);
         string? Rgb(bool fill) => ColorToken(book, id, fill) is { Length: 6 } token ? token : null;
         foreach (var (key, wanted) in format)
         {
@@ -46,8 +28,8 @@ public static class CellFormat
             {
                 "fillFgRgb" => SameColor(Rgb(true), wanted?.GetValue<string>()[^6..]),
                 "fontRgb" => SameColor(Rgb(false), wanted?.GetValue<string>()[^6..]),
-                "bold" or "italic" => (style?[key]?.GetValue<bool>() ?? false) == wanted?.GetValue<bool>(),
-                "numFmtCode" => (style?["numberFormat"]?.GetValue<string>() ?? "General") == wanted?.GetValue<string>(),
+                "bold" or "italic" => (style[key]?.GetValue<bool>() ?? false) == wanted?.GetValue<bool>(),
+                "numFmtCode" => (style["numberFormat"]?.GetValue<string>() ?? "General") == wanted?.GetValue<string>(),
                 _ => true,
             };
             if (!ok) return false;

@@ -60,7 +60,7 @@ public static unsafe partial class RangeExports
     /// <summary>
     /// Pastes a copy of <paramref name="from"/> (null: an empty cell) over (row, col) of the sheet, as the
     /// paste type says: "all" everything the cell holds, "values" the value, "formulas" the formula and value,
-    /// "formats" the style. Other areas add their paste types ("comments") here.
+    /// "formats" the style, "comments" the note and threads. Other areas add what their paste types copy here.
     /// </summary>
     public static void Paste(Sheet sheet, int row, int col, Cell? from, string paste)
     {
@@ -77,6 +77,7 @@ public static unsafe partial class RangeExports
             case "values": (cell.Value, cell.Formula) = (from?.Value ?? Value.Blank, null); break;
             case "formulas": (cell.Value, cell.Formula) = (from?.Value ?? Value.Blank, from?.Formula); break;
             case "formats": cell.Style = from?.Style ?? 0; break;
+            case "comments": (cell.Comment, cell.ThreadedComments) = (from?.Comment, from?.ThreadedComments); break;
         }
         sheet.DropIfEmpty(row, col);
     }

@@ -126,28 +126,43 @@ public readonly record struct Move(bool Rows, int At, int Count, int BandFirst =
         return Rows ? area with { R1 = a, R2 = b } : area with { C1 = a, C2 = b };
     }
 
-    /// <summary>Formula text (or A1 reference text) held on <paramref name="holder"/>, after the move on <paramref name="changed"/>.</summary>
-    public string Formula(string text, string holder, string changed) =>
-        FormulaText.ShiftReferences(text, holder, changed, Rows, At, Count, BandFirst, BandLast);
+    /// <summary>Formula or reference text held on <paramref name="holder"/>, after the move on <paramref name="changed"/>
+    /// (null stays null; text that does not parse stays as it is).</summary>
+    public string? Formula(string? text, string holder, string changed)
+    {
+        try { return text is null ? null : FormulaText.ShiftReferences(text, holder, changed, Rows, At, Count, BandFirst, BandLast); }
+        catch (FormulaSyntaxException) { return text; }
+    }
+
+    /// <summary>A space-separated list of A1 areas on <paramref name="sheet"/> after the move, deleted areas left out.</summary>
+    public string Sqref(string sqref, string sheet)
+    {
+        var move = this;
+        return string.Join(" ", sqref.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(a => move.Formula(a, sheet, sheet)).Where(a => !a!.Contains("#REF!")));
+    }
+
+    /// <summary>Moves the from/to cells of a drawing anchor held as JSON keys fromRow, fromCol, toRow, toCol (kept when all of it is deleted).</summary>
+    public void Anchor(JsonObject item)
+    {
+        if (item["fromRow"] is null || Apply(new Area((int)item["fromRow"]!, (int)item["fromCol"]!, (int)item["toRow"]!, (int)item["toCol"]!)) is not { } a) return;
+        (item["fromRow"], item["fromCol"], item["toRow"], item["toCol"]) = (a.R1, a.C1, a.R2, a.C2);
+    }
 }
 
 public sealed partial class Book
 {
     /// <summary>
     /// The one structural move of the model: inserts or deletes rows, columns or a band of cells on
-    /// <paramref name="sheet"/> and carries along everything anchored to cells: the cells with all they hold,
-    /// formulas of every sheet and defined names, row/column settings, merges, array groups, the AutoFilter,
-    /// print areas and breaks, scenarios. Other areas add one line here for their own cell-anchored state
-    /// (use move.Cell for a point, move.Apply for an area, move.Formula for reference text).
+    /// <paramref name="sheet"/> and carries along everything anchored to cells: the cells with all they hold
+    /// (values, formulas, styles, notes, hyperlinks, …), row/column settings, page breaks, merges, the
+    /// AutoFilter, validations, conditional formats, protected ranges, print areas and titles, scenarios,
+    /// chart anchors, chart series and sparkline references, and (through Calc.ShiftFormulas) the formulas of
+    /// every sheet, defined names and array groups, then recalculates. Other areas add one line here for their
+    /// own cell-anchored state: move.Cell for a point, move.Apply for an area, move.Anchor for a drawing
+    /// anchor, move.Formula/move.Sqref for reference text.
     /// </summary>
     public void MoveCells(Sheet sheet, Move move)
     {
-        foreach (var other in Sheets)
-            foreach (var cell in other.Cells.Values)
-                if (cell.Formula is { } f) cell.Formula = move.Formula(f, other.Name, sheet.Name);
-        foreach (var name in Names)
-            name.Formula = move.Formula(name.Formula, name.Scope >= 0 && name.Scope < Sheets.Count ? Sheets[name.Scope].Name : "", sheet.Name);
-
         var cells = new SortedDictionary<long, Cell>();
         foreach (var (key, cell) in sheet.Cells)
         {
@@ -172,23 +187,31 @@ public sealed partial class Book
             }
         }
         sheet.Merges = sheet.Merges.Select(move.Apply).OfType<Area>().ToList();
-        sheet.ArrayGroups.RemoveAll(g =>
-        {
-            if (move.Apply(new Area(g.R1, g.C1, g.R2, g.C2)) is not { } a) return true;
-            (g.R1, g.C1, g.R2, g.C2) = (a.R1, a.C1, a.R2, a.C2);
-            return false;
-        });
-        if (sheet.FilterRange is { } filter)
-        {
-            sheet.FilterRange = move.Apply(filter);
-            if (sheet.FilterRange is null) sheet.FilterColumns.Clear();
-        }
-        string? Areas(string? text) => text is null ? null : move.Formula(text, sheet.Name, sheet.Name) is var t && t.Contains("#REF!") ? null : t;
+        if (sheet.FilterRange is { } filter && (sheet.FilterRange = move.Apply(filter)) is null) sheet.FilterColumns.Clear();
+        foreach (var rule in sheet.Validations.Concat(sheet.ConditionalFormats))
+            rule.Ranges = rule.Ranges.Select(r => move.Apply(new Area(r[0], r[1], r[2], r[3]))).OfType<Area>().Select(a => new[] { a.R1, a.C1, a.R2, a.C2 }).ToList();
+        sheet.Validations.RemoveAll(r => r.Ranges.Count == 0);
+        sheet.ConditionalFormats.RemoveAll(r => r.Ranges.Count == 0);
+        foreach (var range in sheet.ProtectedRanges) range.Sqref = move.Sqref(range.Sqref, sheet.Name);
+        string? Areas(string? text) => move.Formula(text, sheet.Name, sheet.Name) is { } t && !t.Contains("#REF!") ? t : null;
         sheet.Page.PrintArea = Areas(sheet.Page.PrintArea);
         sheet.Page.TitleRows = Areas(sheet.Page.TitleRows);
         sheet.Page.TitleColumns = Areas(sheet.Page.TitleColumns);
         foreach (var scenario in sheet.Scenarios)
-            scenario.Cells = scenario.Cells.Select(c => move.Formula(c, sheet.Name, sheet.Name)).ToList();
-        CellsChanged(sheet);
+            scenario.Cells = scenario.Cells.Select(c => move.Formula(c, sheet.Name, sheet.Name)!).ToList();
+        sheet.Charts.ForEach(move.Anchor);
+        foreach (var other in Sheets)
+        {
+            foreach (var chart in other.Charts.Append(other.Chart).OfType<JsonObject>())
+                foreach (var series in chart["series"] as JsonArray ?? [])
+                    foreach (var key in new[] { "values", "categories", "bubbleSizes" })
+                        if (series?[key] is JsonValue text) series[key] = move.Formula(text.GetValue<string>(), other.Name, sheet.Name);
+            foreach (var group in other.Sparklines)
+            {
+                group["dataRef"] = move.Formula((string?)group["dataRef"], other.Name, sheet.Name);
+                if (other == sheet) group["locationRef"] = move.Sqref((string?)group["locationRef"] ?? "", sheet.Name);
+            }
+        }
+        Calc.ShiftFormulas(this, Sheets.IndexOf(sheet), move.Rows, move.At, move.Count, move.BandFirst, move.BandLast);
     }
 }

@@ -91,6 +91,7 @@ public static unsafe class Styles
     public static void Adopt(Book to, Book from, Sheet copy)
     {
         foreach (var cell in copy.Cells.Values) cell.Style = Adopt(to, from, cell.Style);
+        foreach (var line in copy.RowFormats.Values.Concat(copy.ColumnFormats.Values)) line.Style = Adopt(to, from, line.Style);
     }
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_intern_style")]
