@@ -141,11 +141,18 @@ public readonly record struct Move(bool Rows, int At, int Count, int BandFirst =
         return string.Join(" ", sqref.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(a => move.Formula(a, sheet, sheet)).Where(a => !a!.Contains("#REF!")));
     }
 
-    /// <summary>Moves the from/to cells of a drawing anchor held as JSON keys fromRow, fromCol, toRow, toCol (kept when all of it is deleted).</summary>
-    public void Anchor(JsonObject item)
+    /// <summary>Moves the from/to cells of a drawing anchor held as JSON keys fromRow, from&lt;column&gt;, toRow, to&lt;column&gt;
+    /// (kept as it is when all of it is deleted).</summary>
+    public void Anchor(JsonObject item, string column = "Col")
     {
-        if (item["fromRow"] is null || Apply(new Area((int)item["fromRow"]!, (int)item["fromCol"]!, (int)item["toRow"]!, (int)item["toCol"]!)) is not { } a) return;
-        (item["fromRow"], item["fromCol"], item["toRow"], item["toCol"]) = (a.R1, a.C1, a.R2, a.C2);
+        if (item["fromRow"] is null || Apply(new Area((int)item["fromRow"]!, (int)item["from" + column]!, (int)item["toRow"]!, (int)item["to" + column]!)) is not { } a) return;
+        (item["fromRow"], item["from" + column], item["toRow"], item["to" + column]) = (a.R1, a.C1, a.R2, a.C2);
+    }
+
+    public void Anchor(DrawingAnchor anchor)
+    {
+        if (Apply(new Area(anchor.FromRow, anchor.FromCol, anchor.ToRow, anchor.ToCol)) is { } a)
+            (anchor.FromRow, anchor.FromCol, anchor.ToRow, anchor.ToCol) = (a.R1, a.C1, a.R2, a.C2);
     }
 }
 
@@ -155,9 +162,10 @@ public sealed partial class Book
     /// The one structural move of the model: inserts or deletes rows, columns or a band of cells on
     /// <paramref name="sheet"/> and carries along everything anchored to cells: the cells with all they hold
     /// (values, formulas, styles, notes, hyperlinks, …), row/column settings, page breaks, merges, the
-    /// AutoFilter, validations, conditional formats, protected ranges, print areas and titles, scenarios,
-    /// chart anchors, chart series and sparkline references, and (through Calc.ShiftFormulas) the formulas of
-    /// every sheet, defined names and array groups, then recalculates. Other areas add one line here for their
+    /// AutoFilter, validations, conditional formats, protected ranges, print areas and titles, scenarios, the
+    /// anchors of charts, pictures, shapes, form controls and OLE icons, chart series and sparkline references,
+    /// and (through Calc.ShiftFormulas) the formulas of every sheet, defined names and array groups, then
+    /// recalculates. Other areas add one line here for their
     /// own cell-anchored state: move.Cell for a point, move.Apply for an area, move.Anchor for a drawing
     /// anchor, move.Formula/move.Sqref for reference text.
     /// </summary>
@@ -199,7 +207,12 @@ public sealed partial class Book
         sheet.Page.TitleColumns = Areas(sheet.Page.TitleColumns);
         foreach (var scenario in sheet.Scenarios)
             scenario.Cells = scenario.Cells.Select(c => move.Formula(c, sheet.Name, sheet.Name)!).ToList();
-        sheet.Charts.ForEach(move.Anchor);
+        foreach (var chart in sheet.Charts) move.Anchor(chart);
+        foreach (var control in sheet.FormControls) move.Anchor(control, "Column");
+        foreach (var picture in sheet.Pictures) move.Anchor(picture.Anchor);
+        void MoveShapes(List<Shape>? shapes) => shapes?.ForEach(shape => { move.Anchor(shape.Anchor); MoveShapes(shape.Members); });
+        MoveShapes(sheet.Shapes);
+        foreach (var icon in OleObjects.SelectMany(o => o.Icons).Where(i => i.Sheet == sheet.RuntimeId)) move.Anchor(icon.Anchor);
         foreach (var other in Sheets)
         {
             foreach (var chart in other.Charts.Append(other.Chart).OfType<JsonObject>())
