@@ -163,7 +163,8 @@ public sealed partial class Book
     /// <paramref name="sheet"/> and carries along everything anchored to cells: the cells with all they hold
     /// (values, formulas, styles, notes, hyperlinks, …), row/column settings, page breaks, merges, the
     /// AutoFilter, validations, conditional formats, protected ranges, print areas and titles, scenarios, the
-    /// anchors of charts, pictures, shapes, form controls and OLE icons, chart series and sparkline references,
+    /// anchors of charts, pictures, shapes, form controls, OLE icons, slicers and timelines, tables, pivot
+    /// locations, outputs and sources, chart series and sparkline references,
     /// and (through Calc.ShiftFormulas) the formulas of every sheet, defined names and array groups, then
     /// recalculates. Other areas add one line here for their
     /// own cell-anchored state: move.Cell for a point, move.Apply for an area, move.Anchor for a drawing
@@ -213,12 +214,28 @@ public sealed partial class Book
         void MoveShapes(List<Shape>? shapes) => shapes?.ForEach(shape => { move.Anchor(shape.Anchor); MoveShapes(shape.Members); });
         MoveShapes(sheet.Shapes);
         foreach (var icon in OleObjects.SelectMany(o => o.Icons).Where(i => i.Sheet == sheet.RuntimeId)) move.Anchor(icon.Anchor);
+        foreach (var item in Slicers.Select(x => (x.SheetId, x.Anchor)).Concat(Timelines.Select(x => (x.SheetId, x.Anchor))))
+            if (item is { Anchor: { } box } && item.SheetId == sheet.RuntimeId && move.Apply(new Area(box[0], box[1], box[2], box[3])) is { } a)
+                (box[0], box[1], box[2], box[3]) = (a.R1, a.C1, a.R2, a.C2);
+        sheet.Tables.RemoveAll(t =>
+        {
+            if (move.Apply(new Area(t.R1, t.C1, t.R2, t.C2)) is not { } a) return true;
+            (t.R1, t.C1, t.R2, t.C2) = (a.R1, a.C1, a.R2, a.C2);
+            return false;
+        });
+        foreach (var pivot in sheet.Pivots)
+        {
+            pivot.Model["location"] = Areas((string?)pivot.Model["location"]) ?? (string?)pivot.Model["location"];
+            if (pivot.Output is { } o && move.Apply(new Area(o.Row, o.Col, o.Row + o.Rows - 1, o.Col + o.Cols - 1)) is { } a)
+                (o.Row, o.Col, o.Rows, o.Cols) = (a.R1, a.C1, a.R2 - a.R1 + 1, a.C2 - a.C1 + 1);
+        }
         foreach (var other in Sheets)
         {
             foreach (var chart in other.Charts.Append(other.Chart).OfType<JsonObject>())
                 foreach (var series in chart["series"] as JsonArray ?? [])
                     foreach (var key in new[] { "values", "categories", "bubbleSizes" })
                         if (series?[key] is JsonValue text) series[key] = move.Formula(text.GetValue<string>(), other.Name, sheet.Name);
+            foreach (var pivot in other.Pivots) pivot.Model["sourceRef"] = move.Formula((string?)pivot.Model["sourceRef"], other.Name, sheet.Name);
             foreach (var group in other.Sparklines)
             {
                 group["dataRef"] = move.Formula((string?)group["dataRef"], other.Name, sheet.Name);
