@@ -46,6 +46,9 @@ public class TableTests
         table.Columns[0].TotalsLabel = "Total";
         Assert.Equal("Total,,105", Cells(sheet, "A7:C7"));
         Assert.Equal("SUBTOTAL(109,C2:C6)", sheet[6, 2].Formula);
+        table.Columns["Sales"].TotalsFunction = TotalsRowFunction.Var;
+        Assert.Equal(CellValue.Of(205), sheet[6, 2].Value);
+        table.Columns["Sales"].TotalsFunction = TotalsRowFunction.Sum;
         table.Style = new TableStyle("TableStyleLight9") { ShowColumnStripes = true };
         Assert.Equal(new TableStyle("TableStyleLight9") { ShowColumnStripes = true }, table.Style);
 

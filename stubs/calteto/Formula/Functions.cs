@@ -60,6 +60,10 @@ public static class Functions
         ["MIN"] = a => Numbers(a, out var l) ?? Value.Of(l.Count == 0 ? 0 : l.Min()),
         ["MAX"] = a => Numbers(a, out var l) ?? Value.Of(l.Count == 0 ? 0 : l.Max()),
         ["PRODUCT"] = a => Numbers(a, out var l) ?? Value.Of(l.Count == 0 ? 0 : l.Aggregate(1.0, (x, y) => x * y)),
+        ["STDEV"] = a => Numbers(a, out var l) ?? Spread(l, 1, Math.Sqrt),
+        ["STDEVP"] = a => Numbers(a, out var l) ?? Spread(l, 0, Math.Sqrt),
+        ["VAR"] = a => Numbers(a, out var l) ?? Spread(l, 1, x => x),
+        ["VARP"] = a => Numbers(a, out var l) ?? Spread(l, 0, x => x),
         ["COUNT"] = a => Value.Of(Count(a, v => v.Kind == ValueKind.Number, v => Evaluator.Num(v, out _, out _) && !v.IsError)),
         ["COUNTA"] = a => Value.Of(Count(a, v => v.Kind != ValueKind.Blank, v => v.Kind != ValueKind.Blank)),
         ["COUNTBLANK"] = a => Value.Of(Items(a.Ctx, a.Values[0]).Count(v => v.Kind == ValueKind.Blank || (v.Kind == ValueKind.Text && v.Text.Length == 0))),
@@ -335,12 +339,24 @@ public static class Functions
         return Value.Of(part(DateSerial.FromSerial(serial, a.Ctx.Host.Date1904)));
     }
 
+    /// <summary>The variance of a sample (lost = 1) or a population (lost = 0), mapped by finish.</summary>
+    static Value Spread(List<double> l, int lost, Func<double, double> finish)
+    {
+        if (l.Count <= lost) return Value.Error(Errors.Div0);
+        double mean = l.Average();
+        return Value.Of(finish(l.Sum(x => (x - mean) * (x - mean)) / (l.Count - lost)));
+    }
+
     static Value Subtotal(Args a)
     {
         int fn = (int)a.N(0) % 100;
         if (a.Error is not null) return a.Error;
         var rest = new Args(a.Ctx, a.Values[1..]);
-        string? name = fn switch { 1 => "AVERAGE", 2 => "COUNT", 3 => "COUNTA", 4 => "MAX", 5 => "MIN", 6 => "PRODUCT", 9 => "SUM", _ => null };
+        string? name = fn switch
+        {
+            1 => "AVERAGE", 2 => "COUNT", 3 => "COUNTA", 4 => "MAX", 5 => "MIN", 6 => "PRODUCT",
+            7 => "STDEV", 8 => "STDEVP", 9 => "SUM", 10 => "VAR", 11 => "VARP", _ => null,
+        };
         return name is null ? Value.Error(Errors.Value) : Table[name]!(rest);
     }
 
