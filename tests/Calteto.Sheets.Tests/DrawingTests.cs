@@ -1,9 +1,10 @@
 using Calteto.Sheets.Drawing;
 using Calteto.Sheets.Style;
+using Calteto.Sheets.Template;
 
 namespace Calteto.Sheets.Tests;
 
-/// <summary>Pictures, shapes, form controls and OLE objects (J59-J62).</summary>
+/// <summary>Pictures, shapes, form controls and OLE objects (J59-J62), template markers (J10).</summary>
 public class DrawingTests
 {
     [Fact]
@@ -119,5 +120,43 @@ public class DrawingTests
         using var other = new Workbook();
         Assert.Throws<ArgumentException>(() => book.OleObjects.Add("x", "Package", [1], other.Sheets[0], "A1", icon, PictureFormat.Png));
         Assert.Single(book.OleObjects);
+    }
+
+    [Fact]
+    public void TemplateMarkersFillASheet()
+    {
+        using var book = new Workbook();
+        var sheet = book.Sheets[0];
+        var png = sheet.RenderImage();
+        sheet["A1:C7"].SetValues(new object?[,]
+        {
+            { "Report ${title}", null, null },
+            { "${date}", null, null },
+            { "${items.region:group}", "${items.name}", "${items.amount}" },
+            { "${items.region:groupname}", null, "${items.amount:subtotal-sum}" },
+            { "Total", null, "${items.amount:sum}" },
+            { "${photos.caption}", "${image:photos.data}", null },
+            { "${image:logo}", null, null },
+        });
+        sheet[2, 3].Formula = "=C3*2";
+        sheet[2, 2].Style = new CellStyle { NumberFormat = "0.00" };
+        object Item(string region, string name, int amount) => new { region, name, amount };
+        TemplateMarkers.Process(sheet, new
+        {
+            title = "Q3",
+            date = new DateOnly(2026, 1, 31),
+            items = new List<object> { Item("North", "a", 10), Item("North", "b", 20), Item("South", "c", 5) },
+            photos = new List<object> { new { caption = "one", data = png }, new { caption = "two", data = png } },
+            logo = png,
+        });
+
+        var rows = Enumerable.Range(0, 11).Select(r => string.Join("|", Enumerable.Range(0, 4).Select(c => sheet[r, c].FormattedText)));
+        Assert.Equal(["Report Q3|||", "North|a|10.00|20", "North|b|20.00|40", "North||30|", "South|c|5.00|10", "South||5|",
+            "Total||35|", "one|||", "two|||", "|||"], rows.Where((_, i) => i != 1));
+        Assert.Equal((new DateOnly(2026, 1, 31), "C6*2"), (sheet[1, 0].DateValue, sheet[5, 3].Formula));
+        Assert.Equal([(8, 1), (9, 1), (10, 0)], sheet.Pictures.Select(p => (p.Anchor.From.Row, p.Anchor.From.Column)));
+        Assert.Equal(new AnchorPoint(10, 0, 685800, 914400), sheet.Pictures[2].Anchor.To);
+        Assert.Equal(png, sheet.Pictures[2].GetData());
+        Assert.Throws<ArgumentNullException>(() => TemplateMarkers.Process(sheet, (object)null!));
     }
 }
