@@ -1,0 +1,33 @@
+using Calteto.Sheets.Style;
+
+namespace Calteto.Sheets.Tests;
+
+public class ImportTests
+{
+    private sealed record Order(string Item, double Price, DateOnly Due);
+
+    [Fact]
+    public void ImportsRecordsAndDictionaries()
+    {
+        using var workbook = new Workbook();
+        var sheet = workbook.Sheets[0];
+        Order[] orders = [new("Apple", 0.5, new DateOnly(2024, 1, 2)), new("Pear", 0.75, new DateOnly(2024, 1, 3))];
+        var options = new ImportOptions
+        {
+            Columns = ["Item", "Due"],
+            ColumnLabels = ["Fruit", "Due date"],
+            HeaderStyle = new CellStyle { Font = new Font { Bold = true } },
+        };
+        Assert.Equal(3, sheet.ImportData(1, 1, orders, options));
+        Assert.Equal(new CellValue[,] { { "Fruit", "Due date" }, { "Apple", 45293 }, { "Pear", 45294 } }, sheet["B2:C4"].GetValues());
+        Assert.True(sheet["C2"].Style.Font.Bold);
+        Assert.False(sheet["C3"].Style.Font.Bold);
+
+        var rows = new[] { new Dictionary<string, object?> { ["a"] = 1 }, new Dictionary<string, object?> { ["b"] = "x" } };
+        Assert.Equal(2, sheet.ImportData(10, 0, rows, new ImportOptions { Headers = false }));
+        Assert.Equal(new CellValue[,] { { 1, CellValue.Empty }, { CellValue.Empty, "x" } }, sheet["A11:B12"].GetValues());
+
+        Assert.Throws<CaltetoException>(() => sheet.ImportData<Order>(0, 0, null!));
+        Assert.Throws<CaltetoException>(() => sheet.ImportData(0, 0, orders, new ImportOptions { ColumnLabels = ["One"] }));
+    }
+}
