@@ -7,15 +7,14 @@ namespace Calteto.Sheets.Tests;
 /// <summary>PDF and image export (J07, J08).</summary>
 public class ExportTests
 {
-    /// <summary>The number of pages poppler's pdftoppm renders from the document.</summary>
-    private static int RenderedPages(byte[] pdf)
+    /// <summary>The number of pages poppler's pdftoppm renders from the document; -1 when it cannot open it.</summary>
+    private static int RenderedPages(byte[] pdf, string password = "")
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
         File.WriteAllBytes(Path.Combine(dir, "in.pdf"), pdf);
-        using var run = Process.Start("pdftoppm", ["-r", "10", "-png", Path.Combine(dir, "in.pdf"), Path.Combine(dir, "page")]);
+        using var run = Process.Start("pdftoppm", ["-upw", password, "-r", "10", "-png", Path.Combine(dir, "in.pdf"), Path.Combine(dir, "page")]);
         run.WaitForExit();
-        Assert.Equal(0, run.ExitCode);
-        return Directory.GetFiles(dir, "page*.png").Length;
+        return run.ExitCode == 0 ? Directory.GetFiles(dir, "page*.png").Length : -1;
     }
 
     [Fact]
@@ -35,6 +34,10 @@ public class ExportTests
         Assert.Equal(2, RenderedPages(pdf));
         Assert.Equal(1, RenderedPages(book.ToPdf(new PdfOptions { SheetNames = ["Sheet1"] })));
         Assert.Throws<CaltetoException>(() => book.ToPdf(new PdfOptions { PageRange = "3-1" }));
+
+        var locked = book.ToPdf(new PdfOptions { UserPassword = "open", OwnerPassword = "owner", AllowCopy = false });
+        Assert.Equal(-1, RenderedPages(locked, "wrong"));
+        Assert.Equal(4, RenderedPages(locked, "open"));
     }
 
     [Fact]

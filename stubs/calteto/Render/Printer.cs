@@ -13,16 +13,20 @@ public static class Printer
 
     /// <summary>
     /// The PDF of a workbook under the options of PdfOptions.ToJson (null: every sheet, every page).
-    /// Title, author, page range, sheet selection, fitTo, watermark and bookmarks are honoured; PDF/A
-    /// is not claimed; passwords and font directories that do not exist fail with status 3 (the
-    /// stand-in does not encrypt).
+    /// Title, author, page range, sheet selection, fitTo, watermark, bookmarks, passwords and
+    /// permissions are honoured; PDF/A is not claimed; font directories that do not exist fail with
+    /// status 3.
     /// </summary>
     public static byte[] Pdf(Book book, JsonNode? options)
     {
-        if (options?["userPassword"] is not null || options?["ownerPassword"] is not null)
-            throw Fail.Api("the stand-in's PDF writer does not encrypt: passwords cannot be honoured");
         CheckFontDirectories(options);
-        var doc = new PdfDocument { Title = (string?)options?["title"], Author = (string?)options?["author"] };
+        var doc = new PdfDocument
+        {
+            Title = (string?)options?["title"], Author = (string?)options?["author"],
+            UserPassword = (string?)options?["userPassword"], OwnerPassword = (string?)options?["ownerPassword"],
+            AllowPrint = (bool?)options?["allowPrint"] ?? true, AllowCopy = (bool?)options?["allowCopy"] ?? true,
+            AllowModify = (bool?)options?["allowModify"] ?? true,
+        };
         var tabs = SelectedTabs(book, options);
         var wanted = PageRange((string?)options?["pageRange"]);
         var watermark = (string?)options?["watermark"];
