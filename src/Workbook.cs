@@ -1159,7 +1159,15 @@ public sealed class Workbook : IDisposable
             using var part = new Workbook();
             // A copied sheet may have been hidden in this workbook. It is made visible so that the
             // split file opens onto it.
-            part.Sheets.AddCopy(Sheets[i]).Visibility = Visibility.Visible;
+            var copy = part.Sheets.AddCopy(Sheets[i]);
+            copy.Visibility = Visibility.Visible;
+            // The new workbook's blank sheet is dropped (a chart sheet cannot stand alone), so the
+            // file holds only the copy, under its own name.
+            if (copy.SheetType == SheetType.Worksheet)
+            {
+                part.Sheets.RemoveAt(0);
+                copy.Name = Sheets[i].Name;
+            }
             // The format of each file comes from the extension that the pattern produces.
             part.Save(target);
             written.Add(target);

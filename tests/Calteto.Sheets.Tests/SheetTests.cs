@@ -84,6 +84,7 @@ public class SheetTests
         var paths = source.SplitToFiles(Path.GetDirectoryName(TempFile("x"))!, "{index}-{name}.xlsx");
         Assert.Equal(["0-Sheet1.xlsx", "1-Other.xlsx"], paths.Select(Path.GetFileName));
         using var part = Workbook.Open(paths[1]);
+        Assert.Equal(["Other"], part.Sheets.Select(s => s.Name));
         Assert.Equal(2, part.Sheets["Other"][1, 1].GetValue<int>());
     }
 
