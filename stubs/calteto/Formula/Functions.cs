@@ -485,7 +485,8 @@ public static class Functions
         };
     }
 
-    static string Wildcard(string pattern)
+    /// <summary>A spreadsheet wildcard pattern (* any run, ? one character, ~ escapes the next) as regex text.</summary>
+    public static string Wildcard(string pattern)
     {
         var sb = new StringBuilder();
         for (int i = 0; i < pattern.Length; i++)

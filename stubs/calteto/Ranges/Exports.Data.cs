@@ -2,7 +2,6 @@
 // splitting text into columns.
 using System.Globalization;
 using System.Runtime.InteropServices;
-using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Calteto.Engine.Formulas;
@@ -103,19 +102,8 @@ public static unsafe partial class RangeExports
     /// <summary>The search pattern of find and replace: literal, wildcards (* ? and ~ escape) or a .NET regex.</summary>
     static Regex Pattern(string text, byte caseSensitive, byte matchEntire, byte wildcard, byte regex)
     {
-        var pattern = new StringBuilder();
-        if (regex != 0) pattern.Append(text);
-        else if (wildcard == 0) pattern.Append(Regex.Escape(text));
-        else
-            for (int i = 0; i < text.Length; i++)
-                pattern.Append(text[i] switch
-                {
-                    '~' when i + 1 < text.Length => Regex.Escape(text[++i].ToString()),
-                    '*' => ".*",
-                    '?' => ".",
-                    var c => Regex.Escape(c.ToString()),
-                });
-        var body = matchEntire != 0 ? $"^(?:{pattern})$" : pattern.ToString();
+        var pattern = regex != 0 ? text : wildcard != 0 ? Functions.Wildcard(text) : Regex.Escape(text);
+        var body = matchEntire != 0 ? $"^(?:{pattern})$" : pattern;
         try { return new Regex(body, (caseSensitive != 0 ? RegexOptions.None : RegexOptions.IgnoreCase) | RegexOptions.Singleline | RegexOptions.CultureInvariant); }
         catch (ArgumentException e) { throw Fail.Api("bad search pattern: " + e.Message); }
     }

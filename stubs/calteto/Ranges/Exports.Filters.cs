@@ -10,11 +10,8 @@ namespace Calteto.Engine;
 
 public static unsafe class FilterExports
 {
-    static int Column(long handle, int sheet, int colIndex, Func<JsonObject> criteria) => Abi.Run(handle, sheet, (_, s) =>
-    {
-        if (colIndex < 0 || colIndex > 16383) throw Fail.Api($"filter column {colIndex} is outside the grid");
-        s.FilterColumns[colIndex] = criteria();
-    });
+    static int Column(long handle, int sheet, int colIndex, Func<JsonObject> criteria)
+        => Abi.Run(handle, sheet, (_, s) => s.FilterColumns[LayoutExports.Check(false, colIndex)] = criteria());
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_auto_filter_range")]
     public static int AutoFilterRange(long handle, int sheet, CaltetoBuf* result) => Abi.Run(handle, sheet, (_, s) =>
@@ -104,7 +101,7 @@ public static unsafe class FilterExports
         int order;
         if (value.Kind == Kind.Number && double.TryParse(criterion, NumberStyles.Float, CultureInfo.InvariantCulture, out var number)) order = value.Num.CompareTo(number);
         else if (op <= 1 && criterion.IndexOfAny(['*', '?']) >= 0)
-            order = Regex.IsMatch(text, "^" + Regex.Escape(criterion).Replace(@"\*", ".*").Replace(@"\?", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline) ? 0 : 1;
+            order = Regex.IsMatch(text, "^" + Functions.Wildcard(criterion) + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline) ? 0 : 1;
         else order = string.Compare(text, criterion, StringComparison.OrdinalIgnoreCase);
         return op switch { 0 => order == 0, 1 => order != 0, 2 => order > 0, 3 => order >= 0, 4 => order < 0, _ => order <= 0 };
     }
