@@ -1,13 +1,14 @@
 // A stand-in for the native calteto engine: row and column sizes, visibility, styles, outline
 // groups and the sheet's format defaults.
 using System.Runtime.InteropServices;
+using Calteto.Engine.Formulas;
 
 namespace Calteto.Engine;
 
 public static unsafe class LayoutExports
 {
     /// <summary>The index itself, or status 3 when it lies off the grid.</summary>
-    public static int Check(bool rows, int index) => index >= 0 && index <= (rows ? 1048575 : 16383)
+    public static int Check(bool rows, int index) => index >= 0 && index <= (rows ? Reference.MaxRow : Reference.MaxCol)
         ? index : throw Fail.Api($"{(rows ? "row" : "column")} {index} is outside the grid");
 
     static int Set(long handle, int sheet, bool rows, int index, Action<LineFormat> change)
@@ -116,7 +117,7 @@ public static unsafe class LayoutExports
     public static int AutoFitRow(long handle, int sheet, int row) => Abi.Run(handle, sheet, (book, s) =>
     {
         Check(true, row);
-        var height = s.CellsIn(row, 0, row, 16383)
+        var height = s.CellsIn(row, 0, row, Reference.MaxCol)
             .Select(t => Files.CellText(book, s, t.Cell).Split('\n').Length * 15 * CellFormat.FontSize(book, t.Cell.Style) / 11)
             .DefaultIfEmpty(s.Format.DefaultRowHeight).Max();
         s.SetLine(true, row, l => (l.Size, l.Custom) = (Math.Min(409, height), false));

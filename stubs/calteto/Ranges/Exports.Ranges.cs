@@ -50,9 +50,7 @@ public static unsafe partial class RangeExports
     /// <summary>A deep copy of a cell whose formula moved by the offset (relative references follow).</summary>
     public static Cell Copy(Cell cell, int rowOffset, int colOffset)
     {
-        var holder = new Sheet();
-        holder.Cells[0] = cell;
-        var copy = Model.Clone(holder).Cells[0];
+        var copy = Model.Clone(cell);
         if (copy.Formula is { } f) copy.Formula = FormulaText.TranslateReferences(f, rowOffset, colOffset);
         return copy;
     }

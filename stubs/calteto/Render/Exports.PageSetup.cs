@@ -230,18 +230,17 @@ public static unsafe class PageSetupExports
 
     // ---------- page breaks and count ----------
 
-    private static void AddBreak(List<int> breaks, int at, int limit, string what)
+    private static void AddBreak(List<int> breaks, int at)
     {
-        if (at < 0 || at >= limit) throw Fail.Api($"{what} {at} is outside the sheet");
         var i = breaks.BinarySearch(at);
         if (i < 0) breaks.Insert(~i, at);
     }
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_add_row_page_break")]
-    public static int AddRowPageBreak(long h, int sheet, int row) => Set(h, sheet, p => AddBreak(p.RowBreaks, row, 1048576, "row"));
+    public static int AddRowPageBreak(long h, int sheet, int row) => Set(h, sheet, p => AddBreak(p.RowBreaks, LayoutExports.Check(true, row)));
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_add_col_page_break")]
-    public static int AddColPageBreak(long h, int sheet, int col) => Set(h, sheet, p => AddBreak(p.ColumnBreaks, col, 16384, "column"));
+    public static int AddColPageBreak(long h, int sheet, int col) => Set(h, sheet, p => AddBreak(p.ColumnBreaks, LayoutExports.Check(false, col)));
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_row_page_breaks")]
     public static int RowPageBreaks(long h, int sheet, CaltetoBuf* result) => Get(h, sheet, p => Abi.OutInts(result, [.. p.RowBreaks]));

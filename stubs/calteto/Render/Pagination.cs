@@ -1,6 +1,8 @@
 // A stand-in for the native calteto engine: how a worksheet splits into printed pages. The area is
 // the print area or the used range; the paper, orientation, margins, scale or fit-to and the manual
 // breaks decide where pages end, with the row heights and column widths of the sheet.
+using Calteto.Engine.Formulas;
+
 namespace Calteto.Engine;
 
 /// <summary>An inclusive block of cells.</summary>
@@ -11,8 +13,6 @@ public sealed record PrintPage(Sheet Sheet, Area Cells, double Scale);
 
 public static class Pagination
 {
-    private const int LastRow = 1048575, LastColumn = 16383;
-
     /// <summary>Row height in points (0 when hidden).</summary>
     public static double RowHeight(Sheet sheet, int row) => sheet.IsHidden(true, row) ? 0 : sheet.RowHeight(row);
 
@@ -21,28 +21,12 @@ public static class Pagination
         sheet.IsHidden(false, col) || sheet.ColumnWidth(col) <= 0 ? 0 : Math.Round(sheet.ColumnWidth(col) * 7 + 5) * 0.75;
 
     /// <summary>
-    /// Parses "A1:B2", "$A$1", "Sheet1!$A:$B", "$1:$3", several comma-separated; whole rows or
-    /// columns reach the grid's ends. Status 3 for text that is none of these.
+    /// The areas of "A1:B2", "$A$1", "Sheet1!$A:$B", "$1:$3", several comma-separated (the formula
+    /// engine's references); whole rows or columns reach the grid's ends. Status 3 for text that names none.
     /// </summary>
-    public static List<Area> Areas(string text)
-    {
-        var areas = new List<Area>();
-        foreach (var part in text.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries))
-        {
-            var corners = part[(part.LastIndexOf('!') + 1)..].Replace("$", "").Split(':');
-            if (corners.Length > 2) throw Fail.Api($"'{part}' is not an area");
-            var (a, b) = (Corner(corners[0], true), Corner(corners[^1], false));
-            areas.Add(new Area(Math.Min(a.Row, b.Row), Math.Min(a.Col, b.Col), Math.Max(a.Row, b.Row), Math.Max(a.Col, b.Col)));
-        }
-        return areas.Count > 0 ? areas : throw Fail.Api($"'{text}' names no area");
-    }
-
-    private static (int Row, int Col) Corner(string text, bool first)
-    {
-        if (text.Length > 0 && text.All(char.IsAsciiLetter)) return (first ? 0 : LastRow, Ref.ParseCell(text + "1").Col);
-        if (text.Length > 0 && text.All(char.IsAsciiDigit)) return (Ref.ParseCell("A" + text).Row, first ? 0 : LastColumn);
-        return Ref.ParseCell(text);
-    }
+    public static List<Area> Areas(string text) => FormulaText.References(text) is { Count: > 0 } references
+        ? [.. references.Select(r => r.Bounds).Select(b => new Area(b.R1, b.C1, b.R2, b.C2))]
+        : throw Fail.Api($"'{text}' names no area");
 
     /// <summary>The printed pages of a tab, in print order; a chart sheet prints as one page, an empty sheet as none.</summary>
     public static List<PrintPage> Pages(Sheet sheet)
@@ -59,8 +43,8 @@ public static class Pagination
         {
             // Whole rows or columns print only as far as the used range reaches.
             var a = area;
-            if (a.R1 == 0 && a.R2 == LastRow) a = a with { R2 = used?.R2 ?? 0 };
-            if (a.C1 == 0 && a.C2 == LastColumn) a = a with { C2 = used?.C2 ?? 0 };
+            if (a.R1 == 0 && a.R2 == Reference.MaxRow) a = a with { R2 = used?.R2 ?? 0 };
+            if (a.C1 == 0 && a.C2 == Reference.MaxCol) a = a with { C2 = used?.C2 ?? 0 };
             Paginate(sheet, a, pages);
         }
         return pages;
