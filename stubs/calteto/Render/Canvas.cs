@@ -1,5 +1,5 @@
 // A stand-in for the native calteto engine: a plain drawing surface that records filled rectangles,
-// lines, polylines and pie slices and emits them as a PNG (rasterised) or as SVG. No text layout.
+// polylines and pie slices and emits them as a PNG (rasterised) or as SVG. No text layout.
 using System.Globalization;
 using System.Text;
 
@@ -18,13 +18,7 @@ public sealed class Canvas(int width, int height)
 
     private readonly List<Shape> _shapes = [];
 
-    public int Width => width;
-    public int Height => height;
-
     public void FillRect(double x, double y, double w, double h, uint colour) => _shapes.Add(new Rect(x, y, w, h, colour));
-
-    public void Line(double x1, double y1, double x2, double y2, uint colour, double thickness = 1) =>
-        Polyline([(x1, y1), (x2, y2)], colour, thickness);
 
     public void Polyline(IEnumerable<(double X, double Y)> points, uint colour, double thickness = 1) =>
         _shapes.Add(new Poly([.. points], thickness, colour));

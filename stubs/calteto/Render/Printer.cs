@@ -196,7 +196,6 @@ public static class Printer
         var targetWidth = (int?)options?["targetWidthPx"];
         if (targetWidth < 1) throw Fail.Api($"the width {targetWidth} is below 1 pixel");
         CheckFontDirectories(options);
-        if (format is not ("svg" or "png" or "jpeg" or "gif" or "bmp" or "tiff")) throw Fail.Api($"unknown image format '{format}'");
         const double px = 96 / 72.0;
         Area? cells;
         double naturalWidth, naturalHeight;
