@@ -29,7 +29,7 @@ public static class CellFormat
                 "fillFgRgb" => SameColor(Rgb(true), wanted?.GetValue<string>()[^6..]),
                 "fontRgb" => SameColor(Rgb(false), wanted?.GetValue<string>()[^6..]),
                 "bold" or "italic" => (style[key]?.GetValue<bool>() ?? false) == wanted?.GetValue<bool>(),
-                "numFmtCode" => (style["numberFormat"]?.GetValue<string>() ?? "General") == wanted?.GetValue<string>(),
+                "numFmtCode" => Styles.NumberFormat(book, id) == wanted?.GetValue<string>(),
                 _ => true,
             };
             if (!ok) return false;

@@ -159,7 +159,7 @@ public static unsafe partial class RangeExports
         return q => Math.Round(my + slope * (q - mx), 10);
     }
 
-    static void Merge(Book book, Sheet sheet, Area area)
+    static void Merge(Sheet sheet, Area area)
     {
         if (sheet.Merges.Any(m => m.R1 <= area.R2 && m.R2 >= area.R1 && m.C1 <= area.C2 && m.C2 >= area.C1))
             throw Fail.Api($"{Ref.Cell(area.R1, area.C1)}:{Ref.Cell(area.R2, area.C2)} overlaps a merged region");
@@ -176,7 +176,7 @@ public static unsafe partial class RangeExports
     {
         (r1, r2, c1, c2) = (Math.Min(r1, r2), Math.Max(r1, r2), Math.Min(c1, c2), Math.Max(c1, c2));
         ValueExports.Area(r1, c1, r2, c2);
-        Merge(book, s, new Area(r1, c1, r2, c2));
+        Merge(s, new Area(r1, c1, r2, c2));
         book.CellsChanged(s);
     });
 
@@ -196,7 +196,7 @@ public static unsafe partial class RangeExports
         *result = 0;
         if (horizontal != 0 ? c1 == c2 : r1 == r2) return;
         for (int i = horizontal != 0 ? r1 : c1; i <= (horizontal != 0 ? r2 : c2); i++, (*result)++)
-            Merge(book, s, horizontal != 0 ? new Area(i, c1, i, c2) : new Area(r1, i, r2, i));
+            Merge(s, horizontal != 0 ? new Area(i, c1, i, c2) : new Area(r1, i, r2, i));
         book.CellsChanged(s);
     });
 }
