@@ -24,7 +24,7 @@ public static class Files
         var ext = extOrPath.Contains('.') ? Path.GetExtension(extOrPath) : extOrPath;
         return ext.TrimStart('.').ToLowerInvariant() switch
         {
-            "htm" => "html", "mht" => "mhtml", "jpeg" => "jpg", "tiff" => "tif", var e => e,
+            "htm" => "html", "mht" => "mhtml", "jpg" => "jpeg", "tif" => "tiff", var e => e,
         };
     }
 
@@ -35,7 +35,10 @@ public static class Files
 
     // ---------- writing ----------
 
-    /// <summary>The file bytes of the workbook in <paramref name="format"/> (save_bytes; html is one self-contained page).</summary>
+    /// <summary>
+    /// The file bytes of the workbook in <paramref name="format"/> (save_bytes; html is one self-contained page,
+    /// an image format renders the active sheet).
+    /// </summary>
     public static byte[] Encode(Book book, string format) => Format(format) switch
     {
         "xlsx" or "xlsm" or "xltx" or "xltm" => Ooxml.Write(book, Format(format)),
@@ -45,6 +48,8 @@ public static class Files
         "html" => Utf8(Html(book, null)),
         "md" => Utf8(Markdown(book)),
         "xls" or "xlsb" or "ods" or "ots" or "fods" or "xml" or "dif" or "dbf" or "mhtml" => OwnPackage(book),
+        "pdf" => Printer.Pdf(book, null),
+        ("svg" or "png" or "jpeg" or "gif" or "bmp" or "tiff") and var image => Printer.SheetImage(book, book.SheetAt(book.ActiveSheet), image, null),
         var f => throw Fail.Api($"the stand-in engine cannot write the format '{f}'"),
     };
 

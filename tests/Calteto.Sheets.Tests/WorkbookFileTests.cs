@@ -59,6 +59,7 @@ public class WorkbookFileTests
         workbook.Sheets[0][0, 0].Value = "round trip";
         using (var copy = Workbook.Open(workbook.ToByteArray(WorkbookFormat.Xlsx), WorkbookFormat.Xlsx))
             Assert.Equal("round trip", copy.Sheets[0][0, 0].GetValue<string>());
+        Assert.All([WorkbookFormat.Pdf, WorkbookFormat.Tiff], format => Assert.NotEmpty(workbook.ToByteArray(format)));
 
         var stream = new MemoryStream();
         workbook.Save(stream, WorkbookFormat.Csv);
