@@ -98,6 +98,7 @@ public static class Files
         foreach (var sheet in root["sheets"]!.AsArray().Select(s => s!.AsObject()))
         {
             Skip(sheet);
+            if (valuesOnly) sheet.Remove("arrayGroups");
             if (sheet["cells"] is JsonObject cells)
                 foreach (var cell in cells)
                 {

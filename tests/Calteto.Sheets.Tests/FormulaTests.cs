@@ -21,12 +21,14 @@ public class FormulaTests
         using (var workbook = Book(out var sheet))
         {
             sheet[0, 1].Formula = "SUM(A1:A3)*2";
+            sheet["C1:C2"].SetArrayFormula("A1:A2");
             workbook.Save(path, new SaveOptions { FormulaPolicy = FormulaPolicy.ValuesOnly });
             Assert.Throws<ArgumentException>(() => workbook.Save(path + ".csv", new SaveOptions { FormulaPolicy = FormulaPolicy.Keep }));
         }
         using var reopened = Workbook.Open(path);
         Assert.Null(reopened.Sheets[0][0, 1].Formula);
         Assert.Equal(CellValue.Of(12), reopened.Sheets[0][0, 1].Value);
+        Assert.Null(reopened.Sheets[0]["C1"].SpillRange());
     }
 
     [Fact]
