@@ -210,7 +210,7 @@ public static class Files
         }
         try
         {
-            if (data.AsSpan().StartsWith("PK"u8))
+            if (data.AsSpan().StartsWith("PK\x03\x04"u8))
             {
                 using var zip = new ZipArchive(new MemoryStream(data), ZipArchiveMode.Read);
                 var book = zip.GetEntry(ModelPart) is { } part ? Model.FromJson<Book>(Ooxml.ReadAll(part)) : Ooxml.Read(zip);

@@ -50,6 +50,9 @@ public class WorkbookFileTests
         Assert.Equal((0, 0, 1, 1), Bounds(sheet.UsedRange));
         Assert.Throws<InvalidCastException>(() => sheet[0, 1].GetValue<int>());
         Assert.Throws<FileNotFoundException>(() => Workbook.Open(TempFile("missing.xlsx")));
+        File.WriteAllText(path + ".csv", "PK,Name");
+        using var csv = Workbook.Open(path + ".csv");
+        Assert.Equal("PK", csv.Sheets[0][0, 0].GetValue<string>());
     }
 
     [Fact]
