@@ -116,19 +116,8 @@ public static class Files
     public static string Delimited(Book book, Sheet sheet, char delimiter, bool raw)
     {
         var text = new StringBuilder();
-        if (sheet.UsedBounds() is not { } b) return "";
-        for (var r = 0; r <= b.R2; r++)
-        {
-            for (var c = 0; c <= b.C2; c++)
-            {
-                if (c > 0) text.Append(delimiter);
-                var cell = sheet.Find(r, c);
-                var field = cell is null ? "" : raw ? cell.Value.Display : CellText(book, sheet, cell);
-                if (field.IndexOfAny([delimiter, '"', '\r', '\n']) >= 0) field = "\"" + field.Replace("\"", "\"\"") + "\"";
-                text.Append(field);
-            }
-            text.Append("\r\n");
-        }
+        foreach (var row in Grid(book, sheet, raw))
+            text.AppendJoin(delimiter, row.Select(f => f.Text.IndexOfAny([delimiter, '"', '\r', '\n']) < 0 ? f.Text : "\"" + f.Text.Replace("\"", "\"\"") + "\"")).Append("\r\n");
         return text.ToString();
     }
 
@@ -175,14 +164,15 @@ public static class Files
         return m.Append("<!-- calteto-model:").Append(Convert.ToBase64String(Model.ToJson(book))).Append(" -->\n").ToString();
     }
 
-    private static IEnumerable<List<(string Text, bool Number)>> Grid(Book book, Sheet sheet)
+    /// <summary>The rows 1..last used of a sheet, columns A..last used: each cell's displayed (or raw) text and whether it is a number.</summary>
+    private static IEnumerable<List<(string Text, bool Number)>> Grid(Book book, Sheet sheet, bool raw = false)
     {
         if (sheet.UsedBounds() is not { } b) yield break;
         for (var r = 0; r <= b.R2; r++)
         {
             var row = new List<(string, bool)>();
             for (var c = 0; c <= b.C2; c++)
-                row.Add(sheet.Find(r, c) is { } cell ? (CellText(book, sheet, cell), cell.Value.Kind == Kind.Number) : ("", false));
+                row.Add(sheet.Find(r, c) is { } cell ? (raw ? cell.Value.Display : CellText(book, sheet, cell), cell.Value.Kind == Kind.Number) : ("", false));
             yield return row;
         }
     }
