@@ -23,25 +23,12 @@ public sealed class StreamBook(string path, FileStream file) : IDisposable
         Zip.Dispose();
     }
 
-    /// <summary>styles.xml: xf 0 the default, xf i the style AddStyle returned as i.</summary>
-    public string StylesXml()
+    /// <summary>Opens the one worksheet part.</summary>
+    public void StartSheet(string name)
     {
-        var formats = Styles.Select(s => s.NumberFormat).OfType<string>().Distinct().ToList();
-        var x = new StringBuilder($"<styleSheet xmlns=\"{Ooxml.Main}\">");
-        if (formats.Count > 0)
-            x.Append($"<numFmts count=\"{formats.Count}\">").AppendJoin("", formats.Select((f, i) => $"<numFmt numFmtId=\"{164 + i}\" formatCode=\"{Ooxml.Escape(f)}\"/>")).Append("</numFmts>");
-        x.Append("<fonts count=\"4\"><font><sz val=\"11\"/><name val=\"Calibri\"/></font><font><b/><sz val=\"11\"/><name val=\"Calibri\"/></font>"
-            + "<font><i/><sz val=\"11\"/><name val=\"Calibri\"/></font><font><b/><i/><sz val=\"11\"/><name val=\"Calibri\"/></font></fonts>"
-            + "<fills count=\"2\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill></fills>"
-            + "<borders count=\"1\"><border><left/><right/><top/><bottom/><diagonal/></border></borders>"
-            + "<cellStyleXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/></cellStyleXfs>"
-            + $"<cellXfs count=\"{Styles.Count + 1}\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\" xfId=\"0\"/>");
-        foreach (var (format, bold, italic) in Styles)
-        {
-            var numFmt = format is null ? 0 : 164 + formats.IndexOf(format);
-            x.Append($"<xf numFmtId=\"{numFmt}\" fontId=\"{(bold ? 1 : 0) + (italic ? 2 : 0)}\" fillId=\"0\" borderId=\"0\" xfId=\"0\" applyNumberFormat=\"1\" applyFont=\"1\"/>");
-        }
-        return x.Append("</cellXfs><cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles></styleSheet>").ToString();
+        SheetName = name;
+        SheetXml = new StreamWriter(Zip.CreateEntry("xl/worksheets/sheet1.xml", CompressionLevel.Fastest).Open(), new UTF8Encoding(false));
+        SheetXml.Write(Ooxml.Header + Ooxml.SheetStart);
     }
 }
 
@@ -83,9 +70,7 @@ public static unsafe class StreamExports
         if (stream.SheetName is not null) throw Fail.Api("the streaming writer writes a single sheet");
         var sheetName = Abi.InStr(name, nameLen);
         new Book().CheckName(sheetName);
-        stream.SheetName = sheetName;
-        stream.SheetXml = new StreamWriter(stream.Zip.CreateEntry("xl/worksheets/sheet1.xml", CompressionLevel.Fastest).Open(), new UTF8Encoding(false));
-        stream.SheetXml.Write("<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>\n" + Ooxml.SheetStart);
+        stream.StartSheet(sheetName!);
     });
 
     /// <summary>meta holds [column, kind, style] per cell; kinds 0 blank, 1 number, 2 text, 3 bool, 4 formula, 5 formula with cached value.</summary>
@@ -124,16 +109,11 @@ public static unsafe class StreamExports
     [UnmanagedCallersOnly(EntryPoint = "calteto_stream_finish")]
     public static int StreamFinish(long handle) => Run(handle, stream =>
     {
-        if (stream.SheetXml is null)
-        {
-            stream.SheetName = "Sheet1";
-            stream.SheetXml = new StreamWriter(stream.Zip.CreateEntry("xl/worksheets/sheet1.xml").Open(), new UTF8Encoding(false));
-            stream.SheetXml.Write(Ooxml.SheetStart);
-        }
-        stream.SheetXml.Write(Ooxml.SheetEnd);
+        if (stream.SheetXml is null) stream.StartSheet("Sheet1");
+        stream.SheetXml!.Write(Ooxml.SheetEnd);
         stream.SheetXml.Dispose();
         stream.SheetXml = null;
-        Ooxml.WritePackage(stream.Zip, Files.Format(stream.Path), [(stream.SheetName!, 0)], 0, false, stream.StylesXml());
+        Ooxml.WritePackage(stream.Zip, Files.Format(stream.Path), [(stream.SheetName!, 0)], 0, false, stream.Styles);
         stream.Finished = true;
         stream.Dispose();
     });

@@ -304,14 +304,7 @@ public static class Ooxml
 {
     public const string Main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
     private const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-    private const string Header = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>\n";
-
-    public const string PlainStyles = "<styleSheet xmlns=\"" + Main + "\"><fonts count=\"1\"><font><sz val=\"11\"/><name val=\"Calibri\"/></font></fonts>"
-        + "<fills count=\"2\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill></fills>"
-        + "<borders count=\"1\"><border><left/><right/><top/><bottom/><diagonal/></border></borders>"
-        + "<cellStyleXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/></cellStyleXfs>"
-        + "<cellXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\" xfId=\"0\"/></cellXfs>"
-        + "<cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles></styleSheet>";
+    public const string Header = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>\n";
 
     public static string Escape(string s) => System.Security.SecurityElement.Escape(s);
 
@@ -350,10 +343,11 @@ public static class Ooxml
 
     /// <summary>
     /// Writes every part but the worksheets: content types, relationships, workbook (sheets
-    /// sheet1..n.xml in order, with their visibility), styles.
+    /// sheet1..n.xml in order, with their visibility), styles (xf 0 the default, xf i the i-th of
+    /// <paramref name="styles"/>).
     /// </summary>
     public static void WritePackage(ZipArchive zip, string format, IReadOnlyList<(string Name, int Visibility)> sheets,
-        int activeTab, bool date1904, string styles)
+        int activeTab, bool date1904, IReadOnlyList<(string? NumberFormat, bool Bold, bool Italic)> styles)
     {
         var main = format switch
         {
@@ -384,7 +378,27 @@ public static class Ooxml
             + $"<Relationship Id=\"rId1\" Type=\"{Rel}/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>");
         Add(zip, "xl/_rels/workbook.xml.rels", rels.Append("</Relationships>").ToString());
         Add(zip, "xl/workbook.xml", book.Append("</sheets></workbook>").ToString());
-        Add(zip, "xl/styles.xml", styles);
+        Add(zip, "xl/styles.xml", Styles(styles));
+    }
+
+    private static string Styles(IReadOnlyList<(string? NumberFormat, bool Bold, bool Italic)> styles)
+    {
+        var formats = styles.Select(s => s.NumberFormat).OfType<string>().Distinct().ToList();
+        var x = new StringBuilder($"<styleSheet xmlns=\"{Main}\">");
+        if (formats.Count > 0)
+            x.Append($"<numFmts count=\"{formats.Count}\">").AppendJoin("", formats.Select((f, i) => $"<numFmt numFmtId=\"{164 + i}\" formatCode=\"{Escape(f)}\"/>")).Append("</numFmts>");
+        x.Append("<fonts count=\"4\"><font><sz val=\"11\"/><name val=\"Calibri\"/></font><font><b/><sz val=\"11\"/><name val=\"Calibri\"/></font>"
+            + "<font><i/><sz val=\"11\"/><name val=\"Calibri\"/></font><font><b/><i/><sz val=\"11\"/><name val=\"Calibri\"/></font></fonts>"
+            + "<fills count=\"2\"><fill><patternFill patternType=\"none\"/></fill><fill><patternFill patternType=\"gray125\"/></fill></fills>"
+            + "<borders count=\"1\"><border><left/><right/><top/><bottom/><diagonal/></border></borders>"
+            + "<cellStyleXfs count=\"1\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\"/></cellStyleXfs>"
+            + $"<cellXfs count=\"{styles.Count + 1}\"><xf numFmtId=\"0\" fontId=\"0\" fillId=\"0\" borderId=\"0\" xfId=\"0\"/>");
+        foreach (var (format, bold, italic) in styles)
+        {
+            var numFmt = format is null ? 0 : 164 + formats.IndexOf(format);
+            x.Append($"<xf numFmtId=\"{numFmt}\" fontId=\"{(bold ? 1 : 0) + (italic ? 2 : 0)}\" fillId=\"0\" borderId=\"0\" xfId=\"0\" applyNumberFormat=\"1\" applyFont=\"1\"/>");
+        }
+        return x.Append("</cellXfs><cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles></styleSheet>").ToString();
     }
 
     /// <summary>The workbook as a package: its worksheets' cells, plus the whole model as calteto/model.json.</summary>
@@ -395,7 +409,7 @@ public static class Ooxml
         {
             var worksheets = book.Sheets.Where(s => s.Type == "worksheet").ToList();
             var active = Math.Max(0, worksheets.IndexOf(book.Sheets[book.ActiveSheet]));
-            WritePackage(zip, format, worksheets.Select(s => (s.Name, s.Visibility)).ToList(), active, book.Date1904, PlainStyles);
+            WritePackage(zip, format, worksheets.Select(s => (s.Name, s.Visibility)).ToList(), active, book.Date1904, []);
             for (var i = 0; i < worksheets.Count; i++)
             {
                 var x = new StringBuilder(SheetStart);
