@@ -11,13 +11,7 @@ public static unsafe class WorkbookExports
         *result = Registry.Add(load());
     });
 
-    private static Book Read(string path, string? password)
-    {
-        byte[] data;
-        try { data = File.ReadAllBytes(path); }
-        catch (Exception e) { throw Fail.Io($"cannot read {path}: {e.Message}"); }
-        return Files.Decode(data, path, password);
-    }
+    private static Book Read(string path, string? password) => Files.Decode(File.ReadAllBytes(path), path, password);
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_create")]
     public static int Create(long* result) => Open(result, Book.CreateBlank);
