@@ -49,19 +49,18 @@ public static unsafe class SheetExports
     {
         if (sheet.Type == "worksheet" && book.Sheets.Count(s => s.Type == "worksheet") == 1)
             throw Fail.Api("a workbook must keep at least one worksheet");
-        var active = book.Sheets[book.ActiveSheet];
-        book.Sheets.RemoveAt(index);
-        book.ActiveSheet = Math.Max(0, active == sheet ? Math.Min(index, book.Sheets.Count - 1) : book.Sheets.IndexOf(active));
+        book.ChangeTabs(() => book.Sheets.RemoveAt(index));
     });
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_move_sheet")]
     public static int MoveSheet(long handle, int from, int to) => Abi.Run(handle, from, (book, sheet) =>
     {
         book.SheetAt(to);
-        var active = book.Sheets[book.ActiveSheet];
-        book.Sheets.RemoveAt(from);
-        book.Sheets.Insert(to, sheet);
-        book.ActiveSheet = book.Sheets.IndexOf(active);
+        book.ChangeTabs(() =>
+        {
+            book.Sheets.RemoveAt(from);
+            book.Sheets.Insert(to, sheet);
+        });
     });
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_rename_sheet")]

@@ -223,10 +223,22 @@ public sealed partial class Book
         sheet.RuntimeId = NextRuntimeId++;
         sheet.SourceId = NextSourceId++;
         sheet.UniqueId = "{" + Guid.NewGuid().ToString().ToUpperInvariant() + "}";
-        var active = Sheets.Count > 0 ? Sheets[ActiveSheet] : null;
-        Sheets.Insert(index, sheet);
-        ActiveSheet = active is null ? 0 : Sheets.IndexOf(active);
+        ChangeTabs(() => Sheets.Insert(index, sheet));
         return index;
+    }
+
+    /// <summary>
+    /// Changes the tab list and keeps the active tab and the sheet-scoped names with their sheets: the
+    /// names of a removed tab go, and a removed active tab hands over to the tab now at its place.
+    /// </summary>
+    public void ChangeTabs(Action change)
+    {
+        var before = Sheets.ToList();
+        change();
+        var active = before.Count > 0 ? Sheets.IndexOf(before[ActiveSheet]) : 0;
+        ActiveSheet = active >= 0 ? active : Math.Min(ActiveSheet, Sheets.Count - 1);
+        Names.RemoveAll(n => n.Scope >= 0 && !Sheets.Contains(before[n.Scope]));
+        foreach (var name in Names.Where(n => n.Scope >= 0)) name.Scope = Sheets.IndexOf(before[name.Scope]);
     }
 
     /// <summary>Fails with status 3 unless the name is a valid tab name unused by any tab but <paramref name="self"/>.</summary>

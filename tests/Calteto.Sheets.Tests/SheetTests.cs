@@ -45,7 +45,9 @@ public class SheetTests
         using var workbook = new Workbook();
         var first = workbook.Sheets[0];
         var b = workbook.Sheets.Add("B");
+        workbook.Names.Add("Local", "B!$A$1", b);
         var a = workbook.Sheets.Insert(0, "A");
+        Assert.Equal(2, workbook.Names["Local"].SheetScope);
         workbook.Sheets.Move(0, 2);
         Assert.Equal(["Sheet1", "B", "A"], workbook.Sheets.Select(s => s.Name));
         Assert.Equal(2, a.Index);
