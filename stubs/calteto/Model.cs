@@ -273,7 +273,6 @@ public sealed partial class Book
     {
         var copy = Model.Clone(source);
         copy.Name = name;
-        copy.Visibility = source.Visibility;
         Engine.Styles.Adopt(this, from, copy);
         return AddSheet(copy, Sheets.Count);
     }
