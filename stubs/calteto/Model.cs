@@ -141,6 +141,7 @@ public sealed partial class Sheet
     /// <summary>Writes a value (dropping any formula); the one place a cell's value is written from outside.</summary>
     public void SetValue(int row, int col, Value value)
     {
+        BreakArray(row, col);
         var cell = value.Kind == Kind.Blank ? Find(row, col) : Touch(row, col);
         if (cell is null) return;
         cell.Value = value;

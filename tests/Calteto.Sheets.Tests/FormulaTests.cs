@@ -55,6 +55,9 @@ public class FormulaTests
         Assert.Equal("D1:D3", sheet["D2:D3"].GetArrayFormulaRefs()[1, 0]);
         Assert.Equal("D1:D3", sheet["D2"].SpillRange());
         Assert.Null(sheet["A1"].SpillRange());
+        sheet[0, 3].Value = 0;
+        workbook.Recalculate();
+        Assert.Equal((null, CellValue.Of(4)), (sheet["D2"].SpillRange(), sheet[1, 3].Value));
 
         Assert.Equal(CellValue.Of(105), workbook.Evaluate("=SUM(A1:A3)"));
         Assert.Equal(CellValue.Of("xy"), sheet.Evaluate("\"x\"&LOWER(\"Y\")"));

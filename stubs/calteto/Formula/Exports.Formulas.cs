@@ -68,11 +68,10 @@ public static unsafe class FormulaExports
         return formula;
     }
 
-    static void Put(Sheet sheet, int row, int col, string formula)
+    internal static void Put(Sheet sheet, int row, int col, string formula)
     {
-        var cell = sheet.Touch(row, col);
-        cell.Formula = formula;
-        sheet.ArrayGroups.RemoveAll(g => g.Contains(row, col));
+        sheet.BreakArray(row, col);
+        sheet.Touch(row, col).Formula = formula;
     }
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_set_formulas")]
@@ -111,9 +110,8 @@ public static unsafe class FormulaExports
     {
         ValueExports.Area(r1, c1, r2, c2);
         var source = Source(Abi.InStr(formula, formulaLen));
-        s.ArrayGroups.RemoveAll(g => g.R1 <= r2 && g.R2 >= r1 && g.C1 <= c2 && g.C2 >= c1);
         for (int r = r1; r <= r2; r++)
-            for (int c = c1; c <= c2; c++) s.Touch(r, c).Formula = source;
+            for (int c = c1; c <= c2; c++) Put(s, r, c, source);
         s.ArrayGroups.Add(new ArrayGroup { R1 = r1, C1 = c1, R2 = r2, C2 = c2 });
         Calc.Changed(book);
     });

@@ -46,4 +46,12 @@ public sealed partial class Sheet
     public List<Scenario> Scenarios { get; set; } = [];
 
     public ArrayGroup? GroupAt(int row, int col) => ArrayGroups.FirstOrDefault(g => g.Contains(row, col));
+
+    /// <summary>Writing into an array group breaks it: the group goes and its cells keep their last values as plain values.</summary>
+    public void BreakArray(int row, int col)
+    {
+        if (GroupAt(row, col) is not { } group) return;
+        ArrayGroups.Remove(group);
+        foreach (var (_, _, cell) in CellsIn(group.R1, group.C1, group.R2, group.C2)) cell.Formula = null;
+    }
 }
