@@ -142,6 +142,7 @@ public class FormulaTests
         Assert.Equal(CellValue.Of(6), sheet[0, 1].Value);
         Assert.Equal("low", sheet.Scenarios[0]);
         Assert.False(sheet.Scenarios.Show(3));
+        Assert.Throws<CaltetoFormulaException>(() => sheet.Scenarios.Add("bad", ["A1"], ["=1+"]));
         Assert.Throws<ArgumentOutOfRangeException>(() => sheet.Scenarios[1]);
     }
 

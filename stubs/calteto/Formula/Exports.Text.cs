@@ -146,6 +146,8 @@ public static unsafe class FormulaTextExports
             var texts = Abi.InStrings(values, valuesLen).Select(v => v ?? "").ToList();
             if (refs.Count != texts.Count) throw Fail.Api($"{refs.Count} cells but {texts.Count} values");
             foreach (var r in refs) Ref.ParseCell(r);
+            foreach (var v in texts)
+                if (InputParser.Parse(v) is ("FORMULA", _, var f)) Calc.Parse(f);
             s.Scenarios.Add(new Scenario { Name = Abi.InStr(name, nameLen) ?? "", Cells = refs, Values = texts });
             *result = s.Scenarios.Count - 1;
         });
@@ -169,7 +171,7 @@ public static unsafe class FormulaTextExports
             {
                 var (row, col) = Ref.ParseCell(scenario.Cells[i]);
                 var (kind, number, text) = InputParser.Parse(scenario.Values[i]);
-                if (kind == "FORMULA") { Calc.Parse(text); s.Touch(row, col).Formula = text; continue; }
+                if (kind == "FORMULA") { FormulaExports.Put(s, row, col, text); continue; }
                 s.SetValue(row, col, kind switch { "BOOL" => Value.Of(number != 0), "TEXT" => Value.Of(text), _ => Value.Of(number!.Value) });
             }
             Calc.Changed(book);
