@@ -1,6 +1,4 @@
 // A stand-in for the native calteto engine: evaluates a parsed formula against a host that supplies cells, names and user functions.
-using System.Globalization;
-
 namespace Calteto.Engine.Formulas;
 
 /// <summary>What the evaluator needs from a workbook.</summary>
@@ -231,6 +229,4 @@ public static class Evaluator
         }
         return false;
     }
-
-    internal static string Invariant(double d) => d.ToString("R", CultureInfo.InvariantCulture);
 }

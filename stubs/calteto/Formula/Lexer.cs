@@ -23,8 +23,6 @@ public sealed class Reference
     /// <summary>The reference points at something deleted; it renders as #REF!.</summary>
     public bool Deleted;
 
-    public Reference Clone() => (Reference)MemberwiseClone();
-
     /// <summary>The covered rectangle; whole rows or columns span the grid.</summary>
     public (int R1, int C1, int R2, int C2) Bounds => Shape switch
     {
@@ -45,7 +43,7 @@ public sealed class Reference
         };
         return SheetPrefix(Sheet) + body;
 
-        static string Col(int c, bool abs) => (abs ? "$" : "") + A1.ColumnName(c);
+        static string Col(int c, bool abs) => (abs ? "$" : "") + Ref.Column(c);
         static string Row(int r, bool abs) => (abs ? "$" : "") + (r + 1).ToString(CultureInfo.InvariantCulture);
         static string Cell(int r, int c, bool ar, bool ac) => Col(c, ac) + Row(r, ar);
     }
@@ -79,16 +77,9 @@ public sealed class Reference
     }
 }
 
-/// <summary>Column letters and A1 addresses.</summary>
+/// <summary>Column letters and A1 ranges (single cells and column letters: <see cref="Ref"/>).</summary>
 public static class A1
 {
-    public static string ColumnName(int col)
-    {
-        var sb = new StringBuilder();
-        for (int c = col + 1; c > 0; c = (c - 1) / 26) sb.Insert(0, (char)('A' + (c - 1) % 26));
-        return sb.ToString();
-    }
-
     /// <summary>0-based column of letters, or -1 when beyond the grid.</summary>
     public static int ColumnIndex(string letters)
     {
@@ -97,10 +88,8 @@ public static class A1
         return c >= 1 && c <= Reference.MaxCol + 1 ? c - 1 : -1;
     }
 
-    public static string Cell(int row, int col) => ColumnName(col) + (row + 1).ToString(CultureInfo.InvariantCulture);
-
     public static string Range(int r1, int c1, int r2, int c2) =>
-        r1 == r2 && c1 == c2 ? Cell(r1, c1) : Cell(r1, c1) + ":" + Cell(r2, c2);
+        r1 == r2 && c1 == c2 ? Ref.Cell(r1, c1) : Ref.Cell(r1, c1) + ":" + Ref.Cell(r2, c2);
 }
 
 public sealed class Token

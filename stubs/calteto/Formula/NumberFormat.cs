@@ -84,8 +84,6 @@ public static class NumberFormat
         return sb.ToString();
     }
 
-    public static bool IsDateFormat(string code) => Tokenize(Split(code)[0]).Any(e => e.Kind == K.Date);
-
     static List<string> Split(string code)
     {
         var list = new List<string>();

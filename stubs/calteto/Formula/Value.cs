@@ -4,30 +4,15 @@ namespace Calteto.Engine.Formulas;
 /// <summary>Kinds 0..4 are the wire tags of the cell value codec.</summary>
 public enum ValueKind : byte { Blank = 0, Number = 1, Text = 2, Bool = 3, Error = 4, Array = 5, Reference = 6 }
 
-/// <summary>Error codes as the library's CellError numbers them.</summary>
+/// <summary>Error codes as the library's CellError numbers them; their texts are the model's <see cref="Engine.Value.ErrorNames"/>.</summary>
 public static class Errors
 {
-    public const int Null = 1, Div0 = 2, Value = 3, Ref = 4, Name = 5, Num = 6, NA = 7, Spill = 9, Calc = 14;
+    public const int Div0 = 2, Value = 3, Ref = 4, Name = 5, Num = 6, NA = 7, Calc = 14;
 
-    static readonly (int Code, string Text)[] Table =
-    [
-        (Null, "#NULL!"), (Div0, "#DIV/0!"), (Value, "#VALUE!"), (Ref, "#REF!"), (Name, "#NAME?"),
-        (Num, "#NUM!"), (NA, "#N/A"), (8, "#GETTING_DATA"), (Spill, "#SPILL!"), (Calc, "#CALC!"),
-    ];
+    public static string Text(int code) => Engine.Value.ErrorNames.GetValueOrDefault(code, "#VALUE!");
 
-    public static string Text(int code)
-    {
-        foreach (var (c, t) in Table) if (c == code) return t;
-        return "#VALUE!";
-    }
-
-    public static int Code(string text)
-    {
-        foreach (var (c, t) in Table) if (string.Equals(t, text, StringComparison.OrdinalIgnoreCase)) return c;
-        return 0;
-    }
-
-    public static IEnumerable<string> All => Table.Select(e => e.Text);
+    public static int Code(string text) =>
+        Engine.Value.ErrorNames.FirstOrDefault(e => string.Equals(e.Value, text, StringComparison.OrdinalIgnoreCase)).Key;
 }
 
 /// <summary>A rectangle on one sheet, rows and columns 0-based and inclusive.</summary>

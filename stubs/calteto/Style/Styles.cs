@@ -5,7 +5,6 @@
 // JSON text, so equal styles share an id.
 //   Styles.Json(book, id)                  the style JSON text of an id (unknown id: status 3)
 //   Styles.Parse(book, id)                 the same as a fresh JsonObject
-//   Styles.Of(sheet, row, col)             the style id of a cell (0 when it has none)
 //   Styles.NumberFormat(book, id)          its number format code ("General" when none)
 //   Styles.FillColor(book, id)             the colour object of its fill ({"rgb":"#AARRGGBB"} |
 //   Styles.FontColor(book, id)               {"indexed":n} | {"theme":n,"tint":x} | {"auto":true}), or null
@@ -52,8 +51,6 @@ public static unsafe class Styles
         : id > 0 && id <= book.Styles.Count ? book.Styles[id - 1] : throw Fail.Api($"unknown style id {id}");
 
     public static JsonObject Parse(Book book, int id) => JsonNode.Parse(Json(book, id))!.AsObject();
-
-    public static int Of(Sheet sheet, int row, int col) => sheet.Find(row, col)?.Style ?? 0;
 
     /// <summary>The number format code of a style ("General" when it has none).</summary>
     public static string NumberFormat(Book book, int id) =>
