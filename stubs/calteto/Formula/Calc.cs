@@ -96,11 +96,8 @@ public sealed class Calc : IFormulaHost
 
     FValue Run(string formula, int sheet, int row, int col)
     {
-        Node node;
-        try { node = Parser.Parse(formula); }
+        try { return Evaluator.Evaluate(formula, new Context(this, sheet, row, col)); }
         catch (FormulaSyntaxException) { return FValue.Error(Errors.Name); }
-        var ctx = new Context(this, sheet, row, col);
-        return Evaluator.Deref(ctx, Evaluator.Eval(node, ctx));
     }
 
     void Store(Cell cell, Value value)

@@ -61,7 +61,7 @@ public static unsafe class FormulaExports
         => Abi.Run(handle, book => *result = Calc.GoalSeek(book, tSheet, tRow, tCol, target, cSheet, cRow, cCol));
 
     /// <summary>Formula text without its leading '=', failing with status 2 when it does not parse.</summary>
-    static string Source(string? text)
+    internal static string Source(string? text)
     {
         var formula = (text ?? "").StartsWith('=') ? text![1..] : text ?? "";
         Calc.Parse(formula);

@@ -107,9 +107,7 @@ public static unsafe class FormulaTextExports
             || text.Equals("TRUE", StringComparison.OrdinalIgnoreCase) || text.Equals("FALSE", StringComparison.OrdinalIgnoreCase))
             throw Fail.Api($"'{text}' is not a valid name");
         if (scope != -1) book.SheetAt(scope);
-        var source = Abi.InStr(formula, formulaLen) ?? "";
-        if (source.StartsWith('=')) source = source[1..];
-        Calc.Parse(source);
+        var source = FormulaExports.Source(Abi.InStr(formula, formulaLen));
         book.Names.RemoveAll(n => n.Scope == scope && n.Name.Equals(text, StringComparison.OrdinalIgnoreCase));
         book.Names.Add(new DefinedName { Name = text, Formula = source, Scope = scope });
         Calc.Changed(book);
