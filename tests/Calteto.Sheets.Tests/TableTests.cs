@@ -61,6 +61,9 @@ public class TableTests
         Assert.False(sheet.Tables.AutoExpand(20, 0, "x"));
         Assert.Equal((0, 0, 7, 4), Bounds(table.Range));
         Assert.Equal("Date", table.Columns[4].Name);
+        sheet[9, 6].Formula = "=F1";
+        Assert.True(sheet.Tables.AutoExpand(1, 5, "x"));
+        Assert.Equal("Column6", sheet[9, 6].GetValue<string>());
 
         Assert.Throws<ArgumentException>(() => sheet.Tables.Add("Other", "G1:H2", "OnlyOne"));
         Assert.Throws<CaltetoException>(() => sheet.Tables.Add("orders", "G1:H2"));

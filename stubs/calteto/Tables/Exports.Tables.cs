@@ -149,7 +149,6 @@ public static unsafe class TableExports
             else t.R2++;
             t.TotalsRow = shown != 0;
             t.WriteTotals(book, s);
-            book.CellsChanged(s);
             return true;
         });
 

@@ -73,12 +73,11 @@ public sealed class ListObject
         for (var i = 0; i < Columns.Count; i++) sheet.SetValue(R1, C1 + i, Value.Of(Columns[i].Name));
     }
 
-    /// <summary>Writes the totals row (when shown): SUBTOTAL formulas over the data rows, custom formulas or labels.</summary>
+    /// <summary>Writes the totals row (when shown): SUBTOTAL formulas over the data rows, custom formulas or labels; then recalculates.</summary>
     public void WriteTotals(Book book, Sheet sheet)
     {
-        if (!TotalsRow) return;
         var (first, last) = DataRows;
-        for (var i = 0; i < Columns.Count; i++)
+        for (var i = 0; TotalsRow && i < Columns.Count; i++)
         {
             var column = Columns[i];
             int col = C1 + i;
