@@ -167,6 +167,7 @@ public class NotesTests
         Assert.Equal(("Budget", "Ann", null, created, 2, true), (saved.Title, saved.Author, saved.Subject, saved.Created, saved.DocSecurity, saved.ScaleCrop));
         Assert.Equal([new("Project", new CustomProperty.Text("Gemini")), new("Amount", new CustomProperty.Number(12.5)),
             new("Final", new CustomProperty.Bool(true)), new CustomProperty("Due", new CustomProperty.Date(new DateOnly(2024, 6, 30)))], saved.CustomProperties);
+        Assert.Throws<CaltetoException>(() => book.SetCustomProperty("n", double.NaN));
         Assert.Throws<ArgumentNullException>(() => book.SetCustomProperty(null!, "x"));
         Assert.Throws<ArgumentNullException>(() => book.SetCustomProperty("d", (DateOnly?)null));
     }

@@ -117,8 +117,10 @@ public static unsafe class PropertyExports
     public static int SetCustomPropertyText(long handle, byte* name, nuint nameLen, byte* value, nuint valueLen)
         => SetCustom(handle, name, nameLen, "text", Abi.InStr(value, valueLen) ?? "");
 
+    /// <summary>NaN and infinities fail with status 3: the property list answers numbers as JSON numbers.</summary>
     [UnmanagedCallersOnly(EntryPoint = "calteto_set_custom_property_number")]
-    public static int SetCustomPropertyNumber(long handle, byte* name, nuint nameLen, double value) => SetCustom(handle, name, nameLen, "number", value);
+    public static int SetCustomPropertyNumber(long handle, byte* name, nuint nameLen, double value) => double.IsFinite(value)
+        ? SetCustom(handle, name, nameLen, "number", value) : Abi.Run(handle, _ => throw Fail.Api("a custom number property must be finite"));
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_set_custom_property_bool")]
     public static int SetCustomPropertyBool(long handle, byte* name, nuint nameLen, byte value) => SetCustom(handle, name, nameLen, "bool", value != 0);
