@@ -11,13 +11,13 @@ public static unsafe class DrawingExports
 
     private static Picture? FindPicture(Sheet s, int index) => index >= 0 && index < s.Pictures.Count ? s.Pictures[index] : null;
 
-    /// <summary>Embeds non-empty bytes; an open format is read from the bytes.</summary>
+    /// <summary>Embeds non-empty bytes.</summary>
     private static void Embed(Sheet s, byte* data, nuint dataLen, byte* format, nuint formatLen, DrawingAnchor anchor)
     {
         var bytes = Abi.InBytes(data, dataLen);
         if (bytes is not { Length: > 0 }) throw Fail.Api("the image is empty");
         var token = Abi.InStr(format, formatLen);
-        s.Pictures.Add(new Picture { Data = bytes, Format = string.IsNullOrEmpty(token) ? Picture.Sniff(bytes) : token, Anchor = anchor });
+        s.Pictures.Add(new Picture { Data = bytes, Format = string.IsNullOrEmpty(token) ? "png" : token, Anchor = anchor });
     }
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_add_picture")]
@@ -100,13 +100,10 @@ public static unsafe class DrawingExports
 
     private static JsonObject? FindControl(Sheet s, int index) => index >= 0 && index < s.FormControls.Count ? s.FormControls[index] : null;
 
-    private static JsonObject Record(byte* json, nuint jsonLen)
-        => Abi.InJson(json, jsonLen) as JsonObject ?? throw Fail.Api("a form control must be a JSON object");
-
     [UnmanagedCallersOnly(EntryPoint = "calteto_add_form_control")]
     public static int AddFormControl(long handle, int sheet, byte* json, nuint jsonLen, int* result) => Abi.Run(handle, sheet, (_, s) =>
     {
-        s.FormControls.Add(Record(json, jsonLen));
+        s.FormControls.Add(ChartDocs.Object(Abi.InJson(json, jsonLen)));
         *result = s.FormControls.Count - 1;
     });
 
@@ -131,17 +128,14 @@ public static unsafe class DrawingExports
     public static int FormControlAt(long handle, int sheet, int index, CaltetoBuf* result)
         => Abi.Run(handle, sheet, (_, s) => Abi.OutJson(result, FindControl(s, index)));
 
-    /// <summary>Merges the record handed back into the stored one: keys given replace, JSON null removes.</summary>
+    /// <summary>Merges the record handed back into the stored one (ChartDocs.Merge: keys given replace, JSON null removes).</summary>
     [UnmanagedCallersOnly(EntryPoint = "calteto_update_form_control")]
     public static int UpdateFormControl(long handle, int sheet, int index, byte* json, nuint jsonLen, byte* result)
         => Abi.Run(handle, sheet, (_, s) =>
         {
-            var patch = Record(json, jsonLen);
+            var patch = ChartDocs.Object(Abi.InJson(json, jsonLen));
             var control = FindControl(s, index);
-            if (control is not null)
-                foreach (var (key, value) in patch.ToList())
-                    if (value is null) control.Remove(key);
-                    else control[key] = value.DeepClone();
+            if (control is not null) ChartDocs.Merge(control, patch);
             Abi.OutFlag(result, control is not null);
         });
 
@@ -201,7 +195,7 @@ public static unsafe class DrawingExports
         var anchor = DrawingAnchor.Of(fromRow, fromCol, toRow, toCol);
         var token = Abi.InStr(format, formatLen);
         var ole = FindOle(book, objectIndex);
-        ole?.Icons.Add(new OleIcon { Sheet = s.RuntimeId, Data = bytes, Format = string.IsNullOrEmpty(token) ? Picture.Sniff(bytes) : token, Anchor = anchor });
+        ole?.Icons.Add(new OleIcon { Sheet = s.RuntimeId, Data = bytes, Format = string.IsNullOrEmpty(token) ? "png" : token, Anchor = anchor });
         Abi.OutFlag(result, ole is not null);
     });
 

@@ -46,22 +46,6 @@ public sealed class Picture
     public string Format { get; set; } = "png";
     public string? Link { get; set; }
     public DrawingAnchor Anchor { get; set; } = new();
-
-    /// <summary>The format token named by the bytes' magic number ("png" when none is recognised).</summary>
-    public static string Sniff(ReadOnlySpan<byte> b)
-    {
-        if (Starts(b, 0x89, 0x50, 0x4E, 0x47)) return "png";
-        if (Starts(b, 0xFF, 0xD8, 0xFF)) return "jpeg";
-        if (b.StartsWith("GIF8"u8)) return "gif";
-        if (b.StartsWith("BM"u8)) return "bmp";
-        if (b.StartsWith("II*\0"u8) || b.StartsWith("MM\0*"u8)) return "tiff";
-        if (b.Length >= 12 && b.StartsWith("RIFF"u8) && b[8..12].SequenceEqual("WEBP"u8)) return "webp";
-        if (b.Length >= 44 && b[40..44].SequenceEqual(" EMF"u8)) return "emf";
-        if (Starts(b, 0xD7, 0xCD, 0xC6, 0x9A) || Starts(b, 0x01, 0x00, 0x09, 0x00)) return "wmf";
-        return b[..Math.Min(b.Length, 512)].IndexOf("<svg"u8) >= 0 ? "svg" : "png";
-    }
-
-    private static bool Starts(ReadOnlySpan<byte> b, params byte[] magic) => b.StartsWith(magic);
 }
 
 /// <summary>A shape: an autoshape, a text box, a connector, or a group holding its members.</summary>
