@@ -37,16 +37,16 @@ public static unsafe class ChartExports
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_add_pivot_chart")]
     public static int AddPivotChart(long handle, int sheet, int pivotIndex, byte* type, nuint typeLen,
-        int fromRow, int fromCol, int toRow, int toCol, int* result) => Abi.Run(handle, sheet, (book, s) =>
+        int fromRow, int fromCol, int toRow, int toCol, int* result) => Abi.Run(handle, sheet, (_, s) =>
     {
-        if (book.PivotChartSource(s, pivotIndex) is not { } source)
+        if (s.Pivots.ElementAtOrDefault(pivotIndex) is not { Output: not null } pivot)
         {
             *result = -1;
             return;
         }
         s.Charts.Add(new JsonObject
         {
-            ["type"] = Abi.InStr(type, typeLen) ?? "column", ["series"] = new JsonArray(), ["pivotSource"] = source,
+            ["type"] = Abi.InStr(type, typeLen) ?? "column", ["series"] = new JsonArray(), ["pivotSource"] = pivot.SourceRef,
             ["fromRow"] = fromRow, ["fromCol"] = fromCol, ["fromRowOff"] = 0, ["fromColOff"] = 0,
             ["toRow"] = toRow, ["toCol"] = toCol, ["toRowOff"] = 0, ["toColOff"] = 0,
         });

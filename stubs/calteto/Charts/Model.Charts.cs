@@ -20,20 +20,6 @@ public sealed partial class Book
 {
     /// <summary>The chart-sheet tabs, in tab order (chart_sheet_* exports take positions in this list).</summary>
     public List<Sheet> ChartSheets() => Sheets.Where(s => s.Type == "chart").ToList();
-
-    /// <summary>
-    /// The source reference of pivot <paramref name="pivot"/> on <paramref name="sheet"/> when it exists and
-    /// has been refreshed, else null. The pivots area implements <see cref="RefreshedPivotSource"/>.
-    /// </summary>
-    public string? PivotChartSource(Sheet sheet, int pivot)
-    {
-        string? source = null;
-        RefreshedPivotSource(sheet, pivot, ref source);
-        return source;
-    }
-
-    /// <summary>Sets <paramref name="source"/> to the refreshed pivot's source reference; leaves it null otherwise.</summary>
-    partial void RefreshedPivotSource(Sheet sheet, int pivot, ref string? source);
 }
 
 /// <summary>Chart documents: patches and series values.</summary>

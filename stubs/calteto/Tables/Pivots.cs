@@ -3,10 +3,6 @@
 // and writes it as values at its location.
 //
 // Helpers for other areas (e.g. pivot charts):
-//   Pivot.Result(sheet, index)   the last refreshed output block (its PivotArea and its cells, row-major), or null
-//                                when the sheet has no such pivot or it was never refreshed; the block is page-field
-//                                rows (if any), HeaderRows header rows (the last one names the data fields), then one
-//                                row per item: LabelColumns label cells, then the values
 //   pivot.SourceRef              the source reference text ("A1:C9", "Sheet!A1:C9" or a table name)
 using System.Globalization;
 using System.Text.Json.Nodes;
@@ -15,16 +11,13 @@ using FValue = Calteto.Engine.Formulas.Value;
 
 namespace Calteto.Engine;
 
-/// <summary>Where the last refresh wrote a pivot: the block's corner and size, its page rows, header rows and label columns.</summary>
+/// <summary>Where the last refresh wrote a pivot: the block's corner and size.</summary>
 public sealed class PivotArea
 {
     public int Row { get; set; }
     public int Col { get; set; }
     public int Rows { get; set; }
     public int Cols { get; set; }
-    public int PageRows { get; set; }
-    public int HeaderRows { get; set; }
-    public int LabelColumns { get; set; }
 }
 
 public sealed class Pivot
@@ -122,16 +115,6 @@ public sealed class Pivot
         return new Source(fields, rows.Values.ToList());
     }
 
-    /// <summary>The last refreshed output of pivot <paramref name="index"/> of the sheet, or null.</summary>
-    public static (PivotArea Area, Value[,] Cells)? Result(Sheet sheet, int index)
-    {
-        if (index < 0 || index >= sheet.Pivots.Count || sheet.Pivots[index].Output is not { } a) return null;
-        var cells = new Value[a.Rows, a.Cols];
-        for (var r = 0; r < a.Rows; r++)
-            for (var c = 0; c < a.Cols; c++) cells[r, c] = sheet.ValueAt(a.Row + r, a.Col + c);
-        return (a, cells);
-    }
-
     /// <summary>
     /// Computes the pivot from its source and writes it at its location (the previous block is cleared first).
     /// Returns the number of item rows, or -1 when the source does not resolve.
@@ -159,15 +142,6 @@ public sealed class Pivot
 public sealed partial class Sheet
 {
     public List<Pivot> Pivots { get; set; } = [];
-}
-
-public sealed partial class Book
-{
-    /// <summary>The charts area's hook (Book.PivotChartSource): the source of a pivot that has been refreshed.</summary>
-    partial void RefreshedPivotSource(Sheet sheet, int pivot, ref string? source)
-    {
-        if (pivot >= 0 && pivot < sheet.Pivots.Count && sheet.Pivots[pivot].Output is not null) source = sheet.Pivots[pivot].SourceRef;
-    }
 }
 
 /// <summary>One refresh: the filtered records, the row and column item lines, the aggregates and the output grid.</summary>
@@ -498,7 +472,7 @@ sealed class PivotComputation
             for (var j = 0; line.Values && j < valueColumns.Count; j++)
                 row[labelColumns + j] = Show([.. line.Key], [.. valueColumns[j].Line.Key], valueColumns[j].Df);
         }
-        return (grid, new PivotArea { Rows = grid.Count, Cols = width, PageRows = pageRows, HeaderRows = headerRows, LabelColumns = labelColumns });
+        return (grid, new PivotArea { Rows = grid.Count, Cols = width });
     }
 
     /// <summary>The value of a row and column key through the data field's show-values-as mode (percent of total, row, column).</summary>
