@@ -98,9 +98,10 @@ public class ChartTests
         Assert.Throws<KeyNotFoundException>(() => book.ChartSheets["nope"]);
         Assert.Throws<InvalidOperationException>(() => found.Chart.Anchor = "A1:B2");
         Assert.Throws<CaltetoException>(() => book.ChartSheets.Add("sheet1", ChartType.Line));
+        book.Names.Add("Local", "=W!$A$1", book.Sheets.Add("W"));
         book.ChartSheets.RemoveAt(0);
         Assert.Empty(book.ChartSheets);
-        Assert.Single(book.Sheets);
+        Assert.Equal((2, 1), (book.Sheets.Count, book.Names["Local"].SheetScope));
         Assert.Throws<ArgumentOutOfRangeException>(() => book.ChartSheets.RemoveAt(0));
     }
 

@@ -102,11 +102,7 @@ public static unsafe class ChartExports
     {
         var tab = ChartSheet(book, index);
         Abi.OutFlag(result, tab is not null);
-        if (tab is null) return;
-        var active = book.Sheets[book.ActiveSheet];
-        var at = book.Sheets.IndexOf(tab);
-        book.Sheets.RemoveAt(at);
-        book.ActiveSheet = Math.Max(0, active == tab ? Math.Min(at, book.Sheets.Count - 1) : book.Sheets.IndexOf(active));
+        if (tab is not null) book.ChangeTabs(() => book.Sheets.Remove(tab));
     });
 
     private static Sheet? ChartSheet(Book book, int index)
