@@ -275,6 +275,13 @@ public sealed partial class Book
         var copy = Model.Clone(source);
         copy.Name = name;
         Engine.Styles.Adopt(this, from, copy);
+        // Table names are unique in a workbook: a copied table whose name is taken becomes Name2, Name3, ….
+        var taken = Sheets.Append(copy).SelectMany(s => s.Tables).Select(t => t.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        foreach (var table in copy.Tables.Where(t => ListObject.Find(this, t.Name) is not null))
+        {
+            var stem = table.Name;
+            for (var n = 2; !taken.Add(table.Name = stem + n); n++) { }
+        }
         return AddSheet(copy, Sheets.Count);
     }
 }

@@ -70,6 +70,7 @@ public class TableTests
         Assert.Throws<CaltetoException>(() => sheet.Tables.Add("Overlap", "B2:G3"));
         Assert.Throws<ArgumentException>(() => table.Columns[0].TotalsFunction = TotalsRowFunction.Custom);
         Assert.Throws<ArgumentException>(() => table.Range = sheet["A2:E8"]);
+        Assert.Equal("Orders2", workbook.Sheets.AddCopy(sheet).Tables[0].Name);
         table.ConvertToRange();
         Assert.Empty(sheet.Tables);
         Assert.Equal("Region", sheet["A1"].GetValue<string>());

@@ -261,28 +261,8 @@ public static unsafe class FilterExports
             book.CellsChanged(s);
         });
 
-    /// <summary>ConsolidateFunction codes: 0 Sum, 1 Count, 2 Average, 3 Max, 4 Min, 5 Product, 6 CountNums, 7 StdDev, 8 StdDevP, 9 Var, 10 VarP.</summary>
-    static Value Aggregate(int code, List<Value> values)
-    {
-        var n = values.Where(v => v.Kind == Kind.Number).Select(v => v.Num).ToList();
-        if (values.Count == 0) return Value.Blank;
-        double Variance(bool sample) => n.Select(x => (x - n.Average()) * (x - n.Average())).Sum() / (n.Count - (sample ? 1 : 0));
-        if (code is 2 && n.Count == 0 || code is 7 or 9 && n.Count < 2 || code is 8 or 10 && n.Count == 0) return Value.Error(2);
-        return Value.Of(code switch
-        {
-            0 => n.Sum(),
-            1 => values.Count,
-            2 => n.Average(),
-            3 => n.DefaultIfEmpty(0).Max(),
-            4 => n.DefaultIfEmpty(0).Min(),
-            5 => n.Aggregate(1.0, (a, b) => a * b),
-            6 => n.Count,
-            7 => Math.Sqrt(Variance(true)),
-            8 => Math.Sqrt(Variance(false)),
-            9 => Variance(true),
-            _ => Variance(false),
-        });
-    }
+    /// <summary>The AggregateFunction token of each ConsolidateFunction code (0 Sum … 10 VarP).</summary>
+    static readonly string[] ConsolidateTokens = ["sum", "count", "average", "max", "min", "product", "countNums", "stdDev", "stdDevp", "var", "varp"];
 
     /// <summary>
     /// Aggregates the sources into the destination, by position or by the labels of their top row and/or left
@@ -319,7 +299,8 @@ public static unsafe class FilterExports
         {
             if (leftColumn) target.SetValue(destRow + top + i, destCol, Value.Of(rowKeys[i]));
             for (int k = 0; k < colKeys.Count; k++)
-                target.SetValue(destRow + top + i, destCol + left + k, Aggregate(funcCode, cells.GetValueOrDefault((rowKeys[i], colKeys[k])) ?? []));
+                target.SetValue(destRow + top + i, destCol + left + k, cells.GetValueOrDefault((rowKeys[i], colKeys[k])) is { Count: > 0 } values
+                    ? PivotComputation.Aggregate(ConsolidateTokens[funcCode], values) : Value.Blank);
         }
         if (topRow)
             for (int k = 0; k < colKeys.Count; k++) target.SetValue(destRow, destCol + left + k, Value.Of(colKeys[k]));

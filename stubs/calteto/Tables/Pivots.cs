@@ -302,12 +302,21 @@ sealed class PivotComputation
         if (Formula("calculatedFields", e => (string)e["name"]! == name) is { } formula) return Evaluate(formula, n => FieldSum(n, list));
         var f = Index(name);
         if (f < 0) return Value.Error(4);
-        var values = list.Select(r => r.Values[f]).ToList();
+        return Aggregate((string?)_data[df]["aggregation"], list.Select(r => r.Values[f]).ToList());
+    }
+
+    /// <summary>
+    /// The aggregate named by an AggregateFunction token (sum when null or unknown): count counts the non-blank
+    /// values, the others work on the numbers; too few numbers for an average or a spread give #DIV/0!.
+    /// Consolidation uses it too.
+    /// </summary>
+    public static Value Aggregate(string? function, List<Value> values)
+    {
         var nums = values.Where(v => v.Kind == Kind.Number).Select(v => v.Num).ToList();
         int count = nums.Count;
         double mean = count > 0 ? nums.Average() : 0, squares = nums.Sum(x => (x - mean) * (x - mean));
         Value Of(double x, int least = 0) => count < least ? Value.Error(2) : Value.Of(x);
-        return (string?)_data[df]["aggregation"] switch
+        return function switch
         {
             "count" => Value.Of(values.Count(v => v.Kind != Kind.Blank)),
             "countNums" => Value.Of(count),
