@@ -130,7 +130,7 @@ public sealed class Sheet
             ArgumentNullException.ThrowIfNull(reference);
             // The parsed range is four ints: first row, first column, last row, last column. Any
             // sheet prefix in the reference does not change which Sheet the range is bound to.
-            int[] r = A1.ParseRange(reference);
+            int[] r = A1.ParseRange(A1.SplitSheet(reference)[1]!);
             return new CellRange(this, r[0], r[1], r[2], r[3]);
         }
     }

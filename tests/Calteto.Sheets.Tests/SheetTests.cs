@@ -16,6 +16,9 @@ public class SheetTests
         second[3, 0].Value = "";
         Assert.Equal((1, 1, 2, 2), Bounds(workbook.GetRange("Second!B2:C3")));
         Assert.Equal((0, 0, 1048575, 2), Bounds(second["A:C"]));
+        // A sheet prefix does not rebind the range: it stays on the sheet it was asked of.
+        var prefixed = second["Data!A1:B2"];
+        Assert.Equal(((0, 0, 1, 1), second.Index), (Bounds(prefixed), prefixed.SheetIndex));
         Assert.Equal((1, 0, 3, 2), Bounds(second.UsedRange));
         Assert.Equal(CellContents.Value, second["C3:D3"].GetContentFlags()[0, 0]);
         Assert.Equal(CellContents.None, second["C3:D3"].GetContentFlags()[0, 1]);
