@@ -14,12 +14,6 @@ internal static class DataImport
     // chunking only bounds peak memory.
     private const int ChunkRows = 5000;
 
-    /// <summary>
-    /// Serial 0 of the 1900 date system, the same value as DateSerial.Epoch(false). Import always
-    /// counts from this epoch and never consults a workbook's date system.
-    /// </summary>
-    private static readonly DateOnly ExcelEpoch = new(1899, 12, 30);
-
     // Nanoseconds per day; the time of day's ticks (100 ns each) are divided by it to get the day fraction.
     private const double NanosPerDay = 86_400_000_000_000.0;
 
@@ -81,11 +75,13 @@ internal static class DataImport
 
         if (props is not null && cols > 0)
         {
+            // Dates count from the workbook's own epoch, 1900 or 1904.
+            bool date1904 = sheet.Workbook.Date1904;
             foreach (var item in rows)
             {
                 var row = new CellValue[cols];
                 // The item is non-null here: both discovery paths throw on null elements.
-                for (int c = 0; c < cols; c++) row[c] = ToCellValue(props[c].Reader(item!));
+                for (int c = 0; c < cols; c++) row[c] = ToCellValue(props[c].Reader(item!), date1904);
                 matrix.Add(row);
             }
         }
@@ -317,7 +313,7 @@ internal static class DataImport
 
     // Null becomes an empty cell; booleans, numbers and dates map to their cell values; everything else
     // falls back to text via ToString().
-    internal static CellValue ToCellValue(object? v) => v switch
+    internal static CellValue ToCellValue(object? v, bool date1904) => v switch
     {
         null => CellValue.Empty,
         bool b => CellValue.Of(b),
@@ -325,21 +321,21 @@ internal static class DataImport
         byte or sbyte or short or ushort or int or uint or long or ulong
             or float or double or decimal => CellValue.Of(Convert.ToDouble(v, CultureInfo.InvariantCulture)),
         BigInteger bi => CellValue.Of((double)bi),
-        DateOnly d => CellValue.Of(Serial(d)),
-        DateTime dt => CellValue.Of(Serial(dt)),
-        DateTimeOffset dto => CellValue.Of(Serial(dto.LocalDateTime)), // local time
+        DateOnly d => CellValue.Of(Serial(d, date1904)),
+        DateTime dt => CellValue.Of(Serial(dt, date1904)),
+        DateTimeOffset dto => CellValue.Of(Serial(dto.LocalDateTime, date1904)), // local time
         string s => CellValue.Of(s),
         _ => CellValue.Of(v.ToString() ?? string.Empty), // TimeOnly, TimeSpan, object fallback
     };
 
-    internal static double Serial(DateOnly d) => d.DayNumber - ExcelEpoch.DayNumber;
+    internal static double Serial(DateOnly d, bool date1904) => d.DayNumber - DateSerial.Epoch(date1904).DayNumber;
 
     /// <summary>
     /// The time of day becomes a fraction of a day, so noon adds 0.5. Sub-second ticks are kept,
     /// unlike DateSerial.Of.
     /// </summary>
-    internal static double Serial(DateTime dt) =>
-        (DateOnly.FromDateTime(dt).DayNumber - ExcelEpoch.DayNumber) + dt.TimeOfDay.Ticks * 100L / NanosPerDay;
+    internal static double Serial(DateTime dt, bool date1904) =>
+        (DateOnly.FromDateTime(dt).DayNumber - DateSerial.Epoch(date1904).DayNumber) + dt.TimeOfDay.Ticks * 100L / NanosPerDay;
 
     private static object? GetProperty(PropertyInfo p, object target)
     {

@@ -22,6 +22,10 @@ public class ImportTests
         Assert.Equal(new CellValue[,] { { "Fruit", "Due date" }, { "Apple", 45293 }, { "Pear", 45294 } }, sheet["B2:C4"].GetValues());
         Assert.True(sheet["C2"].Style.Font.Bold);
         Assert.False(sheet["C3"].Style.Font.Bold);
+        // In the 1904 date system the same date is a smaller serial, and reads back as itself.
+        workbook.Date1904 = true;
+        sheet.ImportData(5, 0, [new Order("Fig", 1, new DateOnly(1990, 2, 28))], new ImportOptions { Headers = false });
+        Assert.Equal((CellValue.Of(31470), (DateOnly?)new DateOnly(1990, 2, 28)), (sheet[5, 2].Value, sheet[5, 2].DateValue));
 
         var rows = new[] { new Dictionary<string, object?> { ["a"] = 1 }, new Dictionary<string, object?> { ["b"] = "x" } };
         Assert.Equal(2, sheet.ImportData(10, 0, rows, new ImportOptions { Headers = false }));
