@@ -95,6 +95,7 @@ public sealed class Cell
                 if (r.FontName is not null) m["fontName"] = r.FontName;
                 if (r.FontSize is { } s) m["fontSize"] = s;
                 if (r.Color is not null) m["color"] = Content.RichText.CommentColor(r.Color);
+                if (r.Script != FontVertical.Baseline) m["vertAlign"] = r.Script.Token();
                 items.Add(m);
             }
 

@@ -35,7 +35,7 @@ public class NotesTests
         using var book = new Workbook();
         var sheet = book.Sheets[0];
         sheet[0, 0].Comment = new Comment("Ann", "Check this");
-        var rich = Comment.Rich("Rev", new TextRun("Approved") { Bold = true, Color = Color.FromArgb(255, 200, 0, 0) }, new TextRun(" for Q3"));
+        var rich = Comment.Rich("Rev", new TextRun("Approved") { Bold = true, Color = Color.FromArgb(255, 200, 0, 0) }, new TextRun(" for Q3") { Script = FontVertical.Subscript });
         sheet[1, 1].Comment = rich;
         sheet[1, 1].SetCommentLayout(120, 60, true);
         Assert.Equal(new Comment("Ann", "Check this"), sheet[0, 0].Comment);
