@@ -59,12 +59,13 @@ public class StyleTests
         sheet["A3"].ApplyNamedStyle("No such style");
         Assert.Equal("#,##0.00", sheet["A2"].Style.NumberFormat);
         Assert.True(workbook.UpdateNamedStyle("Money", new CellStyle { Font = new Font { Italic = true } }));
+        Assert.Equal(("General", true), (sheet["A1"].Style.NumberFormat, sheet["A1"].Style.Font.Italic));
         Assert.False(workbook.UpdateNamedStyle("Other", new CellStyle()));
         sheet["A3"].ApplyNamedStyle("Money");
         Assert.True(sheet["A3"].Style.Font.Italic);
         Assert.True(workbook.RemoveNamedStyle("Money"));
         Assert.False(workbook.HasNamedStyle("Money"));
-        Assert.Equal("#,##0.00", sheet["A1"].Style.NumberFormat);
+        Assert.True(sheet["A1"].Style.Font.Italic);
 
         Assert.Equal("[]", workbook.CustomTableStyles);
         workbook.CustomTableStyles = """[{"name":"Mine"}]""";

@@ -85,10 +85,13 @@ public static unsafe class Styles
     public static int Adopt(Book to, Book from, int id) => id == 0 || to == from ? id : Intern(to, Json(from, id));
 
     /// <summary>Re-interns the cell styles of <paramref name="copy"/>, a copy of a tab of <paramref name="from"/>, into <paramref name="to"/>.</summary>
-    public static void Adopt(Book to, Book from, Sheet copy)
+    public static void Adopt(Book to, Book from, Sheet copy) => Restyle(copy, id => Adopt(to, from, id));
+
+    /// <summary>Maps the style id of every cell, row and column of <paramref name="sheet"/> through <paramref name="map"/>.</summary>
+    static void Restyle(Sheet sheet, Func<int, int> map)
     {
-        foreach (var cell in copy.Cells.Values) cell.Style = Adopt(to, from, cell.Style);
-        foreach (var line in copy.RowFormats.Values.Concat(copy.ColumnFormats.Values)) line.Style = Adopt(to, from, line.Style);
+        foreach (var cell in sheet.Cells.Values) cell.Style = map(cell.Style);
+        foreach (var line in sheet.RowFormats.Values.Concat(sheet.ColumnFormats.Values)) line.Style = map(line.Style);
     }
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_intern_style")]
@@ -139,13 +142,18 @@ public static unsafe class Styles
         book.NamedStyles[key] = id;
     });
 
+    /// <summary>Points the name at the new style and gives it to every cell, row and column that carried the old one.</summary>
     [UnmanagedCallersOnly(EntryPoint = "calteto_update_named_style")]
     public static int UpdateNamedStyle(long handle, byte* name, nuint nameLen, int id, byte* result) => Abi.Run(handle, book =>
     {
         var key = Abi.InStr(name, nameLen) ?? "";
         Json(book, id);
-        bool known = book.NamedStyles.ContainsKey(key);
-        if (known) book.NamedStyles[key] = id;
+        bool known = book.NamedStyles.TryGetValue(key, out int was);
+        if (known)
+        {
+            foreach (var sheet in book.Sheets) Restyle(sheet, at => at == was ? id : at);
+            book.NamedStyles[key] = id;
+        }
         Abi.OutFlag(result, known);
     });
 
