@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 using Calteto.Sheets.Drawing;
 
 namespace Calteto.Sheets.Tests;
@@ -15,6 +16,12 @@ public class PageSetupTests
         var setup = sheet.PageSetup;
         Assert.False(setup.IsDeclared);
         Assert.Equal(2, sheet.GetPageCount());
+        // 45 rows of 15 points fit a Letter page; below page 1 the two title rows take 30 points: rows 46-88, 89-90.
+        setup.PrintTitleRows = "$1:$2";
+        Assert.Equal(3, sheet.GetPageCount());
+        var page2 = Regex.Matches(Encoding.Latin1.GetString(book.ToPdf()), @"stream\n(.*?)\nendstream", RegexOptions.Singleline)[1].Groups[1].Value;
+        Assert.Equal(["0", "1", "45"], Regex.Matches(page2, @"\((.*?)\) Tj").Take(3).Select(m => m.Groups[1].Value));
+        setup.PrintTitleRows = null;
         setup.Orientation = PageOrientation.Landscape;
         Assert.Equal(3, sheet.GetPageCount());
         setup.AddRowBreak(10);

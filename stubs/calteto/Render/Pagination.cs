@@ -1,6 +1,8 @@
 // A stand-in for the native calteto engine: how a worksheet splits into printed pages. The area is
 // the print area or the used range; the paper, orientation, margins, scale or fit-to and the manual
-// breaks decide where pages end, with the row heights and column widths of the sheet.
+// breaks decide where pages end, with the row heights and column widths of the sheet. Title rows
+// (columns) repeat above (left of) each page that begins below (right of) the first of them, and
+// take room on it.
 using Calteto.Engine.Formulas;
 
 namespace Calteto.Engine;
@@ -8,8 +10,11 @@ namespace Calteto.Engine;
 /// <summary>An inclusive block of cells.</summary>
 public readonly record struct Area(int R1, int C1, int R2, int C2);
 
-/// <summary>One printed page: the cells it shows (none for a chart sheet) and the scale they print at.</summary>
-public sealed record PrintPage(Sheet Sheet, Area Cells, double Scale);
+/// <summary>
+/// One printed page: the cells it shows (none for a chart sheet), the scale they print at and the
+/// title rows and columns it repeats above and left of them.
+/// </summary>
+public sealed record PrintPage(Sheet Sheet, Area Cells, double Scale, (int From, int To)? TitleRows = null, (int From, int To)? TitleColumns = null);
 
 public static class Pagination
 {
@@ -66,28 +71,50 @@ public static class Pagination
             if (setup.FitHeight > 0) scale = Math.Min(scale, setup.FitHeight * roomHeight / height);
         }
         // Fit-to printing ignores the manual breaks, as spreadsheet programs do.
-        var columns = Strips(area.C1, area.C2, c => ColumnWidth(sheet, c) * scale, roomWidth, setup.FitToPage ? [] : setup.ColumnBreaks);
-        var rows = Strips(area.R1, area.R2, r => RowHeight(sheet, r) * scale, roomHeight, setup.FitToPage ? [] : setup.RowBreaks);
+        var (titleRows, titleColumns) = (Titles(setup.TitleRows, true), Titles(setup.TitleColumns, false));
+        var columns = Strips(area.C1, area.C2, c => ColumnWidth(sheet, c) * scale, roomWidth, setup.FitToPage ? [] : setup.ColumnBreaks, titleColumns);
+        var rows = Strips(area.R1, area.R2, r => RowHeight(sheet, r) * scale, roomHeight, setup.FitToPage ? [] : setup.RowBreaks, titleRows);
+        PrintPage Page(int r1, int r2, int c1, int c2) =>
+            new(sheet, new Area(r1, c1, r2, c2), scale, Repeated(titleRows, r1), Repeated(titleColumns, c1));
         if (setup.OverThenDown)
             foreach (var (r1, r2) in rows)
-                foreach (var (c1, c2) in columns) pages.Add(new PrintPage(sheet, new Area(r1, c1, r2, c2), scale));
+                foreach (var (c1, c2) in columns) pages.Add(Page(r1, r2, c1, c2));
         else
             foreach (var (c1, c2) in columns)
-                foreach (var (r1, r2) in rows) pages.Add(new PrintPage(sheet, new Area(r1, c1, r2, c2), scale));
+                foreach (var (r1, r2) in rows) pages.Add(Page(r1, r2, c1, c2));
     }
 
-    /// <summary>Splits from..to into runs that fit <paramref name="room"/>, also ending a run before each break.</summary>
-    private static List<(int From, int To)> Strips(int from, int to, Func<int, double> size, double room, List<int> breaks)
+    /// <summary>The rows of "$1:$2" or the columns of "$A:$B" (the page setup's title text), or null for none.</summary>
+    private static (int From, int To)? Titles(string? text, bool rows)
     {
+        if (text is null) return null;
+        var a = Areas(text)[0];
+        return rows ? (a.R1, a.R2) : (a.C1, a.C2);
+    }
+
+    /// <summary>The rows or columns of a span, none for null.</summary>
+    public static IEnumerable<int> Lines((int From, int To)? span) => span is (var from, var to) ? Enumerable.Range(from, to - from + 1) : [];
+
+    /// <summary>The title lines a page whose cells begin at line <paramref name="start"/> repeats: those before it.</summary>
+    private static (int From, int To)? Repeated((int From, int To)? titles, int start) =>
+        titles is (var from, var to) && start > from ? (from, Math.Min(to, start - 1)) : null;
+
+    /// <summary>
+    /// Splits from..to into runs that fit <paramref name="room"/> beside the title lines each repeats,
+    /// also ending a run before each break.
+    /// </summary>
+    private static List<(int From, int To)> Strips(int from, int to, Func<int, double> size, double room, List<int> breaks, (int From, int To)? titles)
+    {
+        double Taken(int start) => Lines(Repeated(titles, start)).Sum(size);
         var strips = new List<(int, int)>();
-        var (start, used) = (from, 0.0);
+        var (start, used) = (from, Taken(from));
         for (var i = from; i <= to; i++)
         {
             var length = size(i);
             if (i > start && (used + length > room + 0.001 || breaks.BinarySearch(i) >= 0))
             {
                 strips.Add((start, i - 1));
-                (start, used) = (i, 0);
+                (start, used) = (i, Taken(i));
             }
             used += length;
         }

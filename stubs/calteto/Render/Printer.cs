@@ -1,6 +1,7 @@
 // A stand-in for the native calteto engine: the plain renderer. A PDF gets one page per printed page
-// of each exported sheet, carrying the cells' text and the header and footer text; sheet and range
-// images are blank images of the layout's size (SVG carries the cells' text).
+// of each exported sheet, carrying the cells' text (after the title rows and columns it repeats) and
+// the header and footer text; sheet and range images are blank images of the layout's size (SVG
+// carries the cells' text).
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -93,15 +94,18 @@ public static class Printer
     /// </summary>
     private static PdfDocument.Page Draw(PdfDocument doc, Book book, PrintPage printPage, int index, int total, string? fit)
     {
-        var (sheet, cells, scale) = printPage;
+        var (sheet, cells, scale, titleRows, titleColumns) = printPage;
         var setup = sheet.Page;
         var (width, height) = setup.PaperPoints();
         var m = setup.Margins;
         var page = doc.AddPage(width, height);
         if (cells.R2 >= cells.R1)
         {
-            var xs = Offsets(cells.C1, cells.C2, c => Pagination.ColumnWidth(sheet, c) * scale);
-            var ys = Offsets(cells.R1, cells.R2, r => Pagination.RowHeight(sheet, r) * scale);
+            // The lines printed, ascending: the repeated titles (all before the page's cells), then the page's cells.
+            int[] rows = [.. Pagination.Lines(titleRows), .. Pagination.Lines((cells.R1, cells.R2))];
+            int[] columns = [.. Pagination.Lines(titleColumns), .. Pagination.Lines((cells.C1, cells.C2))];
+            var xs = Offsets(0, columns.Length - 1, i => Pagination.ColumnWidth(sheet, columns[i]) * scale);
+            var ys = Offsets(0, rows.Length - 1, i => Pagination.RowHeight(sheet, rows[i]) * scale);
             double roomWidth = width - (m[0] + m[1]) * 72, roomHeight = height - (m[2] + m[3]) * 72;
             var shrink = fit switch
             {
@@ -112,11 +116,12 @@ public static class Printer
             (scale, xs, ys) = (scale * shrink, [.. xs.Select(x => x * shrink)], [.. ys.Select(y => y * shrink)]);
             var left = setup.CenterHorizontally ? (width - xs[^1]) / 2 : m[0] * 72;
             var top = setup.CenterVertically ? (height - ys[^1]) / 2 : m[2] * 72;
-            foreach (var (row, col, cell) in sheet.CellsIn(cells.R1, cells.C1, cells.R2, cells.C2))
+            foreach (var (row, col, cell) in sheet.CellsIn(rows[0], columns[0], cells.R2, cells.C2))
             {
+                int y = Array.BinarySearch(rows, row), x = Array.BinarySearch(columns, col);
                 var text = Files.CellText(book, sheet, cell);
-                if (text.Length > 0)
-                    page.Text(left + xs[col - cells.C1] + 2 * scale, top + ys[row - cells.R1 + 1] - 4 * scale, FontSize * scale, text);
+                if (x >= 0 && y >= 0 && text.Length > 0)
+                    page.Text(left + xs[x] + 2 * scale, top + ys[y + 1] - 4 * scale, FontSize * scale, text);
             }
             if (setup.Gridlines)
             {
