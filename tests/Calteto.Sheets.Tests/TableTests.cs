@@ -188,23 +188,37 @@ public class TableTests
     {
         using var workbook = new Workbook();
         var sheet = Sales(workbook);
-        sheet.PivotTables.Add("P", "H1", "A1:E6").RowFields.Add("Region");
+        var pivot = sheet.PivotTables.Add("P", "H1", "A1:E6");
+        pivot.RowFields.Add("Region");
+        pivot.DataFields.Add("Sales");
         sheet.Tables.Add("Orders", "A1:E6");
+        int[] Hidden() => Enumerable.Range(1, 5).Where(r => sheet.Rows[r].Hidden).ToArray();
         var slicer = workbook.Slicers.Add("Regions", "P[Region]");
         Assert.Equal(("Region", "Sheet1", "SlicerStyleLight1"), (slicer.Caption, slicer.SheetName, slicer.Style));
-        workbook.Slicers.SetSelection("Regions", "North", "South");
+        workbook.Slicers.SetSelection("Regions", "North", "East");
         workbook.Slicers.SetStyle("Regions", "SlicerStyleDark2");
-        Assert.Equal(["North", "South"], workbook.Slicers[0].Selection);
+        Assert.Equal(["North", "East"], workbook.Slicers[0].Selection);
         Assert.Equal("SlicerStyleDark2", workbook.Slicers[0].Style);
+        pivot.Refresh();
+        Assert.Equal("Region,Sum of Sales,East,5,North,30,Grand Total,35", Cells(sheet, "H1:I4"));
+        workbook.Slicers.Add("Order regions", "Orders[Region]");
+        workbook.Slicers.SetSelection("Order regions", "South", "East");
+        Assert.Equal([1, 2], Hidden());
+        workbook.Slicers.SetSelection("Order regions");
+        Assert.Empty(Hidden());
         var board = workbook.Sheets.Add("Board");
         workbook.Slicers.Add("Products", "Product", "P", "Slicer_Product", board, new DrawingAnchor(1, 1, 8, 4));
-        Assert.Equal(("Board", 2), (workbook.Slicers[1].SheetName, workbook.Slicers.Count));
+        Assert.Equal(("Board", 3), (workbook.Slicers[2].SheetName, workbook.Slicers.Count));
 
         var timeline = workbook.Timelines.Add("Dates", "Orders", "date");
         Assert.Equal(("Date", new DateTime(2024, 1, 15), new DateTime(2025, 3, 3)), (timeline.DateField, timeline.Start, timeline.End));
         workbook.Timelines.SetRange("Dates", new DateTime(2024, 2, 1), new DateTime(2024, 12, 31));
         workbook.Timelines.Add("Board dates", "P", "Date", board, new DrawingAnchor(10, 1, 14, 6));
         Assert.Equal(new DateTime(2024, 2, 1), workbook.Timelines[0].Start);
+        Assert.Equal([1, 4, 5], Hidden());
+        workbook.Timelines.SetRange("Board dates", new DateTime(2024, 2, 10), new DateTime(2025, 3, 3));
+        pivot.Refresh();
+        Assert.Equal("Region,Sum of Sales,East,5,North,20,Grand Total,25", Cells(sheet, "H1:I4"));
         Assert.Equal("Board", workbook.Timelines[1].SheetName);
 
         Assert.Throws<CaltetoException>(() => workbook.Slicers.Add("Bad", "P[Nope]"));

@@ -107,7 +107,7 @@ public static unsafe class FilterExports
     }
 
     /// <summary>Which data rows a column's criteria keep.</summary>
-    static Func<int, bool> Keeps(Book book, Sheet sheet, Area range, int column, JsonObject criteria)
+    internal static Func<int, bool> Keeps(Book book, Sheet sheet, Area range, int column, JsonObject criteria)
     {
         Value ValueAt(int row) => sheet.ValueAt(row, column);
         string TextAt(int row) => RangeExports.Text(book, sheet, row, column);
@@ -152,7 +152,7 @@ public static unsafe class FilterExports
     }
 
     /// <summary>Shows the rows of a list a predicate keeps and hides the others; answers how many it hid.</summary>
-    static int Show(Sheet sheet, int first, int last, Func<int, bool> keep)
+    internal static int Show(Sheet sheet, int first, int last, Func<int, bool> keep)
     {
         int hidden = 0;
         for (int r = first; r <= last; r++)

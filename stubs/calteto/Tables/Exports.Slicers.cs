@@ -1,6 +1,7 @@
 // A stand-in for the native calteto engine: slicers and timelines, workbook-level objects over a pivot field or a
-// table column (slicers) and a date field of a pivot or table (timelines). They keep their selection or date range;
-// they do not filter their source.
+// table column (slicers) and a date field of a pivot or table (timelines). A pivot leaves out, on its next refresh,
+// the records its slicers' selections and its timelines' ranges leave out (a slicer as the field's visible items);
+// a table hides at once the data rows they leave out, as an AutoFilter does.
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
 
@@ -32,6 +33,9 @@ public sealed class Timeline
     public int[]? Anchor { get; set; }
     public double Start { get; set; }
     public double End { get; set; }
+
+    /// <summary>Whether a value is a date from the start of the range to the end of its last day.</summary>
+    public bool Covers(Value v) => v.Kind == Kind.Number && v.Num >= Start && v.Num < End + 1;
 }
 
 public sealed partial class Book
@@ -45,10 +49,7 @@ public static unsafe class SlicerExports
     /// <summary>The sheet, source text (pivot source or table name) and canonical field of "Owner[Field]", or of a field of a named pivot; status 3 when nothing matches.</summary>
     static (Sheet Sheet, string Source, string? Field) Resolve(Book book, string? source, string? pivotTable)
     {
-        string? owner = source, field = null;
-        var open = source?.IndexOf('[') ?? -1;
-        if (open > 0 && source!.EndsWith(']')) (owner, field) = (source[..open], source[(open + 1)..^1]);
-        else if (pivotTable is not null) (owner, field) = (pivotTable, source);
+        var (owner, field) = Parts(source, pivotTable);
         foreach (var sheet in book.Sheets)
             if (sheet.Pivots.Find(p => p.Name == owner) is { } pivot && (field is null || pivot.Field(field) is not null))
                 return (sheet, pivot.SourceRef, pivot.Field(field));
@@ -56,6 +57,43 @@ public static unsafe class SlicerExports
             && found.Table.Columns.Find(c => c.Name.Equals(field, StringComparison.OrdinalIgnoreCase)) is var column && (field is null || column is not null))
             return (found.Sheet, found.Table.Name, column?.Name);
         throw Fail.Api($"'{source}' names no pivot field or table column");
+    }
+
+    /// <summary>The owner (pivot or table name) and field of "Owner[Field]", of a field of a named pivot, or of a bare name.</summary>
+    static (string? Owner, string? Field) Parts(string? source, string? pivotTable)
+    {
+        var open = source?.IndexOf('[') ?? -1;
+        if (open > 0 && source!.EndsWith(']')) return (source[..open], source[(open + 1)..^1]);
+        return pivotTable is not null ? (pivotTable, source) : (source, null);
+    }
+
+    static bool Over(string? owner, string name) => string.Equals(owner, name, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>The selections of the slicers over a pivot's fields as (field, visible items), the shape of the pivot's item filters.</summary>
+    public static IEnumerable<KeyValuePair<string, JsonNode?>> Selections(Book book, Pivot pivot) =>
+        from s in book.Slicers
+        let parts = Parts(s.Source, s.PivotTable)
+        where s.Selected.Count > 0 && parts.Field is not null && Over(parts.Owner, pivot.Name)
+        select KeyValuePair.Create(parts.Field!, (JsonNode?)new JsonArray(s.Selected.Select(i => (JsonNode)i).ToArray()));
+
+    /// <summary>The timelines over a pivot or table.</summary>
+    public static IEnumerable<Timeline> TimelinesOver(Book book, string name) => book.Timelines.Where(t => Over(Parts(t.Source, null).Owner, name));
+
+    /// <summary>Shows the data rows of a table that its slicers' selections (an AutoFilter's values criterion) and its timelines'
+    /// ranges keep and hides the others; a name of no table changes nothing.</summary>
+    static void FilterTable(Book book, string? name)
+    {
+        if (name is null || ListObject.Find(book, name) is not (var sheet, var table)) return;
+        var (first, last) = table.DataRows;
+        int Column(string? field) => table.Columns.FindIndex(c => c.Name.Equals(field, StringComparison.OrdinalIgnoreCase)) is var i and >= 0 ? table.C1 + i : -1;
+        var keeps = new List<Func<int, bool>>();
+        foreach (var slicer in book.Slicers)
+            if (slicer.Selected.Count > 0 && Parts(slicer.Source, slicer.PivotTable) is var (owner, field) && Over(owner, table.Name) && Column(field) is var c and >= 0)
+                keeps.Add(FilterExports.Keeps(book, sheet, new Area(first - 1, table.C1, last, table.C2), c,
+                    new JsonObject { ["values"] = new JsonArray(slicer.Selected.Select(i => (JsonNode)i).ToArray()) }));
+        foreach (var timeline in TimelinesOver(book, table.Name))
+            if (Column(timeline.DateField) is var c and >= 0) keeps.Add(r => timeline.Covers(sheet.ValueAt(r, c)));
+        FilterExports.Show(sheet, first, last, r => keeps.All(k => k(r)));
     }
 
     static void CheckName(string? name, IEnumerable<string> taken)
@@ -127,7 +165,11 @@ public static unsafe class SlicerExports
     public static int SetSlicerSelection(long handle, byte* name, nuint nameLen, byte* values, nuint valuesLen, byte* result) => Abi.Run(handle, book =>
     {
         var slicer = Find(book, name, nameLen);
-        if (slicer is not null) slicer.Selected = Abi.InStrings(values, valuesLen).Select(v => v ?? "").ToList();
+        if (slicer is not null)
+        {
+            slicer.Selected = Abi.InStrings(values, valuesLen).Select(v => v ?? "").ToList();
+            FilterTable(book, Parts(slicer.Source, slicer.PivotTable).Owner);
+        }
         Abi.OutFlag(result, slicer is not null);
     });
 
@@ -203,7 +245,11 @@ public static unsafe class SlicerExports
     {
         var timeline = FindTimeline(book, name, nameLen);
         var ok = timeline is not null && startSerial <= endSerial;
-        if (ok) (timeline!.Start, timeline.End) = (startSerial, endSerial);
+        if (ok)
+        {
+            (timeline!.Start, timeline.End) = (startSerial, endSerial);
+            FilterTable(book, Parts(timeline.Source, null).Owner);
+        }
         Abi.OutFlag(result, ok);
     });
 }

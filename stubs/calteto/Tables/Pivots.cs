@@ -180,12 +180,14 @@ sealed class PivotComputation
                 var f = Index((string)page["name"]!);
                 records = records.Where(r => r.Items[f].Label == selected);
             }
-        foreach (var (field, visible) in pivot.Model["itemFilters"]!.AsObject())
+        foreach (var (field, visible) in pivot.Model["itemFilters"]!.AsObject().Concat(SlicerExports.Selections(book, pivot)))
             if (Index(field) is var f and >= 0)
             {
                 var set = visible!.AsArray().Select(v => (string)v!).ToHashSet();
                 records = records.Where(r => set.Contains(r.Items[f].Label));
             }
+        foreach (var timeline in SlicerExports.TimelinesOver(book, pivot.Name))
+            if (Index(timeline.DateField) is var f and >= 0) records = records.Where(r => timeline.Covers(r.Values[f]));
         _records = records.ToList();
         foreach (var axis in new[] { _rows, _cols })
             for (var level = 0; level < axis.Count; level++) _records = FilterLevel(_records, axis, level);
