@@ -43,6 +43,26 @@ public class ChartTests
         Assert.Throws<ArgumentOutOfRangeException>(() => sheet.Charts.RemoveAt(2));
         sheet.Charts.Clear();
         Assert.Empty(sheet.Charts);
+
+        sheet["A30:D38"].SetValues(new object?[,]
+        {
+            { "Region", "Product", "Date", "Sales" }, { "North", "A", 45300, 10 }, { "South", "A", 45301, 20 },
+            { "East", "B", 45302, 30 }, { "North", "B", 45303, 40 }, { "West", "A", 45304, 5 },
+            { "South", "B", 45305, 15 }, { "East", "A", 45306, 25 }, { "North", "A", 45307, 35 },
+        });
+        var pivot = sheet.PivotTables.Add("P", "F30", "A30:D38");
+        pivot.RowFields.Add("Region");
+        pivot.DataFields.Add("Sales");
+        pivot.Refresh();
+        var byRegion = sheet.Charts.AddPivotChart(0, ChartType.Column, "I30:O40");
+        var plotted = Assert.Single(byRegion.Series);
+        Assert.Equal(("Sheet1!F31:F34", "Sheet1!G31:G34"), (plotted.Categories, plotted.Values));
+        Assert.Equal(new CellValue[,] { { "East", 55 }, { "North", 85 }, { "South", 35 }, { "West", 5 } }, sheet["F31:G34"].GetValues());
+        sheet["A35"].Value = "North";
+        pivot.Refresh();
+        Assert.Equal(("Sheet1!F31:F33", "Sheet1!G31:G33"), (plotted.Categories, plotted.Values));
+        Assert.Equal(new CellValue[,] { { 55 }, { 90 }, { 35 } }, sheet["G31:G33"].GetValues());
+        Assert.Equal(3, byRegion.RenderSvg(300, 150).Split("fill=\"#4472c4\"").Length - 1);
     }
 
     [Fact]

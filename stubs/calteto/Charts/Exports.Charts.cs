@@ -47,9 +47,11 @@ public static unsafe class ChartExports
         s.Charts.Add(new JsonObject
         {
             ["type"] = Abi.InStr(type, typeLen) ?? "column", ["series"] = new JsonArray(), ["pivotSource"] = pivot.SourceRef,
+            ["pivotName"] = pivot.Name,
             ["fromRow"] = fromRow, ["fromCol"] = fromCol, ["fromRowOff"] = 0, ["fromColOff"] = 0,
             ["toRow"] = toRow, ["toCol"] = toCol, ["toRowOff"] = 0, ["toColOff"] = 0,
         });
+        ChartDocs.FollowPivot(s, pivot);
         *result = s.Charts.Count - 1;
     });
 

@@ -1,5 +1,6 @@
 // A stand-in for the native calteto engine: the charts, chart-sheet charts and sparkline groups of the
-// model (native/part1.md §L, part2.md §J and §U). Documents are stored as the library hands them in.
+// model (native/part1.md §L, part2.md §J and §U). Documents are stored as the library hands them in; a pivot
+// chart's series are pointed at its pivot's output (key "pivotName" names the pivot) at each refresh.
 using System.Text.Json.Nodes;
 
 namespace Calteto.Engine;
@@ -39,6 +40,30 @@ public static class ChartDocs
             }
             else if (value is null) chart.Remove(key);
             else chart[key] = value.DeepClone();
+        }
+    }
+
+    /// <summary>
+    /// Points the series of the sheet's charts on <paramref name="pivot"/> at its refreshed output: one series per value
+    /// column (without the grand totals) over the item rows, categories the row labels, no name (the header cell above
+    /// names it). Series keys other than values and categories are kept; surplus series are dropped.
+    /// </summary>
+    public static void FollowPivot(Sheet sheet, Pivot pivot)
+    {
+        if (pivot.Output is not { } a) return;
+        string Range(int r1, int c1, int r2, int c2) =>
+            Formulas.Reference.SheetPrefix(sheet.Name) + Formulas.A1.Range(a.Row + r1, a.Col + c1, a.Row + r2, a.Col + c2);
+        int first = a.Top, last = a.Top + a.ItemRows - 1, count = a.ItemRows > 0 ? a.ValueColumns : 0;
+        foreach (var chart in sheet.Charts.Where(c => (string?)c["pivotName"] == pivot.Name))
+        {
+            if (chart["series"] is not JsonArray series) chart["series"] = series = [];
+            while (series.Count > count) series.RemoveAt(count);
+            for (var j = 0; j < count; j++)
+            {
+                if (j == series.Count) series.Add((JsonNode)new JsonObject());
+                series[j]!["values"] = Range(first, a.LabelColumns + j, last, a.LabelColumns + j);
+                series[j]!["categories"] = Range(first, 0, last, a.LabelColumns - 1);
+            }
         }
     }
 

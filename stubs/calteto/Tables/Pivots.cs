@@ -4,6 +4,7 @@
 //
 // Helpers for other areas (e.g. pivot charts):
 //   pivot.SourceRef              the source reference text ("A1:C9", "Sheet!A1:C9" or a table name)
+//   pivot.Output                 where the last refresh wrote it, and where its item rows and value columns sit
 using System.Globalization;
 using System.Text.Json.Nodes;
 using Calteto.Engine.Formulas;
@@ -11,13 +12,20 @@ using FValue = Calteto.Engine.Formulas.Value;
 
 namespace Calteto.Engine;
 
-/// <summary>Where the last refresh wrote a pivot: the block's corner and size.</summary>
+/// <summary>
+/// Where the last refresh wrote a pivot: the block's corner and size; the item rows start Top rows down (below the
+/// page and header rows) after LabelColumns label cells; ItemRows and ValueColumns leave out the grand totals.
+/// </summary>
 public sealed class PivotArea
 {
     public int Row { get; set; }
     public int Col { get; set; }
     public int Rows { get; set; }
     public int Cols { get; set; }
+    public int Top { get; set; }
+    public int LabelColumns { get; set; }
+    public int ItemRows { get; set; }
+    public int ValueColumns { get; set; }
 }
 
 public sealed class Pivot
@@ -116,7 +124,8 @@ public sealed class Pivot
     }
 
     /// <summary>
-    /// Computes the pivot from its source and writes it at its location (the previous block is cleared first).
+    /// Computes the pivot from its source and writes it at its location (the previous block is cleared first);
+    /// the sheet's pivot charts on it follow the new block.
     /// Returns the number of item rows, or -1 when the source does not resolve.
     /// </summary>
     public int Refresh(Book book, Sheet sheet)
@@ -133,6 +142,7 @@ public sealed class Pivot
             for (var c = 0; c < area.Cols; c++)
                 if (grid[r][c].Kind != Kind.Blank) sheet.SetValue(area.Row + r, area.Col + c, grid[r][c]);
         Output = area;
+        ChartDocs.FollowPivot(sheet, this);
         Model["refreshedBy"] = "Calteto";
         book.CellsChanged(sheet);
         return computed.ItemRows;
@@ -483,7 +493,11 @@ sealed class PivotComputation
             for (var j = 0; line.Values && j < valueColumns.Count; j++)
                 row[labelColumns + j] = Show([.. line.Key], [.. valueColumns[j].Line.Key], valueColumns[j].Df);
         }
-        return (grid, new PivotArea { Rows = grid.Count, Cols = width });
+        return (grid, new PivotArea
+        {
+            Rows = grid.Count, Cols = width, Top = pageRows + headerRows, LabelColumns = labelColumns, ItemRows = ItemRows,
+            ValueColumns = valueColumns.Count(v => c == 0 || v.Line.Key.Count > 0),
+        });
     }
 
     /// <summary>The value of a row and column key through the data field's show-values-as mode (percent of total, row, column).</summary>
