@@ -156,6 +156,22 @@ public class TableTests
         region.VisibleItems = null;
         Assert.Null(region.VisibleItems);
 
+        var sales = pivot.DataFields[0];
+        string Shown(PivotShowDataAsType type, string? item = null)
+        {
+            sales.ShowDataAs = new PivotShowDataAs(type, "Region", item);
+            return Rows();
+        }
+        pivot.ColumnFields.Add("Product");
+        Shown(PivotShowDataAsType.RunningTotal);
+        Assert.Equal("East,5,,5,North,15,20,35,South,45,60,105,Grand Total,,,", Cells(sheet, "H3:K6"));
+        pivot.ColumnFields.RemoveAt(0);
+        Assert.Equal("East,,North,25,South,40,Grand Total,", Shown(PivotShowDataAsType.DifferenceFrom, "(previous)"));
+        Assert.Equal("East,3,North,2,South,1,Grand Total,", Shown(PivotShowDataAsType.RankDescending));
+        Shown(PivotShowDataAsType.PercentOf, "West");
+        Assert.Equal(CellValue.OfError(CellError.NotAvailable), sheet["I3"].Value);
+        sales.ShowDataAs = null;
+
         pivot.CalculatedFields.Add("Twice", "=Sales*2");
         pivot.DataFields.Add("Twice");
         region.CalculatedItems.Add("NorthSouth", "=North+South");

@@ -171,6 +171,7 @@ sealed class PivotComputation
     readonly List<string> _fields;
     readonly List<JsonObject> _rows, _cols, _pages, _data;
     readonly List<Record> _records;
+    readonly List<Line> _rowLines = [], _colLines = [];
     int _depth;
 
     public int ItemRows { get; private set; }
@@ -445,8 +446,7 @@ sealed class PivotComputation
         var caption = Value.Of((string?)m["grandTotalCaption"] ?? "Grand Total");
         int r = _rows.Count, c = _cols.Count, d = _data.Count;
         var labelColumns = r == 0 ? 0 : layout == "compact" ? 1 : r;
-        var rowLines = new List<Line>();
-        var colLines = new List<Line>();
+        var (rowLines, colLines) = (_rowLines, _colLines);
         if (r > 0)
         {
             Lines(rowLines, _rows, 0, [], _records, layout == "compact", layout == "tabular", labelColumns);
@@ -500,19 +500,59 @@ sealed class PivotComputation
         });
     }
 
-    /// <summary>The value of a row and column key through the data field's show-values-as mode (percent of total, row, column).</summary>
-    Value Show(List<(int, string)> row, List<(int, string)> column, int df)
+    /// <summary>
+    /// The value of a row and column key through the data field's show-values-as mode. The modes on a base field work
+    /// along its items in the order shown, the other fields fixed: difference from, percent of and percent difference
+    /// from its base item ("(previous)" and "(next)" name the neighbours, the first and last item being their own),
+    /// running totals, ranks, and percent of the parent (the base field's item holding the cell). Cells summed across
+    /// the base field are blank (100% for percent of parent); a base field off the row and column areas, or a base
+    /// item not in the pivot, gives #N/A.
+    /// </summary>
+    Value Show(List<(int Field, string Label)> row, List<(int Field, string Label)> column, int df)
     {
         var value = Cell([.. row, .. column], df);
-        List<(int, string)>? whole = (string?)_data[df]["showDataAs"] switch
+        var (mode, name) = ((string?)_data[df]["showDataAs"], (string?)_data[df]["baseItem"]);
+        if (value.Kind != Kind.Number || mode is null or "normal") return value;
+        var v = value.Num;
+        double Whole(List<(int, string)> r, List<(int, string)> c) => Number(Cell([.. r, .. c], df));
+        Value Ratio(double x, double total) => total == 0 || double.IsNaN(total) ? Value.Error(2) : Value.Of(x / total);
+        List<(int, string)> Parent(List<(int, string)> key) => key.Count > 0 ? key[..^1] : key;
+        switch (mode)
         {
-            "percentOfTotal" => [],
-            "percentOfRow" => row,
-            "percentOfCol" => column,
-            _ => null,
+            case "percentOfTotal": return Ratio(v, Whole([], []));
+            case "percentOfRow": return Ratio(v, Whole(row, []));
+            case "percentOfCol": return Ratio(v, Whole([], column));
+            case "percentOfParentRow": return Ratio(v, Whole(Parent(row), column));
+            case "percentOfParentCol": return Ratio(v, Whole(row, Parent(column)));
+            case "index": return Ratio(v * Whole([], []), Whole(row, []) * Whole([], column));
+        }
+        var f = Index((string?)_data[df]["baseField"]);
+        int Level(List<JsonObject> axis) => axis.FindIndex(e => Index((string)e["name"]!) == f);
+        var onRows = Level(_rows) >= 0;
+        var (axisKey, lines, level) = onRows ? (row, _rowLines, Level(_rows)) : (column, _colLines, Level(_cols));
+        var byItem = mode is "difference" or "percentDiff" or "percent";
+        if (level < 0 || byItem && name is not ("(previous)" or "(next)") && !lines.Any(l => l.Key.Count > level && l.Key[level].Label == name))
+            return Value.Error(7);
+        if (axisKey.Count <= level) return mode == "percentOfParent" ? Ratio(v, v) : Value.Blank;
+        double On(List<(int, string)> key) => onRows ? Whole(key, column) : Whole(row, key);
+        var items = lines.Where(l => l.Key.Count > level && l.Key.Take(level).SequenceEqual(axisKey.Take(level)))
+            .Select(l => l.Key[level].Label).Distinct().Select(i => (Label: i, Value: On([.. axisKey[..level], (f, i), .. axisKey[(level + 1)..]]))).ToList();
+        var at = items.FindIndex(i => i.Label == axisKey[level].Label);
+        double Running(int last) => items.Take(last + 1).Where(i => !double.IsNaN(i.Value)).Sum(i => i.Value);
+        var b = name == "(previous)" ? items[Math.Max(at - 1, 0)] : name == "(next)" ? items[Math.Min(at + 1, items.Count - 1)]
+            : items.FirstOrDefault(i => i.Label == name, (Label: name!, Value: double.NaN));
+        return mode switch
+        {
+            "percentOfParent" => Ratio(v, On(axisKey[..(level + 1)])),
+            "difference" or "percentDiff" when b.Label == items[at].Label => Value.Blank,
+            "difference" => Value.Of(v - (double.IsNaN(b.Value) ? 0 : b.Value)),
+            "percentDiff" => Ratio(v - b.Value, b.Value),
+            "percent" => Ratio(v, b.Value),
+            "runTotal" => Value.Of(Running(at)),
+            "runTotalPercent" => Ratio(Running(at), Running(items.Count - 1)),
+            "rankAscending" => Value.Of(1 + items.Count(i => i.Value < v)),
+            "rankDescending" => Value.Of(1 + items.Count(i => i.Value > v)),
+            _ => value,
         };
-        if (whole is null || value.Kind != Kind.Number) return value;
-        var total = Number(Cell(whole, df));
-        return total == 0 || double.IsNaN(total) ? Value.Error(2) : Value.Of(value.Num / total);
     }
 }
