@@ -344,10 +344,10 @@ public static class Ooxml
     /// <summary>
     /// Writes every part but the worksheets: content types, relationships, workbook (sheets
     /// sheet1..n.xml in order, with their visibility), styles (xf 0 the default, xf i the i-th of
-    /// <paramref name="styles"/>).
+    /// <paramref name="styles"/>), and in a macro-enabled format the VBA project's bytes as xl/vbaProject.bin.
     /// </summary>
     public static void WritePackage(ZipArchive zip, string format, IReadOnlyList<(string Name, int Visibility)> sheets,
-        int activeTab, bool date1904, IReadOnlyList<(string? NumberFormat, bool Bold, bool Italic)> styles)
+        int activeTab, bool date1904, IReadOnlyList<(string? NumberFormat, bool Bold, bool Italic)> styles, byte[]? vbaProject = null)
     {
         var main = format switch
         {
@@ -363,6 +363,12 @@ public static class Ooxml
             + "<Override PartName=\"/xl/styles.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.styles+xml\"/>");
         var rels = new StringBuilder($"<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
             + $"<Relationship Id=\"rIdStyles\" Type=\"{Rel}/styles\" Target=\"styles.xml\"/>");
+        if (vbaProject is not null && format is "xlsm" or "xltm")
+        {
+            types.Append("<Override PartName=\"/xl/vbaProject.bin\" ContentType=\"application/vnd.ms-office.vbaProject\"/>");
+            rels.Append("<Relationship Id=\"rIdVba\" Type=\"http://schemas.microsoft.com/office/2006/relationships/vbaProject\" Target=\"vbaProject.bin\"/>");
+            Add(zip, "xl/vbaProject.bin", vbaProject);
+        }
         var book = new StringBuilder($"<workbook xmlns=\"{Main}\" xmlns:r=\"{Rel}\">")
             .Append(date1904 ? "<workbookPr date1904=\"1\"/>" : "<workbookPr/>")
             .Append($"<bookViews><workbookView activeTab=\"{activeTab}\"/></bookViews><sheets>");
@@ -409,7 +415,7 @@ public static class Ooxml
         {
             var worksheets = book.Sheets.Where(s => s.Type == "worksheet").ToList();
             var active = Math.Max(0, worksheets.IndexOf(book.Sheets[book.ActiveSheet]));
-            WritePackage(zip, format, worksheets.Select(s => (s.Name, s.Visibility)).ToList(), active, book.Date1904, []);
+            WritePackage(zip, format, worksheets.Select(s => (s.Name, s.Visibility)).ToList(), active, book.Date1904, [], book.VbaProject);
             for (var i = 0; i < worksheets.Count; i++)
             {
                 var x = new StringBuilder(SheetStart);
@@ -446,7 +452,7 @@ public static class Ooxml
 
     internal static IEnumerable<XElement> All(XElement e, string name) => e.Descendants().Where(d => d.Name.LocalName == name);
 
-    private static string Resolve(string dir, string target)
+    internal static string Resolve(string dir, string target)
         => target.StartsWith('/') ? target[1..] : Path.GetFullPath(Path.Combine("/" + dir, target))[1..];
 
     /// <summary>Reads a package without the model part: sheets, their cell values and formulas, external content.</summary>

@@ -1,9 +1,12 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Calteto.Sheets.Content;
+using Calteto.Sheets.Drawing;
 using Calteto.Sheets.IO;
 using Calteto.Sheets.Style;
+using OpenMcdf;
 
 namespace Calteto.Sheets.Tests;
 
@@ -173,14 +176,15 @@ public class NotesTests
     }
 
     [Fact]
-    public void ExternalLinksConnectionsAndXmlMapsReadAndRepointed()
+    public void ExternalContentReadRepointedAndKept()
     {
         const string R = "xmlns:r=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships\"";
         var parts = new Dictionary<string, string>
         {
             ["_rels/.rels"] = "<Relationships><Relationship Id=\"w\" Type=\"/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>",
             ["xl/_rels/workbook.xml.rels"] = "<Relationships><Relationship Id=\"s\" Type=\"/worksheet\" Target=\"sheet.xml\"/><Relationship Id=\"e\" Type=\"/externalLink\" Target=\"link.xml\"/>"
-                + "<Relationship Id=\"c\" Type=\"/connections\" Target=\"connections.xml\"/><Relationship Id=\"m\" Type=\"/xmlMaps\" Target=\"maps.xml\"/></Relationships>",
+                + "<Relationship Id=\"c\" Type=\"/connections\" Target=\"connections.xml\"/><Relationship Id=\"m\" Type=\"/xmlMaps\" Target=\"maps.xml\"/>"
+                + "<Relationship Id=\"v\" Type=\"/vbaProject\" Target=\"vbaProject.bin\"/></Relationships>",
             ["xl/workbook.xml"] = $"<workbook {R}><sheets><sheet name=\"Data\" r:id=\"s\"/></sheets><externalReferences><externalReference r:id=\"e\"/></externalReferences></workbook>",
             ["xl/sheet.xml"] = "<worksheet/>",
             ["xl/link.xml"] = $"<externalLink {R}><externalBook r:id=\"p\"/></externalLink>",
@@ -188,26 +192,73 @@ public class NotesTests
             ["xl/connections.xml"] = "<connections><connection name=\"Sales\"><dbPr connection=\"DSN=sales\" command=\"SELECT 1\"/></connection></connections>",
             ["xl/maps.xml"] = "<MapInfo><Schema ID=\"S1\"/><Map ID=\"1\" Name=\"Orders_Map\" RootElement=\"Orders\" SchemaID=\"S1\"/></MapInfo>",
             ["xl/tables/table1.xml"] = "<table name=\"Orders\"><tableColumn name=\"Id\"><xmlColumnPr mapId=\"1\" xpath=\"/Orders/Id\" xmlDataType=\"integer\"/></tableColumn></table>",
+            // A SmartArt diagram: a graphic frame anchored B3:F12 naming its data, layout, quick style and colour parts.
+            ["xl/_rels/sheet.xml.rels"] = "<Relationships><Relationship Id=\"d\" Type=\"/drawing\" Target=\"drawing.xml\"/></Relationships>",
+            ["xl/drawing.xml"] = $"<wsDr><twoCellAnchor><from><col>1</col><row>2</row></from><to><col>6</col><row>12</row></to><graphicFrame><relIds {R} r:dm=\"1\" r:lo=\"2\" r:qs=\"3\" r:cs=\"4\"/></graphicFrame></twoCellAnchor></wsDr>",
+            ["xl/_rels/drawing.xml.rels"] = "<Relationships><Relationship Id=\"1\" Type=\"/diagramData\" Target=\"data.xml\"/><Relationship Id=\"2\" Type=\"/diagramLayout\" Target=\"layout.xml\"/>"
+                + "<Relationship Id=\"3\" Type=\"/diagramQuickStyle\" Target=\"style.xml\"/><Relationship Id=\"4\" Type=\"/diagramColors\" Target=\"colors.xml\"/></Relationships>",
+            ["xl/layout.xml"] = "<layoutDef uniqueId=\"urn:microsoft.com/office/officeart/2005/8/layout/process1\"><catLst><cat type=\"process\"/></catLst></layoutDef>",
+            ["xl/style.xml"] = "<styleDef uniqueId=\"simple1\"/>",
+            ["xl/colors.xml"] = "<colorsDef uniqueId=\"accent1_2\"/>",
+            ["xl/data.xml"] = "<dataModel><ptLst><pt type=\"doc\"/><pt><t><p><r><t>Plan</t></r></p></t></pt><pt type=\"parTrans\"/><pt><t><p><r><t>Build</t></r></p></t></pt></ptLst></dataModel>",
         };
+        var art = new SmartArt(SmartArtLayoutFamily.Process, "urn:microsoft.com/office/officeart/2005/8/layout/process1", "simple1", "accent1_2", new DrawingAnchor(2, 1, 12, 6), ["Plan", "Build"]);
+        // The VBA project: the PROJECT stream names the document module; the VBA/dir stream holds each module's
+        // name, stream, text offset 4 and type (0x21 standard, 0x22 class or document), and its stream 4 bytes and
+        // then the source, each compressed as one chunk of literal tokens (a flag byte 0 before every 8).
+        static byte[] Compressed(byte[] bytes)
+        {
+            var data = bytes.Chunk(8).SelectMany(b => b.Prepend((byte)0)).ToArray();
+            return [1, (byte)(data.Length - 1), (byte)(0xB0 | (data.Length - 1) >> 8), .. data];
+        }
+        static byte[] Record(int id, string data) => [(byte)id, 0, .. BitConverter.GetBytes(data.Length), .. Encoding.ASCII.GetBytes(data)];
+        static void Put(Storage storage, string name, ReadOnlySpan<byte> data)
+        {
+            using var stream = storage.CreateStream(name);
+            stream.Write(data);
+        }
+        VbaModule[] modules = [new("Module1", "standard", "Sub Hello()\r\nEnd Sub\r\n"), new("Class1", "class", "Public Total As Long\r\n"), new("Sheet1", "document", "Private Sub Worksheet_Activate()\r\nEnd Sub\r\n")];
+        var project = new MemoryStream();
+        using (var root = RootStorage.Create(project))
+        {
+            Put(root, "PROJECT", "Document=Sheet1/&H00000000\r\n"u8);
+            var vba = root.CreateStorage("VBA");
+            Put(vba, "dir", Compressed(modules.SelectMany(m => (byte[])[.. Record(0x19, m.Name), .. Record(0x1A, m.Name), .. Record(0x31, "\u0004\0\0\0"),
+                .. Record(m.Kind == "standard" ? 0x21 : 0x22, ""), .. Record(0x2B, "")]).ToArray()));
+            foreach (var m in modules) Put(vba, m.Name, [0, 0, 0, 0, .. Compressed(Encoding.ASCII.GetBytes(m.Source))]);
+        }
         var package = new MemoryStream();
         using (var zip = new ZipArchive(package, ZipArchiveMode.Create, true))
+        {
             foreach (var (name, xml) in parts)
                 using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(xml);
+            using var bin = zip.CreateEntry("xl/vbaProject.bin").Open();
+            bin.Write(project.ToArray());
+        }
         using var book = Workbook.Open(package.ToArray(), WorkbookFormat.Xlsx);
         Assert.Equal(new ExternalLink(0, "prices.xlsx"), Assert.Single(book.ExternalLinks));
         Assert.Equal(new DataConnection("Sales", "DSN=sales", "SELECT 1"), Assert.Single(book.Connections));
         var map = Assert.Single(book.XmlMaps);
         Assert.Equal(("Orders_Map", "Orders", new XmlMapBinding("Id", "/Orders/Id", "integer", "Orders", "")), (map.Name, map.RootElement, Assert.Single(map.Bindings)));
-        Assert.Empty(book.VbaModules);
+        Assert.Equal(modules, book.VbaModules);
+        Assert.Equal(art, Assert.Single(book.Sheets[0].SmartArts));
         Assert.True(book.SetExternalLinkSource(0, "prices-2024.xlsx") && book.SetConnectionCommand("Sales", "SELECT 2") && book.SetConnectionString("Sales", "DSN=new"));
         Assert.False(book.SetExternalLinkSource(1, "x") || book.SetConnectionCommand("None", "x"));
-        using (var saved = Reopen(book))
+        var xlsm = book.ToByteArray(WorkbookFormat.Xlsm);
+        using (var saved = Workbook.Open(xlsm, WorkbookFormat.Xlsm))
         {
+            Assert.Equal(modules, saved.VbaModules);
+            Assert.Equal(art, Assert.Single(saved.Sheets[0].SmartArts));
             Assert.Equal(("prices-2024.xlsx", 1), (saved.ExternalLinkSource(0), saved.ExternalLinkCount));
             Assert.Equal(new DataConnection("Sales", "DSN=new", "SELECT 2"), Assert.Single(saved.Connections));
             Assert.True(saved.RemoveExternalLink(0));
             Assert.Null(saved.ExternalLinkSource(0));
         }
+        // Without the stand-in's model part the saved package still holds the project, as xl/vbaProject.bin.
+        var plain = new MemoryStream();
+        plain.Write(xlsm);
+        using (var zip = new ZipArchive(plain, ZipArchiveMode.Update, true)) zip.GetEntry("calteto/model.json")!.Delete();
+        using (var reread = Workbook.Open(plain.ToArray(), WorkbookFormat.Xlsm)) Assert.Equal(modules, reread.VbaModules);
         using var blank = new Workbook();
         Assert.True(blank.ExternalLinkCount == 0 && blank.ExternalLinks.Count + blank.Connections.Count + blank.XmlMaps.Count + blank.VbaModules.Count == 0);
     }

@@ -178,11 +178,11 @@ public static unsafe class ShapeExports
     public static int SetShapeAltText(long handle, int sheet, int index, byte* text, nuint textLen)
         => Edit(handle, sheet, index, x => x.AltText = Abi.InStr(text, textLen));
 
-    // ---------- SmartArt: nothing the stand-in makes or reads holds any ----------
+    // ---------- SmartArt: only read from opened packages ----------
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_smart_art_count")]
-    public static int SmartArtCount(long handle, int sheet, int* result) => Abi.Run(handle, sheet, (_, _) => *result = 0);
+    public static int SmartArtCount(long handle, int sheet, int* result) => Abi.Run(handle, sheet, (_, s) => *result = s.SmartArts.Count);
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_smart_arts_json")]
-    public static int SmartArtsJson(long handle, int sheet, CaltetoBuf* result) => Abi.Run(handle, sheet, (_, _) => Abi.OutStr(result, "[]"));
+    public static int SmartArtsJson(long handle, int sheet, CaltetoBuf* result) => Abi.Run(handle, sheet, (_, s) => Abi.OutBytes(result, Model.ToJson(s.SmartArts)));
 }

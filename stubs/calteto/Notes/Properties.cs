@@ -1,6 +1,5 @@
 // A stand-in for the native calteto engine: document and custom properties, and the external content of a
-// workbook (external links, data connections, XML maps) read from the plain XML parts of an opened package.
-// VBA projects and SmartArt are not read: their lists are empty.
+// workbook (external links, data connections, XML maps, the VBA project, SmartArt) read from an opened package.
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
@@ -35,7 +34,7 @@ public sealed partial class Book
     public JsonNode? XmlMaps { get; set; }
 }
 
-/// <summary>Reads external links, connections and XML maps from an OOXML package without the model part.</summary>
+/// <summary>Reads external links, connections, the VBA project, SmartArt and XML maps from an OOXML package without the model part.</summary>
 public static class ExternalContent
 {
     private const string Rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
@@ -61,6 +60,8 @@ public static class ExternalContent
                     Command = (string?)db?.Attribute("command") ?? "",
                 });
             }
+        book.VbaProject = rels.Values.Where(r => r.Type.EndsWith("/vbaProject")).Select(r => Ooxml.ReadAll(zip.GetEntry(r.Path)!)).FirstOrDefault();
+        SmartArts.Read(zip, workbook, rels, book);
         if (Part("/xmlMaps") is not { } mapInfo) return;
         // Cells and table columns bound to a map carry xmlPr / xmlColumnPr elements in the table parts.
         var bound = zip.Entries.Where(e => e.FullName.StartsWith("xl/tables/") && e.FullName.EndsWith(".xml"))
@@ -180,7 +181,7 @@ public static unsafe class PropertyExports
         => SetConnection(handle, name, nameLen, connection, connectionLen, result, (c, v) => c.ConnectionString = v);
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_vba_modules_json")]
-    public static int VbaModulesJson(long handle, CaltetoBuf* result) => Abi.Run(handle, _ => Abi.OutJson(result, new JsonArray()));
+    public static int VbaModulesJson(long handle, CaltetoBuf* result) => Abi.Run(handle, book => Abi.OutJson(result, Vba.Modules(book.VbaProject)));
 
     [UnmanagedCallersOnly(EntryPoint = "calteto_xml_maps_json")]
     public static int XmlMapsJson(long handle, CaltetoBuf* result) => Abi.Run(handle, book => Abi.OutJson(result, book.XmlMaps ?? new JsonArray()));
