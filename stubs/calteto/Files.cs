@@ -407,15 +407,29 @@ public static class Ooxml
         return x.Append("</cellXfs><cellStyles count=\"1\"><cellStyle name=\"Normal\" xfId=\"0\" builtinId=\"0\"/></cellStyles></styleSheet>").ToString();
     }
 
-    /// <summary>The workbook as a package: its worksheets' cells, plus the whole model as calteto/model.json.</summary>
+    /// <summary>
+    /// The workbook as a package: its worksheets' cells (with their number format, bold and italic) and merged
+    /// cells, plus the whole model as calteto/model.json.
+    /// </summary>
     public static byte[] Write(Book book, string format)
     {
         var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
         {
             var worksheets = book.Sheets.Where(s => s.Type == "worksheet").ToList();
-            var active = Math.Max(0, worksheets.IndexOf(book.Sheets[book.ActiveSheet]));
-            WritePackage(zip, format, worksheets.Select(s => (s.Name, s.Visibility)).ToList(), active, book.Date1904, [], book.VbaProject);
+            var styles = new List<(string? NumberFormat, bool Bold, bool Italic)>();
+            var xfs = new Dictionary<int, int> { [0] = 0 };
+            int Xf(int id)
+            {
+                if (xfs.TryGetValue(id, out var xf)) return xf;
+                var style = Engine.Styles.Parse(book, id);
+                bool Flag(string key) => style[key] is JsonValue v && v.TryGetValue(out bool on) && on;
+                var code = Engine.Styles.NumberFormat(book, id);
+                var entry = (code == "General" ? null : code, Flag("bold"), Flag("italic"));
+                if (entry == (null, false, false)) return xfs[id] = 0;
+                if (!styles.Contains(entry)) styles.Add(entry);
+                return xfs[id] = styles.IndexOf(entry) + 1;
+            }
             for (var i = 0; i < worksheets.Count; i++)
             {
                 var x = new StringBuilder(SheetStart);
@@ -429,11 +443,17 @@ public static class Ooxml
                         x.Append("<row r=\"").Append(r + 1).Append("\">");
                         row = r;
                     }
-                    WriteCell(x, r, c, cell.Value, cell.Formula, 0);
+                    WriteCell(x, r, c, cell.Value, cell.Formula, Xf(cell.Style));
                 }
                 if (row >= 0) x.Append("</row>");
-                Add(zip, $"xl/worksheets/sheet{i + 1}.xml", x.Append(SheetEnd).ToString());
+                var merges = worksheets[i].Merges;
+                if (merges.Count > 0) x.Append($"</sheetData><mergeCells count=\"{merges.Count}\">")
+                    .AppendJoin("", merges.Select(m => $"<mergeCell ref=\"{Ref.Cell(m.R1, m.C1)}:{Ref.Cell(m.R2, m.C2)}\"/>")).Append("</mergeCells></worksheet>");
+                else x.Append(SheetEnd);
+                Add(zip, $"xl/worksheets/sheet{i + 1}.xml", x.ToString());
             }
+            var active = Math.Max(0, worksheets.IndexOf(book.Sheets[book.ActiveSheet]));
+            WritePackage(zip, format, worksheets.Select(s => (s.Name, s.Visibility)).ToList(), active, book.Date1904, styles, book.VbaProject);
             Add(zip, Files.ModelPart, Model.ToJson(book));
         }
         return buffer.ToArray();
@@ -471,6 +491,8 @@ public static class Ooxml
         {
             Date1904 = All(workbook, "workbookPr").Any(p => (string?)p.Attribute("date1904") is "1" or "true"),
         };
+        var xfs = rels.Values.Where(r => r.Item1.EndsWith("/styles") && zip.GetEntry(r.Item2) is not null)
+            .Select(r => ReadStyles(Load(zip, r.Item2), book)).FirstOrDefault() ?? [];
         foreach (var entry in All(workbook, "sheet"))
         {
             var (type, target) = rels[(string)entry.Attribute(XName.Get("id", Rel))!];
@@ -481,7 +503,7 @@ public static class Ooxml
                 Visibility = (string?)entry.Attribute("state") switch { "hidden" => 1, "veryHidden" => 2, _ => 0 },
             };
             book.AddSheet(sheet, book.Sheets.Count);
-            if (sheet.Type == "worksheet") ReadCells(Load(zip, target), sheet, shared);
+            if (sheet.Type == "worksheet") ReadCells(Load(zip, target), sheet, shared, xfs);
         }
         if (book.Sheets.Count == 0) throw Fail.Io("the workbook has no sheets");
         ExternalContent.Read(zip, workbook, rels, book);
@@ -490,8 +512,40 @@ public static class Ooxml
         return book;
     }
 
-    private static void ReadCells(XElement worksheet, Sheet sheet, List<string> shared)
+    /// <summary>The built-in number formats by numFmtId (their en-US forms).</summary>
+    private static readonly Dictionary<int, string> BuiltInFormats = new()
     {
+        [1] = "0", [2] = "0.00", [3] = "#,##0", [4] = "#,##0.00", [9] = "0%", [10] = "0.00%", [11] = "0.00E+00", [12] = "# ?/?",
+        [13] = "# ??/??", [14] = "m/d/yyyy", [15] = "d-mmm-yy", [16] = "d-mmm", [17] = "mmm-yy", [18] = "h:mm AM/PM",
+        [19] = "h:mm:ss AM/PM", [20] = "h:mm", [21] = "h:mm:ss", [22] = "m/d/yyyy h:mm", [37] = "#,##0 ;(#,##0)",
+        [38] = "#,##0 ;[Red](#,##0)", [39] = "#,##0.00;(#,##0.00)", [40] = "#,##0.00;[Red](#,##0.00)", [45] = "mm:ss",
+        [46] = "[h]:mm:ss", [47] = "mmss.0", [48] = "##0.0E+0", [49] = "@",
+    };
+
+    /// <summary>The style id of each cellXfs entry of a styles part: its number format (custom or built-in), bold and italic.</summary>
+    private static List<int> ReadStyles(XElement styles, Book book)
+    {
+        IEnumerable<XElement> Children(string name) => styles.Elements().Where(e => e.Name.LocalName == name).Elements();
+        bool Flag(XElement font, string name) => font.Elements().Any(e => e.Name.LocalName == name && (string?)e.Attribute("val") is null or "1" or "true");
+        var formats = Children("numFmts").ToDictionary(f => (int)f.Attribute("numFmtId")!, f => (string)f.Attribute("formatCode")!);
+        var fonts = Children("fonts").Select(f => (Bold: Flag(f, "b"), Italic: Flag(f, "i"))).ToList();
+        return Children("cellXfs").Select(xf =>
+        {
+            var numFmt = (int?)xf.Attribute("numFmtId") ?? 0;
+            var code = formats.GetValueOrDefault(numFmt) ?? BuiltInFormats.GetValueOrDefault(numFmt);
+            var (bold, italic) = fonts.ElementAtOrDefault((int?)xf.Attribute("fontId") ?? 0);
+            if (code is null && !bold && !italic) return 0;
+            var style = Engine.Styles.Parse(book, 0);
+            if (code is not null) style["numberFormat"] = code;
+            if (bold) style["bold"] = true;
+            if (italic) style["italic"] = true;
+            return Engine.Styles.Intern(book, style.ToJsonString());
+        }).ToList();
+    }
+
+    private static void ReadCells(XElement worksheet, Sheet sheet, List<string> shared, List<int> xfs)
+    {
+        sheet.Merges.AddRange(All(worksheet, "mergeCell").SelectMany(m => Pagination.Areas((string)m.Attribute("ref")!)));
         foreach (var row in All(worksheet, "row"))
         {
             var r = ((int?)row.Attribute("r") ?? 1) - 1;
@@ -511,10 +565,12 @@ public static class Ooxml
                     _ => Value.Blank,
                 };
                 var formula = cell.Elements().FirstOrDefault(e => e.Name.LocalName == "f")?.Value;
-                if (value.Kind == Kind.Blank && string.IsNullOrEmpty(formula)) continue;
+                var style = (int?)cell.Attribute("s") is int s && s < xfs.Count ? xfs[s] : 0;
+                if (value.Kind == Kind.Blank && string.IsNullOrEmpty(formula) && style == 0) continue;
                 var stored = sheet.Touch(r, c);
                 stored.Value = value;
                 stored.Formula = string.IsNullOrEmpty(formula) ? null : formula;
+                stored.Style = style;
             }
         }
     }

@@ -185,6 +185,8 @@ public class RangeTests
         sheet.Rows.Insert(0);
         Assert.Equal((5, 0, 5, 2), Bounds(sheet.MergedRegions[0]));
         Assert.Throws<ArgumentException>(() => sheet.GetRange(5, 0, 2, 0));
+        using var foreign = OpenForeign("<sheetData/><mergeCells count=\"1\"><mergeCell ref=\"B2:C3\"/></mergeCells>");
+        Assert.Equal((1, 1, 2, 2), Bounds(Assert.Single(foreign.Sheets[0].MergedRegions)));
     }
 
     [Fact]

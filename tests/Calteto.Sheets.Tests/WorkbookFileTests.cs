@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using Calteto.Sheets.IO;
 
@@ -10,6 +11,26 @@ public class WorkbookFileTests
 
     internal static (int, int, int, int) Bounds(CellRange? range) => (range!.FirstRow, range.FirstColumn, range.LastRow, range.LastColumn);
 
+    /// <summary>An .xlsx of one sheet as another program writes it (no model part): the worksheet's and the styles part's content.</summary>
+    internal static Workbook OpenForeign(string worksheet, string styles = "")
+    {
+        const string main = "http://schemas.openxmlformats.org/spreadsheetml/2006/main", rels = "http://schemas.openxmlformats.org/package/2006/relationships";
+        const string rel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
+        var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create))
+            foreach (var (name, xml) in new[]
+            {
+                ("_rels/.rels", $"<Relationships xmlns=\"{rels}\"><Relationship Id=\"rId1\" Type=\"{rel}/officeDocument\" Target=\"xl/workbook.xml\"/></Relationships>"),
+                ("xl/_rels/workbook.xml.rels", $"<Relationships xmlns=\"{rels}\"><Relationship Id=\"rId1\" Type=\"{rel}/worksheet\" Target=\"worksheets/sheet1.xml\"/>"
+                    + $"<Relationship Id=\"rId2\" Type=\"{rel}/styles\" Target=\"styles.xml\"/></Relationships>"),
+                ("xl/workbook.xml", $"<workbook xmlns=\"{main}\" xmlns:r=\"{rel}\"><sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>"),
+                ("xl/worksheets/sheet1.xml", $"<worksheet xmlns=\"{main}\">{worksheet}</worksheet>"),
+                ("xl/styles.xml", $"<styleSheet xmlns=\"{main}\">{styles}</styleSheet>"),
+            })
+                using (var writer = new StreamWriter(zip.CreateEntry(name).Open())) writer.Write(xml);
+        return Workbook.Open(buffer.ToArray(), WorkbookFormat.Xlsx);
+    }
+
     [Fact]
     public void CreateWriteAndSave()
     {
@@ -21,6 +42,9 @@ public class WorkbookFileTests
             data["B1:C1"].Value = 7.5;
             data.GetRange(1, 0, 1, 2).SetValues(new object?[,] { { "x", true, null } });
             data[0, 2].Clear();
+            data[2, 0].Value = 45292;
+            data[2, 0].Style = data[2, 0].Style with { NumberFormat = "yyyy-mm-dd", Font = data[2, 0].Style.Font with { Bold = true } };
+            data["A3:B3"].Merge();
             Assert.Equal(CellValue.Of(7.5), data[0, 1].Value);
             Assert.Equal(CellValue.Empty, data[0, 2].Value);
             Assert.Throws<ArgumentException>(() => data["A1:B1"].SetValues(new CellValue[,] { { 1 } }));
@@ -28,7 +52,12 @@ public class WorkbookFileTests
         }
         using var zip = System.IO.Compression.ZipFile.OpenRead(path);
         Assert.NotNull(zip.GetEntry("xl/workbook.xml"));
-        Assert.NotNull(zip.GetEntry("xl/worksheets/sheet2.xml"));
+        var sheetXml = new StreamReader(zip.GetEntry("xl/worksheets/sheet2.xml")!.Open()).ReadToEnd();
+        Assert.Contains("<c r=\"A3\" s=\"1\"><v>45292</v></c>", sheetXml);
+        Assert.Contains("<mergeCells count=\"1\"><mergeCell ref=\"A3:B3\"/></mergeCells>", sheetXml);
+        var styles = new StreamReader(zip.GetEntry("xl/styles.xml")!.Open()).ReadToEnd();
+        Assert.Contains("<numFmt numFmtId=\"164\" formatCode=\"yyyy-mm-dd\"/>", styles);
+        Assert.Contains("<xf numFmtId=\"164\" fontId=\"1\"", styles);
     }
 
     [Fact]
@@ -53,6 +82,10 @@ public class WorkbookFileTests
         File.WriteAllText(path + ".csv", "PK,Name");
         using var csv = Workbook.Open(path + ".csv");
         Assert.Equal("PK", csv.Sheets[0][0, 0].GetValue<string>());
+
+        using var foreign = OpenForeign("<sheetData><row r=\"1\"><c r=\"A1\" s=\"1\"><v>45292</v></c><c r=\"B1\" s=\"2\"><v>45293</v></c></row></sheetData>",
+            "<numFmts count=\"1\"><numFmt numFmtId=\"164\" formatCode=\"yyyy-mm-dd\"/></numFmts><cellXfs count=\"3\"><xf/><xf numFmtId=\"14\"/><xf numFmtId=\"164\"/></cellXfs>");
+        Assert.Equal(("1/1/2024", "2024-01-02"), (foreign.Sheets[0][0, 0].FormattedText, foreign.Sheets[0][0, 1].FormattedText));
     }
 
     [Fact]
