@@ -509,6 +509,8 @@ public static class Ooxml
         ExternalContent.Read(zip, workbook, rels, book);
         var activeTab = All(workbook, "workbookView").Select(v => (int?)v.Attribute("activeTab")).FirstOrDefault() ?? 0;
         book.ActiveSheet = Math.Clamp(activeTab, 0, book.Sheets.Count - 1);
+        // As a spreadsheet does on load: formulas that come without a cached value get calculated.
+        if (book.Sheets.Any(s => s.Cells.Values.Any(c => c.Formula is not null && c.Value.Kind == Kind.Blank))) Calc.Recalculate(book);
         return book;
     }
 

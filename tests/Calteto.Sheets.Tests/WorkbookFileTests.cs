@@ -83,7 +83,7 @@ public class WorkbookFileTests
         using var csv = Workbook.Open(path + ".csv");
         Assert.Equal("PK", csv.Sheets[0][0, 0].GetValue<string>());
 
-        using var foreign = OpenForeign("<sheetData><row r=\"1\"><c r=\"A1\" s=\"1\"><v>45292</v></c><c r=\"B1\" s=\"2\"><v>45293</v></c></row></sheetData>",
+        using var foreign = OpenForeign("<sheetData><row r=\"1\"><c r=\"A1\" s=\"1\"><v>45292</v></c><c r=\"B1\" s=\"2\"><f>A1+1</f></c></row></sheetData>",
             "<numFmts count=\"1\"><numFmt numFmtId=\"164\" formatCode=\"yyyy-mm-dd\"/></numFmts><cellXfs count=\"3\"><xf/><xf numFmtId=\"14\"/><xf numFmtId=\"164\"/></cellXfs>");
         Assert.Equal(("1/1/2024", "2024-01-02"), (foreign.Sheets[0][0, 0].FormattedText, foreign.Sheets[0][0, 1].FormattedText));
     }
@@ -160,14 +160,15 @@ public class WorkbookFileTests
             Assert.Throws<InvalidOperationException>(() => writer.StartRow(0));
             writer.StartSheet("Big");
             for (var row = 0; row < 3; row++)
-                writer.StartRow(row).AddText("r" + row).AddNumber(row * 2.5, money).SetFormula(3, "=B1*2", 5, 0).Commit();
+                writer.StartRow(row).AddText("r" + row).AddNumber(row * 2.5, money).SetFormula(3, "=B3*2", 10, 0).SetFormula(4, "=D1+1").Commit();
             Assert.Throws<ArgumentOutOfRangeException>(() => writer.StartRow(3).AddNumber(1, 99));
             writer.Finish();
         }
         using var opened = Workbook.Open(path);
         var sheet = opened.Sheets["Big"];
-        Assert.Equal((0, 0, 2, 3), Bounds(sheet.UsedRange));
+        Assert.Equal((0, 0, 2, 4), Bounds(sheet.UsedRange));
         Assert.Equal(5.0, sheet[2, 1].GetValue<double>());
-        Assert.Equal(5.0, sheet[0, 3].GetValue<double>());
+        Assert.Equal(10.0, sheet[0, 3].GetValue<double>());
+        Assert.Equal(11.0, sheet[2, 4].GetValue<double>());
     }
 }
