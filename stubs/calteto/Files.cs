@@ -475,7 +475,10 @@ public static class Ooxml
     internal static string Resolve(string dir, string target)
         => target.StartsWith('/') ? target[1..] : Path.GetFullPath(Path.Combine("/" + dir, target))[1..];
 
-    /// <summary>Reads a package without the model part: sheets, their cell values and formulas, external content.</summary>
+    /// <summary>
+    /// Reads a package without the model part: sheets, their cell values, formulas (those without a value calculated),
+    /// number formats, bold, italic and merged cells, external content.
+    /// </summary>
     public static Book Read(ZipArchive zip)
     {
         var workbookPath = All(Load(zip, "_rels/.rels"), "Relationship")
