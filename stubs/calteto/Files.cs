@@ -459,9 +459,12 @@ public static class Ooxml
         return buffer.ToArray();
     }
 
-    public static byte[] ReadAll(ZipArchiveEntry entry)
+    public static byte[] ReadAll(ZipArchiveEntry entry) => ReadAll(entry.Open());
+
+    /// <summary>The rest of a stream's bytes; the stream is disposed.</summary>
+    public static byte[] ReadAll(Stream stream)
     {
-        using var s = entry.Open();
+        using var s = stream;
         var buffer = new MemoryStream();
         s.CopyTo(buffer);
         return buffer.ToArray();

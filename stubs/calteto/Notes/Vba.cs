@@ -29,9 +29,9 @@ public static class Vba
         var vba = root.OpenStorage("VBA");
         // A module of type 0x0022 is a document module when the PROJECT stream says "Document=Name/&H…", else a class.
         var documents = root.TryOpenStream("PROJECT", out var info)
-            ? Encoding.Latin1.GetString(ReadAll(info)).Split("\r\n").Where(l => l.StartsWith("Document=")).Select(l => l[9..].Split('/')[0]).ToHashSet()
+            ? Encoding.Latin1.GetString(Ooxml.ReadAll(info)).Split("\r\n").Where(l => l.StartsWith("Document=")).Select(l => l[9..].Split('/')[0]).ToHashSet()
             : [];
-        var dir = Decompress(ReadAll(vba.OpenStream("dir")));
+        var dir = Decompress(Ooxml.ReadAll(vba.OpenStream("dir")));
         var text = Encoding.Latin1;
         string name = "", stream = "", kind = "standard";
         var offset = 0;
@@ -52,22 +52,12 @@ public static class Vba
                 case 0x0021: kind = "standard"; break;
                 case 0x0022: kind = documents.Contains(name) ? "document" : "class"; break;
                 case 0x002B:
-                    var source = Decompress(ReadAll(vba.OpenStream(stream)).AsSpan(offset));
+                    var source = Decompress(Ooxml.ReadAll(vba.OpenStream(stream)).AsSpan(offset));
                     modules.Add((JsonNode)new JsonObject { ["name"] = name, ["kind"] = kind, ["source"] = text.GetString(source) });
                     break;
             }
         }
         return modules;
-    }
-
-    private static byte[] ReadAll(Stream s)
-    {
-        using (s)
-        {
-            var buffer = new MemoryStream();
-            s.CopyTo(buffer);
-            return buffer.ToArray();
-        }
     }
 
     /// <summary>
