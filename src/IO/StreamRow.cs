@@ -134,8 +134,10 @@ namespace Calteto.Sheets.IO
         /// <inheritdoc cref="SetFormula(int,string)"/>
         public StreamRow SetFormula(int column, string formula, int style)
         {
+            // The formula is checked before the cell is added, so a refused one leaves the row as it was.
+            var text = RequireFormula(formula);
             AddCell(column, KindFormula, style);
-            PushString(RequireFormula(formula));
+            PushString(text);
             return this;
         }
 
@@ -146,8 +148,9 @@ namespace Calteto.Sheets.IO
         {
             // This kind pushes two payloads, the string first and then the number. The native side
             // consumes each array in cell order, so every kind must push a fixed set.
+            var text = RequireFormula(formula);
             AddCell(column, KindFormulaCached, style);
-            PushString(RequireFormula(formula));
+            PushString(text);
             PushNumber(cachedValue);
             return this;
         }

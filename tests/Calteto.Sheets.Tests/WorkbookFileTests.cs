@@ -162,11 +162,15 @@ public class WorkbookFileTests
             for (var row = 0; row < 3; row++)
                 writer.StartRow(row).AddText("r" + row).AddNumber(row * 2.5, money).SetFormula(3, "=B3*2", 10, 0).SetFormula(4, "=D1+1").Commit();
             Assert.Throws<ArgumentOutOfRangeException>(() => writer.StartRow(3).AddNumber(1, 99));
+            var last = writer.StartRow(3).AddText("r3");
+            Assert.Throws<ArgumentException>(() => last.SetFormula(1, ""));
+            last.SetText(2, "kept").Commit();
             writer.Finish();
         }
         using var opened = Workbook.Open(path);
         var sheet = opened.Sheets["Big"];
-        Assert.Equal((0, 0, 2, 4), Bounds(sheet.UsedRange));
+        Assert.Equal((0, 0, 3, 4), Bounds(sheet.UsedRange));
+        Assert.Equal(("", "kept"), (sheet[3, 1].FormattedText, sheet[3, 2].FormattedText));
         Assert.Equal(5.0, sheet[2, 1].GetValue<double>());
         Assert.Equal(10.0, sheet[0, 3].GetValue<double>());
         Assert.Equal(11.0, sheet[2, 4].GetValue<double>());
