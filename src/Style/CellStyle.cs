@@ -119,6 +119,7 @@ public sealed record CellStyle
 
         map["locked"] = Locked;
         map["hidden"] = Hidden;
+        map["quotePrefix"] = QuotePrefix;
 
         return Internal.Json.Encode(map, "style");
     }

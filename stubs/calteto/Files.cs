@@ -480,7 +480,7 @@ public static class Ooxml
 
     /// <summary>
     /// Reads a package without the model part: sheets, their cell values, formulas (those without a value calculated),
-    /// number formats, bold, italic and merged cells, external content.
+    /// number formats, bold, italic, quote prefix and merged cells, external content.
     /// </summary>
     public static Book Read(ZipArchive zip)
     {
@@ -530,7 +530,7 @@ public static class Ooxml
         [46] = "[h]:mm:ss", [47] = "mmss.0", [48] = "##0.0E+0", [49] = "@",
     };
 
-    /// <summary>The style id of each cellXfs entry of a styles part: its number format (custom or built-in), bold and italic.</summary>
+    /// <summary>The style id of each cellXfs entry of a styles part: its number format (custom or built-in), bold, italic and quote prefix.</summary>
     private static List<int> ReadStyles(XElement styles, Book book)
     {
         IEnumerable<XElement> Children(string name) => styles.Elements().Where(e => e.Name.LocalName == name).Elements();
@@ -542,11 +542,13 @@ public static class Ooxml
             var numFmt = (int?)xf.Attribute("numFmtId") ?? 0;
             var code = formats.GetValueOrDefault(numFmt) ?? BuiltInFormats.GetValueOrDefault(numFmt);
             var (bold, italic) = fonts.ElementAtOrDefault((int?)xf.Attribute("fontId") ?? 0);
-            if (code is null && !bold && !italic) return 0;
+            var quote = (string?)xf.Attribute("quotePrefix") is "1" or "true";
+            if (code is null && !bold && !italic && !quote) return 0;
             var style = Engine.Styles.Parse(book, 0);
             if (code is not null) style["numberFormat"] = code;
             if (bold) style["bold"] = true;
             if (italic) style["italic"] = true;
+            if (quote) style["quotePrefix"] = true;
             return Engine.Styles.Intern(book, style.ToJsonString());
         }).ToList();
     }

@@ -35,8 +35,10 @@ public class StyleTests
         Assert.Equal(style, copy[1, 1].Style);
 
         using var foreign = WorkbookFileTests.OpenForeign("<sheetData><row r=\"1\"><c r=\"A1\" s=\"1\"/></row></sheetData>",
-            "<fonts count=\"2\"><font/><font><b/></font></fonts><cellXfs count=\"2\"><xf/><xf fontId=\"1\"/></cellXfs>");
+            "<fonts count=\"2\"><font/><font><b/></font></fonts><cellXfs count=\"2\"><xf/><xf fontId=\"1\" quotePrefix=\"1\"/></cellXfs>");
         Assert.True(foreign.Sheets[0][0, 0].Style.Font.Bold);
+        foreign.Sheets[0][0, 0].Style = foreign.Sheets[0][0, 0].Style with { NumberFormat = "@" };
+        Assert.True(foreign.Sheets[0][0, 0].Style.QuotePrefix);
 
         Assert.Throws<ArgumentException>(() => Color.FromTheme(12));
         Assert.Throws<ArgumentNullException>(() => sheet["A1"].Style = null!);
