@@ -44,6 +44,14 @@ internal static class FormulaRowShift
             {
                 i = ConsumeRefOrIdent(formula, i, out_, rowOffset);
             }
+            else if (IsDigit(c))
+            {
+                // A number is copied whole, so the exponent of 1.5E10 is not read as a reference.
+                var end = i;
+                while (end < n && IsIdentChar(formula[end])) end++;
+                out_.Append(formula, i, end - i);
+                i = end;
+            }
             else
             {
                 out_.Append(c);

@@ -139,6 +139,7 @@ public class DrawingTests
             { "${image:logo}", null, null },
         });
         sheet[2, 3].Formula = "=C3*2";
+        sheet[2, 4].Formula = "=C3*1E3";
         sheet[2, 2].Style = new CellStyle { NumberFormat = "0.00" };
         object Item(string region, string name, int amount) => new { region, name, amount };
         TemplateMarkers.Process(sheet, new
@@ -153,7 +154,7 @@ public class DrawingTests
         var rows = Enumerable.Range(0, 11).Select(r => string.Join("|", Enumerable.Range(0, 4).Select(c => sheet[r, c].FormattedText)));
         Assert.Equal(["Report Q3|||", "North|a|10.00|20", "North|b|20.00|40", "North||30|", "South|c|5.00|10", "South||5|",
             "Total||35|", "one|||", "two|||", "|||"], rows.Where((_, i) => i != 1));
-        Assert.Equal((new DateOnly(2026, 1, 31), "C6*2"), (sheet[1, 0].DateValue, sheet[5, 3].Formula));
+        Assert.Equal((new DateOnly(2026, 1, 31), "C6*2", "C6*1E3"), (sheet[1, 0].DateValue, sheet[5, 3].Formula, sheet[5, 4].Formula));
         Assert.Equal([(8, 1), (9, 1), (10, 0)], sheet.Pictures.Select(p => (p.Anchor.From.Row, p.Anchor.From.Column)));
         Assert.Equal(new AnchorPoint(10, 0, 685800, 914400), sheet.Pictures[2].Anchor.To);
         Assert.Equal(png, sheet.Pictures[2].GetData());
