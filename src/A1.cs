@@ -171,7 +171,8 @@ internal static class A1
         {
             char c = char.ToUpperInvariant(reference[i]);
             if (c is < 'A' or > 'Z') break;
-            col = col * 26 + (c - 'A' + 1);
+            // Held one past the last column, so long runs cannot overflow; the grid refuses it.
+            col = Math.Min(col * 26 + (c - 'A' + 1), MaxColumn + 1);
             i++;
         }
 
@@ -185,7 +186,7 @@ internal static class A1
         {
             char c = reference[i];
             if (c is < '0' or > '9') throw new ArgumentException($"bad cell reference: '{reference}'");
-            row = row * 10 + (c - '0');
+            row = Math.Min(row * 10 + (c - '0'), MaxRow + 1);
             digits = true;
         }
 

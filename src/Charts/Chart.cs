@@ -150,7 +150,7 @@ public sealed class Chart
                     ["depthPercent"] = v.DepthPercent,
                 });
             else
-                Patch("is3d", false);
+                Patch(new Dictionary<string, object> { ["is3d"] = false, ["view3d"] = null! });
         }
     }
 

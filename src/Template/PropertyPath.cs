@@ -60,16 +60,17 @@ internal static class PropertyPath
     {
         // GetProperty throws AmbiguousMatchException when a derived type
         // hides a property of the same name; then only the most derived
-        // public declaration is considered.
-        PropertyInfo? prop;
+        // public declaration is considered, walking up from the runtime type.
+        PropertyInfo? prop = null;
         try
         {
             prop = type.GetProperty(name, Instance);
         }
         catch (AmbiguousMatchException)
         {
-            prop = type.GetProperty(name,
-                BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public);
+            for (var t = type; prop == null && t != null; t = t.BaseType)
+                prop = t.GetProperty(name,
+                    BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public);
         }
 
         // Indexers are skipped because GetValue is called without index arguments. Non-public

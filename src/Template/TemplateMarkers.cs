@@ -70,7 +70,9 @@ namespace Calteto.Sheets.Template
 
             // Rows are walked bottom-up because expansion inserts rows below the current one; rows
             // above keep their indices, so the snapshots taken above stay aligned with the rows
-            // still to be visited.
+            // still to be visited. Rows written from records are noted where they end up, so the
+            // second pass leaves a record's own text alone, even when it holds "${".
+            var filled = new List<int>();
             for (int r = r1; r >= r0; r--)
             {
                 var b = BindRow(texts[r - r0], data);
@@ -80,11 +82,13 @@ namespace Calteto.Sheets.Template
                 // Subtotals exist only for grouped rows.
                 bool subtotal = b.GroupMarker is not null && r < r1 && IsSubtotalRowFor(texts[r - r0 + 1], b.ListName, data);
                 int tr = r - r0;
-                ExpandTemplateRow(sheet, r, c0,
+                int written = ExpandTemplateRow(sheet, r, c0,
                     vals[tr], fmls[tr], arrs[tr], texts[tr],
                     subtotal ? vals[tr + 1] : null, subtotal ? fmls[tr + 1] : null,
                     subtotal ? arrs[tr + 1] : null, subtotal ? texts[tr + 1] : null,
                     b, data);
+                for (int k = 0; k < filled.Count; k++) filled[k] += Math.Max(0, written - (subtotal ? 2 : 1));
+                filled.AddRange(Enumerable.Range(r, written));
             }
 
             // Second pass over the grown range. Markers left outside lists resolve against the
@@ -96,7 +100,7 @@ namespace Calteto.Sheets.Template
             var root = Ctx.Global(data);
             for (int r = 0; r < vals2.Length; r++)
                 for (int c = 0; c < vals2[r].Length; c++)
-                    if (fmls2[r][c] is null && vals2[r][c] is CellValue.Text t && t.Value.Contains("${", StringComparison.Ordinal))
+                    if (fmls2[r][c] is null && !filled.Contains(used2.FirstRow + r) && vals2[r][c] is CellValue.Text t && t.Value.Contains("${", StringComparison.Ordinal))
                         WriteMarkerCell(sheet, used2.FirstRow + r, used2.FirstColumn + c, t.Value, root);
         }
 
@@ -186,7 +190,8 @@ namespace Calteto.Sheets.Template
             return ok;
         }
 
-        private static void ExpandTemplateRow(Sheet sheet, int row, int c1,
+        /// <summary>Fills the rows of one list from its template row and returns how many rows it wrote.</summary>
+        private static int ExpandTemplateRow(Sheet sheet, int row, int c1,
             CellValue[] tplVals, string?[] tplFmls, string?[] tplArrs, string?[] tplTexts,
             CellValue[]? subVals, string?[]? subFmls, string?[]? subArrs, string?[]? subTexts,
             Binding b, IDictionary<string, object> data)
@@ -202,7 +207,7 @@ namespace Calteto.Sheets.Template
             {
                 BlankMarkerCells(sheet, row, c1, tplTexts);
                 if (hasSub) BlankMarkerCells(sheet, row + 1, c1, subTexts!);
-                return;
+                return 0;
             }
 
             // Outputs are records in source order. When grouped, each group is followed by one
@@ -297,6 +302,7 @@ namespace Calteto.Sheets.Template
                     }
                 }
             }
+            return outs.Count;
         }
 
         /// <summary>
