@@ -62,8 +62,8 @@ internal static class StyleValues
         string s => s,
         bool b => b ? "true" : "false",
         double d => DoubleToString(d),
-        // A float goes through its own shortest text, so 0.1f gives "0.1" and not the widened double's digits.
-        float f => DoubleToString(double.Parse(f.ToString("R", CultureInfo.InvariantCulture), CultureInfo.InvariantCulture)),
+        // A float keeps its own shortest digits, so 0.1f gives "0.1" and not the widened double's digits.
+        float f => Template.TemplateMarkers.JavaText(f),
         IFormattable f => f.ToString(null, CultureInfo.InvariantCulture),
         _ => v.ToString() ?? string.Empty,
     };
@@ -101,11 +101,8 @@ internal static class StyleValues
             // "R" prints integral values with no point, e.g. 42 as "42"; Java writes "42.0".
             return fixedText.Contains('.') ? fixedText : fixedText + ".0";
         }
-        // Java writes a mantissa with a single leading digit and a trailing ".0" when it is integral. The
-        // mantissa has the fewest digits that read back as the same double, up to 17.
-        var digits = 0;
-        while (double.Parse(d.ToString("E" + digits, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture) != d) digits++;
-        var parts = d.ToString("E" + digits, CultureInfo.InvariantCulture).Split('E');
-        return (parts[0].Contains('.') ? parts[0] : parts[0] + ".0") + "E" + int.Parse(parts[1], CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
+        // Java writes a mantissa with a single leading digit, the fewest digits that read back as the
+        // same double, and a trailing ".0" when it is integral.
+        return Template.TemplateMarkers.JavaText(d);
     }
 }
