@@ -87,7 +87,7 @@ internal static partial class CaltetoNative
     /// </summary>
     private static void Check(int status)
     {
-        if (status == 0)
+        if (status == StatusOk)
         {
             return;
         }
@@ -96,8 +96,8 @@ internal static partial class CaltetoNative
         string message = LastErrorMessage();
         throw status switch
         {
-            1 => new CaltetoIoException(message),
-            2 => new CaltetoFormulaException(message),
+            StatusIo => new CaltetoIoException(message),
+            StatusFormula => new CaltetoFormulaException(message),
             _ => new CaltetoException(message),
         };
     }
@@ -107,7 +107,7 @@ internal static partial class CaltetoNative
         CaltetoBuf buf;
         // If the message itself cannot be retrieved, a fixed text is used so that Check still
         // throws the exception that matches the status.
-        if (calteto_last_error_message(&buf) != 0)
+        if (calteto_last_error_message(&buf) != StatusOk)
         {
             return "unknown native error";
         }
