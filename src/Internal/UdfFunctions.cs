@@ -132,9 +132,9 @@ internal sealed class UdfFunctions
     private static double Num(ReadOnlySpan<byte> wire, int numsAt, int slot) =>
         BinaryPrimitives.ReadDoubleLittleEndian(wire[(numsAt + slot * 8)..]);
 
-    private static string[] ReadStringList(ReadOnlySpan<byte> v, int expected)
+    private static string[] ReadStringList(ReadOnlySpan<byte> wire, int expected)
     {
-        int n = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(v));
+        int n = checked((int)BinaryPrimitives.ReadUInt32LittleEndian(wire));
         // Every slot must have a string entry, even a slot that is not text.
         if (n != expected)
         {
@@ -144,12 +144,12 @@ internal sealed class UdfFunctions
         string[] strings = new string[n];
         for (int i = 0; i < n; i++)
         {
-            int len = BinaryPrimitives.ReadInt32LittleEndian(v[pos..]);
+            int len = BinaryPrimitives.ReadInt32LittleEndian(wire[pos..]);
             pos += 4;
             // A negative length leaves the entry null and consumes no bytes.
             if (len >= 0)
             {
-                strings[i] = Encoding.UTF8.GetString(v.Slice(pos, len));
+                strings[i] = Encoding.UTF8.GetString(wire.Slice(pos, len));
                 pos += len;
             }
         }
