@@ -14,7 +14,7 @@ internal static partial class CaltetoNative
     {
         // The native call writes this byte through its address. It is read only after Check has
         // returned, and any nonzero value counts as true.
-        byte ok;
+        byte declared;
         bool handleAdded = false;
         try
         {
@@ -25,7 +25,7 @@ internal static partial class CaltetoNative
             handle.DangerousAddRef(ref handleAdded);
             // handle.Value is read only after the reference is held, so the value passed cannot be
             // closed out from under the call before it starts.
-            Check(calteto_is_paper_size_declared(handle.Value, sheet, &ok));
+            Check(calteto_is_paper_size_declared(handle.Value, sheet, &declared));
         }
         finally
         {
@@ -33,87 +33,87 @@ internal static partial class CaltetoNative
             // count held elsewhere and could free the native workbook while it is still in use.
             if (handleAdded) handle.DangerousRelease();
         }
-        return ok != 0;
+        return declared != 0;
     }
 
     internal static unsafe bool IsRowHeightCustom(NativeHandle handle, int sheet, int row)
     {
-        byte ok;
+        byte custom;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            Check(calteto_is_row_height_custom(handle.Value, sheet, row, &ok));
+            Check(calteto_is_row_height_custom(handle.Value, sheet, row, &custom));
         }
         finally
         {
             if (handleAdded) handle.DangerousRelease();
         }
-        return ok != 0;
+        return custom != 0;
     }
 
     internal static unsafe bool IsRowHidden(NativeHandle handle, int sheet, int row)
     {
-        byte ok;
+        byte hidden;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            Check(calteto_is_row_hidden(handle.Value, sheet, row, &ok));
+            Check(calteto_is_row_hidden(handle.Value, sheet, row, &hidden));
         }
         finally
         {
             if (handleAdded) handle.DangerousRelease();
         }
-        return ok != 0;
+        return hidden != 0;
     }
 
     internal static unsafe bool IsSheetProtected(NativeHandle handle, int sheet)
     {
-        byte ok;
+        byte isProtected;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            Check(calteto_is_sheet_protected(handle.Value, sheet, &ok));
+            Check(calteto_is_sheet_protected(handle.Value, sheet, &isProtected));
         }
         finally
         {
             if (handleAdded) handle.DangerousRelease();
         }
-        return ok != 0;
+        return isProtected != 0;
     }
 
     internal static unsafe bool IsWorkbookStructureLocked(NativeHandle handle)
     {
-        byte ok;
+        byte locked;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            Check(calteto_is_workbook_structure_locked(handle.Value, &ok));
+            Check(calteto_is_workbook_structure_locked(handle.Value, &locked));
         }
         finally
         {
             if (handleAdded) handle.DangerousRelease();
         }
-        return ok != 0;
+        return locked != 0;
     }
 
     internal static unsafe bool IsWorkbookWindowsLocked(NativeHandle handle)
     {
-        byte ok;
+        byte locked;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            Check(calteto_is_workbook_windows_locked(handle.Value, &ok));
+            Check(calteto_is_workbook_windows_locked(handle.Value, &locked));
         }
         finally
         {
             if (handleAdded) handle.DangerousRelease();
         }
-        return ok != 0;
+        return locked != 0;
     }
 
     /// <summary>
