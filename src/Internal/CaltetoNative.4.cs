@@ -150,16 +150,16 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe string LocalizeFormula(string formula, string localeTag, bool toCanonical)
     {
-        var fBytes = Utf8Z(formula);
-        var lBytes = Utf8Z(localeTag);
+        var formulaBytes = Utf8Z(formula);
+        var localeBytes = Utf8Z(localeTag);
         CaltetoBuf buf;
         // Both arrays stay pinned only inside this block, which spans exactly the one native call.
-        fixed (byte* fPtr = fBytes)
-        fixed (byte* lPtr = lBytes)
+        fixed (byte* formulaPtr = formulaBytes)
+        fixed (byte* localePtr = localeBytes)
         {
             // Each string is passed as a pointer followed by the length Utf8Len reports for its
             // bytes, in the order formula, then locale tag.
-            Check(calteto_localize_formula(fPtr, Utf8Len(fBytes), lPtr, Utf8Len(lBytes), toCanonical ? (byte)1 : (byte)0, &buf));
+            Check(calteto_localize_formula(formulaPtr, Utf8Len(formulaBytes), localePtr, Utf8Len(localeBytes), toCanonical ? (byte)1 : (byte)0, &buf));
         }
         return TakeString(buf);
     }
@@ -404,14 +404,14 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe long OpenBytes(byte[] data, string format)
     {
-        var bytes = Utf8Z(format);
+        var formatBytes = Utf8Z(format);
         long handle;
-        // The pins end with this block, so the native side must not keep dataPtr or ptr after the
-        // call returns.
+        // The pins end with this block, so the native side must not keep dataPtr or formatPtr after
+        // the call returns.
         fixed (byte* dataPtr = data)
-        fixed (byte* ptr = bytes)
+        fixed (byte* formatPtr = formatBytes)
         {
-            Check(calteto_open_bytes(dataPtr, (nuint)(data?.Length ?? 0), ptr, Utf8Len(bytes), &handle));
+            Check(calteto_open_bytes(dataPtr, (nuint)(data?.Length ?? 0), formatPtr, Utf8Len(formatBytes), &handle));
         }
         return handle;
     }
@@ -422,14 +422,14 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe long OpenBytesPassword(byte[] data, string format, string password)
     {
-        var bytes = Utf8Z(format);
-        var pBytes = Utf8Z(password);
+        var formatBytes = Utf8Z(format);
+        var passwordBytes = Utf8Z(password);
         long handle;
         fixed (byte* dataPtr = data)
-        fixed (byte* ptr = bytes)
-        fixed (byte* pPtr = pBytes)
+        fixed (byte* formatPtr = formatBytes)
+        fixed (byte* passwordPtr = passwordBytes)
         {
-            Check(calteto_open_bytes_password(dataPtr, (nuint)(data?.Length ?? 0), ptr, Utf8Len(bytes), pPtr, Utf8Len(pBytes), &handle));
+            Check(calteto_open_bytes_password(dataPtr, (nuint)(data?.Length ?? 0), formatPtr, Utf8Len(formatBytes), passwordPtr, Utf8Len(passwordBytes), &handle));
         }
         return handle;
     }
@@ -440,13 +440,13 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe long OpenPassword(string path, string password)
     {
-        var bytes = Utf8Z(path);
-        var pBytes = Utf8Z(password);
+        var pathBytes = Utf8Z(path);
+        var passwordBytes = Utf8Z(password);
         long handle;
-        fixed (byte* ptr = bytes)
-        fixed (byte* pPtr = pBytes)
+        fixed (byte* pathPtr = pathBytes)
+        fixed (byte* passwordPtr = passwordBytes)
         {
-            Check(calteto_open_password(ptr, Utf8Len(bytes), pPtr, Utf8Len(pBytes), &handle));
+            Check(calteto_open_password(pathPtr, Utf8Len(pathBytes), passwordPtr, Utf8Len(passwordBytes), &handle));
         }
         return handle;
     }
@@ -640,8 +640,8 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe bool PivotAddCalculatedField(NativeHandle handle, int sheet, int index, string name, string formula)
     {
-        var nBytes = Utf8Z(name);
-        var fBytes = Utf8Z(formula);
+        var nameBytes = Utf8Z(name);
+        var formulaBytes = Utf8Z(formula);
         byte ok;
         bool handleAdded = false;
         try
@@ -649,10 +649,10 @@ internal static partial class CaltetoNative
             handle.DangerousAddRef(ref handleAdded);
             // The strings are pinned only after the reference is held, and only for the duration
             // of the call. If AddRef throws, nothing is pinned and nothing is released.
-            fixed (byte* nPtr = nBytes)
-            fixed (byte* fPtr = fBytes)
+            fixed (byte* namePtr = nameBytes)
+            fixed (byte* formulaPtr = formulaBytes)
             {
-                Check(calteto_pivot_add_calculated_field(handle.Value, sheet, index, nPtr, Utf8Len(nBytes), fPtr, Utf8Len(fBytes), &ok));
+                Check(calteto_pivot_add_calculated_field(handle.Value, sheet, index, namePtr, Utf8Len(nameBytes), formulaPtr, Utf8Len(formulaBytes), &ok));
             }
         }
         finally
@@ -668,19 +668,19 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe bool PivotAddCalculatedItem(NativeHandle handle, int sheet, int index, string field, string name, string formula)
     {
-        var fBytes = Utf8Z(field);
-        var nBytes = Utf8Z(name);
+        var fieldBytes = Utf8Z(field);
+        var nameBytes = Utf8Z(name);
         var formulaBytes = Utf8Z(formula);
         byte ok;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            fixed (byte* fPtr = fBytes)
-            fixed (byte* nPtr = nBytes)
+            fixed (byte* fieldPtr = fieldBytes)
+            fixed (byte* namePtr = nameBytes)
             fixed (byte* formulaPtr = formulaBytes)
             {
-                Check(calteto_pivot_add_calculated_item(handle.Value, sheet, index, fPtr, Utf8Len(fBytes), nPtr, Utf8Len(nBytes), formulaPtr, Utf8Len(formulaBytes), &ok));
+                Check(calteto_pivot_add_calculated_item(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldBytes), namePtr, Utf8Len(nameBytes), formulaPtr, Utf8Len(formulaBytes), &ok));
             }
         }
         finally
@@ -696,19 +696,19 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe bool PivotAddDataField(NativeHandle handle, int sheet, int index, string field, string aggregation, string customName)
     {
-        var fBytes = Utf8Z(field);
-        var aBytes = Utf8Z(aggregation);
-        var cBytes = Utf8Z(customName);
+        var fieldBytes = Utf8Z(field);
+        var aggregationBytes = Utf8Z(aggregation);
+        var customNameBytes = Utf8Z(customName);
         byte ok;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            fixed (byte* fPtr = fBytes)
-            fixed (byte* aPtr = aBytes)
-            fixed (byte* cPtr = cBytes)
+            fixed (byte* fieldPtr = fieldBytes)
+            fixed (byte* aggregationPtr = aggregationBytes)
+            fixed (byte* customNamePtr = customNameBytes)
             {
-                Check(calteto_pivot_add_data_field(handle.Value, sheet, index, fPtr, Utf8Len(fBytes), aPtr, Utf8Len(aBytes), cPtr, Utf8Len(cBytes), &ok));
+                Check(calteto_pivot_add_data_field(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldBytes), aggregationPtr, Utf8Len(aggregationBytes), customNamePtr, Utf8Len(customNameBytes), &ok));
             }
         }
         finally
@@ -720,17 +720,17 @@ internal static partial class CaltetoNative
 
     internal static unsafe bool PivotAddField(NativeHandle handle, int sheet, int index, string field, string area)
     {
-        var fBytes = Utf8Z(field);
-        var aBytes = Utf8Z(area);
+        var fieldBytes = Utf8Z(field);
+        var areaBytes = Utf8Z(area);
         byte ok;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            fixed (byte* fPtr = fBytes)
-            fixed (byte* aPtr = aBytes)
+            fixed (byte* fieldPtr = fieldBytes)
+            fixed (byte* areaPtr = areaBytes)
             {
-                Check(calteto_pivot_add_field(handle.Value, sheet, index, fPtr, Utf8Len(fBytes), aPtr, Utf8Len(aBytes), &ok));
+                Check(calteto_pivot_add_field(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldBytes), areaPtr, Utf8Len(areaBytes), &ok));
             }
         }
         finally
@@ -758,17 +758,17 @@ internal static partial class CaltetoNative
 
     internal static unsafe bool PivotGroupFieldDate(NativeHandle handle, int sheet, int index, string field, string by)
     {
-        var fBytes = Utf8Z(field);
+        var fieldBytes = Utf8Z(field);
         var byBytes = Utf8Z(by);
         byte ok;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            fixed (byte* fPtr = fBytes)
+            fixed (byte* fieldPtr = fieldBytes)
             fixed (byte* byPtr = byBytes)
             {
-                Check(calteto_pivot_group_field_date(handle.Value, sheet, index, fPtr, Utf8Len(fBytes), byPtr, Utf8Len(byBytes), &ok));
+                Check(calteto_pivot_group_field_date(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldBytes), byPtr, Utf8Len(byBytes), &ok));
             }
         }
         finally
@@ -784,15 +784,15 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe bool PivotGroupFieldNumeric(NativeHandle handle, int sheet, int index, string field, double start, double end, double interval)
     {
-        var fBytes = Utf8Z(field);
+        var fieldBytes = Utf8Z(field);
         byte ok;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            fixed (byte* fPtr = fBytes)
+            fixed (byte* fieldPtr = fieldBytes)
             {
-                Check(calteto_pivot_group_field_numeric(handle.Value, sheet, index, fPtr, Utf8Len(fBytes), start, end, interval, &ok));
+                Check(calteto_pivot_group_field_numeric(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldBytes), start, end, interval, &ok));
             }
         }
         finally
@@ -978,17 +978,17 @@ internal static partial class CaltetoNative
 
     internal static unsafe bool PivotRemoveCalculatedItem(NativeHandle handle, int sheet, int index, string field, string name)
     {
-        var fBytes = Utf8Z(field);
-        var nBytes = Utf8Z(name);
+        var fieldBytes = Utf8Z(field);
+        var nameBytes = Utf8Z(name);
         byte ok;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            fixed (byte* fPtr = fBytes)
-            fixed (byte* nPtr = nBytes)
+            fixed (byte* fieldPtr = fieldBytes)
+            fixed (byte* namePtr = nameBytes)
             {
-                Check(calteto_pivot_remove_calculated_item(handle.Value, sheet, index, fPtr, Utf8Len(fBytes), nPtr, Utf8Len(nBytes), &ok));
+                Check(calteto_pivot_remove_calculated_item(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldBytes), namePtr, Utf8Len(nameBytes), &ok));
             }
         }
         finally
@@ -1028,17 +1028,17 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe bool PivotSetFieldCaption(NativeHandle handle, int sheet, int index, string area, int position, string caption)
     {
-        var aBytes = Utf8Z(area);
-        var cBytes = Utf8Z(caption);
+        var areaBytes = Utf8Z(area);
+        var captionBytes = Utf8Z(caption);
         byte ok;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            fixed (byte* aPtr = aBytes)
-            fixed (byte* cPtr = cBytes)
+            fixed (byte* areaPtr = areaBytes)
+            fixed (byte* captionPtr = captionBytes)
             {
-                Check(calteto_pivot_set_field_caption(handle.Value, sheet, index, aPtr, Utf8Len(aBytes), position, cPtr, Utf8Len(cBytes), &ok));
+                Check(calteto_pivot_set_field_caption(handle.Value, sheet, index, areaPtr, Utf8Len(areaBytes), position, captionPtr, Utf8Len(captionBytes), &ok));
             }
         }
         finally
@@ -1054,15 +1054,15 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe bool PivotSetFieldSubtotals(NativeHandle handle, int sheet, int index, string area, int position, bool show)
     {
-        var aBytes = Utf8Z(area);
+        var areaBytes = Utf8Z(area);
         byte ok;
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            fixed (byte* aPtr = aBytes)
+            fixed (byte* areaPtr = areaBytes)
             {
-                Check(calteto_pivot_set_field_subtotals(handle.Value, sheet, index, aPtr, Utf8Len(aBytes), position, show ? (byte)1 : (byte)0, &ok));
+                Check(calteto_pivot_set_field_subtotals(handle.Value, sheet, index, areaPtr, Utf8Len(areaBytes), position, show ? (byte)1 : (byte)0, &ok));
             }
         }
         finally
@@ -1376,16 +1376,16 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe void ProtectSheetOptions(NativeHandle handle, int sheet, string password, string optionsJson)
     {
-        var pBytes = Utf8Z(password);
-        var oBytes = Utf8Z(optionsJson);
+        var passwordBytes = Utf8Z(password);
+        var optionsBytes = Utf8Z(optionsJson);
         bool handleAdded = false;
         try
         {
             handle.DangerousAddRef(ref handleAdded);
-            fixed (byte* pPtr = pBytes)
-            fixed (byte* oPtr = oBytes)
+            fixed (byte* passwordPtr = passwordBytes)
+            fixed (byte* optionsPtr = optionsBytes)
             {
-                Check(calteto_protect_sheet_options(handle.Value, sheet, pPtr, Utf8Len(pBytes), oPtr, Utf8Len(oBytes)));
+                Check(calteto_protect_sheet_options(handle.Value, sheet, passwordPtr, Utf8Len(passwordBytes), optionsPtr, Utf8Len(optionsBytes)));
             }
         }
         finally
