@@ -273,13 +273,13 @@ internal static partial class CaltetoNative
     }
 
     /// <summary>
-    /// sid is written by the native call and returned only after Check has returned. No sentinel
-    /// value for an unknown name is handled here.
+    /// styleId is written by the native call and returned only after Check has returned. No
+    /// sentinel value for an unknown name is handled here.
     /// </summary>
     internal static unsafe int NamedStyleId(NativeHandle handle, string name)
     {
         var bytes = Utf8Z(name);
-        int sid;
+        int styleId;
         bool handleAdded = false;
         try
         {
@@ -288,14 +288,14 @@ internal static partial class CaltetoNative
             // is held.
             fixed (byte* ptr = bytes)
             {
-                Check(calteto_named_style_id(handle.Value, ptr, Utf8Len(bytes), &sid));
+                Check(calteto_named_style_id(handle.Value, ptr, Utf8Len(bytes), &styleId));
             }
         }
         finally
         {
             if (handleAdded) handle.DangerousRelease();
         }
-        return sid;
+        return styleId;
     }
 
     internal static unsafe string OdsUntranslatedFormula(NativeHandle handle)
