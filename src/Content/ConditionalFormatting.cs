@@ -166,8 +166,7 @@ public sealed record IconSetRule(IconSetType IconSet) : ConditionalFormat
 
         // Thresholds are compared element by element in order, so the same thresholds listed in a
         // different order make the rules unequal.
-        bool flag = base.Equals(other) && IconSet == other.IconSet && ShowValue == other.ShowValue && Reverse == other.Reverse;
-        if (flag)
+        if (base.Equals(other) && IconSet == other.IconSet && ShowValue == other.ShowValue && Reverse == other.Reverse)
         {
             return System.Linq.Enumerable.SequenceEqual(Thresholds, other.Thresholds);
         }
