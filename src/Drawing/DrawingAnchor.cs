@@ -133,8 +133,8 @@ public sealed record DrawingAnchor
 
         // The exclusive corner may sit one past the last row or column. With 1048576 rows, "from"
         // can be at most 1048575 and "to" at most 1048576.
-        var maxRow = name == "to" ? 1048576 : 1048575;
-        var maxColumn = name == "to" ? 16384 : 16383;
+        var maxRow = name == "to" ? Grid.MaxRows : Grid.MaxRows - 1;
+        var maxColumn = name == "to" ? Grid.MaxColumns : Grid.MaxColumns - 1;
         if (p.Row > maxRow || p.Column > maxColumn)
         {
             throw new ArgumentException($"an anchor corner is outside the grid: {p}", name);
