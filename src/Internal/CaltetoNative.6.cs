@@ -2,7 +2,6 @@ namespace Calteto.Sheets.Internal;
 
 internal static partial class CaltetoNative
 {
-    // ---------- 20. NATIVE PROPERTIES ----------
     internal static bool SetConnectionCommand(NativeHandle handle, string name, string command)
     {
         // Both strings are encoded before the reference is taken, so a failure while encoding
