@@ -6,7 +6,7 @@ internal static partial class CaltetoNative
     {
         // Both strings are encoded before the reference is taken, so a failure while encoding
         // leaves the handle's count untouched.
-        var nn = Utf8Z(name); var nc = Utf8Z(command);
+        var nameZ = Utf8Z(name); var commandZ = Utf8Z(command);
         // added stays false if DangerousAddRef throws, so the finally block releases only a
         // reference that was really taken. An extra release would unbalance the count and could
         // free the workbook while it is still in use.
@@ -21,79 +21,79 @@ internal static partial class CaltetoNative
             // them, and the pointers are valid only inside this block. Check sees the call's
             // status, and ok is a separate result byte, so a call that reports no failure can
             // still return false here.
-            unsafe { fixed (byte* pn = nn) fixed (byte* pc = nc) { byte ok; Check(calteto_set_connection_command(handle.Value, pn, Utf8Len(nn), pc, Utf8Len(nc), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* namePtr = nameZ) fixed (byte* commandPtr = commandZ) { byte ok; Check(calteto_set_connection_command(handle.Value, namePtr, Utf8Len(nameZ), commandPtr, Utf8Len(commandZ), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetConnectionString(NativeHandle handle, string name, string connection)
     {
-        var nn = Utf8Z(name); var nc = Utf8Z(connection);
+        var nameZ = Utf8Z(name); var connectionZ = Utf8Z(connection);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pn = nn) fixed (byte* pc = nc) { byte ok; Check(calteto_set_connection_string(handle.Value, pn, Utf8Len(nn), pc, Utf8Len(nc), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* namePtr = nameZ) fixed (byte* connectionPtr = connectionZ) { byte ok; Check(calteto_set_connection_string(handle.Value, namePtr, Utf8Len(nameZ), connectionPtr, Utf8Len(connectionZ), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetCustomPropertyBool(NativeHandle handle, string name, bool value)
     {
-        var nn = Utf8Z(name);
+        var nameZ = Utf8Z(name);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // The bool is sent as an explicit 1 or 0 byte, so the native side never sees any other
             // byte value for true.
-            unsafe { fixed (byte* pn = nn) { Check(calteto_set_custom_property_bool(handle.Value, pn, Utf8Len(nn), value ? (byte)1 : (byte)0)); } }
+            unsafe { fixed (byte* namePtr = nameZ) { Check(calteto_set_custom_property_bool(handle.Value, namePtr, Utf8Len(nameZ), value ? (byte)1 : (byte)0)); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetCustomPropertyDate(NativeHandle handle, string name, string isoDate)
     {
-        var nn = Utf8Z(name); var nv = Utf8Z(isoDate);
+        var nameZ = Utf8Z(name); var isoDateZ = Utf8Z(isoDate);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // isoDate is sent as encoded text and is neither parsed nor checked on this side.
-            unsafe { fixed (byte* pn = nn) fixed (byte* pv = nv) { Check(calteto_set_custom_property_date(handle.Value, pn, Utf8Len(nn), pv, Utf8Len(nv))); } }
+            unsafe { fixed (byte* namePtr = nameZ) fixed (byte* isoDatePtr = isoDateZ) { Check(calteto_set_custom_property_date(handle.Value, namePtr, Utf8Len(nameZ), isoDatePtr, Utf8Len(isoDateZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetCustomPropertyNumber(NativeHandle handle, string name, double value)
     {
-        var nn = Utf8Z(name);
+        var nameZ = Utf8Z(name);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // value is passed as a raw double, so NaN and infinities reach the native side
             // unchanged.
-            unsafe { fixed (byte* pn = nn) { Check(calteto_set_custom_property_number(handle.Value, pn, Utf8Len(nn), value)); } }
+            unsafe { fixed (byte* namePtr = nameZ) { Check(calteto_set_custom_property_number(handle.Value, namePtr, Utf8Len(nameZ), value)); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetCustomPropertyText(NativeHandle handle, string name, string value)
     {
-        var nn = Utf8Z(name); var nv = Utf8Z(value);
+        var nameZ = Utf8Z(name); var valueZ = Utf8Z(value);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pn = nn) fixed (byte* pv = nv) { Check(calteto_set_custom_property_text(handle.Value, pn, Utf8Len(nn), pv, Utf8Len(nv))); } }
+            unsafe { fixed (byte* namePtr = nameZ) fixed (byte* valuePtr = valueZ) { Check(calteto_set_custom_property_text(handle.Value, namePtr, Utf8Len(nameZ), valuePtr, Utf8Len(valueZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetCustomTableStylesJson(NativeHandle handle, string json)
     {
-        var njson = Utf8Z(json);
+        var jsonZ = Utf8Z(json);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // The JSON is sent as encoded text and is not parsed on this side.
-            unsafe { fixed (byte* pj = njson) { Check(calteto_set_custom_table_styles_json(handle.Value, pj, Utf8Len(njson))); } }
+            unsafe { fixed (byte* jsonPtr = jsonZ) { Check(calteto_set_custom_table_styles_json(handle.Value, jsonPtr, Utf8Len(jsonZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -114,12 +114,12 @@ internal static partial class CaltetoNative
     }
     internal static void SetDefaultFont(NativeHandle handle, string json)
     {
-        var njson = Utf8Z(json);
+        var jsonZ = Utf8Z(json);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pj = njson) { Check(calteto_set_default_font(handle.Value, pj, Utf8Len(njson))); } }
+            unsafe { fixed (byte* jsonPtr = jsonZ) { Check(calteto_set_default_font(handle.Value, jsonPtr, Utf8Len(jsonZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -137,25 +137,25 @@ internal static partial class CaltetoNative
     }
     internal static void SetDocProperty(NativeHandle handle, string key, string value)
     {
-        var nk = Utf8Z(key); var nv = Utf8Z(value);
+        var keyZ = Utf8Z(key); var valueZ = Utf8Z(value);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pk = nk) fixed (byte* pv = nv) { Check(calteto_set_doc_property(handle.Value, pk, Utf8Len(nk), pv, Utf8Len(nv))); } }
+            unsafe { fixed (byte* keyPtr = keyZ) fixed (byte* valuePtr = valueZ) { Check(calteto_set_doc_property(handle.Value, keyPtr, Utf8Len(keyZ), valuePtr, Utf8Len(valueZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetExternalLinkSource(NativeHandle handle, int index, string newPath)
     {
-        var np = Utf8Z(newPath);
+        var newPathZ = Utf8Z(newPath);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // index and newPath go through unchecked, and the result reports only whether ok came
             // back nonzero.
-            unsafe { fixed (byte* pp = np) { byte ok; Check(calteto_set_external_link_source(handle.Value, index, pp, Utf8Len(np), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* newPathPtr = newPathZ) { byte ok; Check(calteto_set_external_link_source(handle.Value, index, newPathPtr, Utf8Len(newPathZ), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -183,7 +183,7 @@ internal static partial class CaltetoNative
             handle.DangerousAddRef(ref added);
             // blob?.Length covers a null blob, which is pinned as a null pointer and sent with a
             // length of 0.
-            unsafe { fixed (byte* pb = blob) { Check(calteto_set_formulas(handle.Value, sheet, r1, c1, r2, c2, pb, (nuint)(blob?.Length ?? 0))); } }
+            unsafe { fixed (byte* blobPtr = blob) { Check(calteto_set_formulas(handle.Value, sheet, r1, c1, r2, c2, blobPtr, (nuint)(blob?.Length ?? 0))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -195,7 +195,7 @@ internal static partial class CaltetoNative
     }
     internal static bool SetHeaderFooterPicture(NativeHandle handle, int sheet, string section, byte[] data, string format, double widthPt, double heightPt)
     {
-        var ns = Utf8Z(section); var nf = Utf8Z(format);
+        var sectionZ = Utf8Z(section); var formatZ = Utf8Z(format);
         bool added = false;
         try
         {
@@ -203,20 +203,20 @@ internal static partial class CaltetoNative
             // Three buffers are pinned at once. The picture length comes from the array itself, so
             // a null or empty picture is sent as a null pointer with a length of 0. widthPt and
             // heightPt pass through unchanged.
-            unsafe { fixed (byte* ps = ns) fixed (byte* pd = data) fixed (byte* pf = nf) { byte ok; Check(calteto_set_header_footer_picture(handle.Value, sheet, ps, Utf8Len(ns), pd, (nuint)(data?.Length ?? 0), pf, Utf8Len(nf), widthPt, heightPt, &ok)); return ok != 0; } }
+            unsafe { fixed (byte* sectionPtr = sectionZ) fixed (byte* dataPtr = data) fixed (byte* formatPtr = formatZ) { byte ok; Check(calteto_set_header_footer_picture(handle.Value, sheet, sectionPtr, Utf8Len(sectionZ), dataPtr, (nuint)(data?.Length ?? 0), formatPtr, Utf8Len(formatZ), widthPt, heightPt, &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetHyperlink(NativeHandle handle, int sheet, int row, int col, string address, string display, string tooltip)
     {
-        var na = Utf8Z(address); var nd = Utf8Z(display); var nt = Utf8Z(tooltip);
+        var addressZ = Utf8Z(address); var displayZ = Utf8Z(display); var tooltipZ = Utf8Z(tooltip);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // Three separately encoded strings are pinned for the call, and each is sent with its
             // own length.
-            unsafe { fixed (byte* pa = na) fixed (byte* pd = nd) fixed (byte* pt = nt) { Check(calteto_set_hyperlink(handle.Value, sheet, row, col, pa, Utf8Len(na), pd, Utf8Len(nd), pt, Utf8Len(nt))); } }
+            unsafe { fixed (byte* addressPtr = addressZ) fixed (byte* displayPtr = displayZ) fixed (byte* tooltipPtr = tooltipZ) { Check(calteto_set_hyperlink(handle.Value, sheet, row, col, addressPtr, Utf8Len(addressZ), displayPtr, Utf8Len(displayZ), tooltipPtr, Utf8Len(tooltipZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -240,24 +240,24 @@ internal static partial class CaltetoNative
     }
     internal static void SetLocale(NativeHandle handle, string tag)
     {
-        var nt = Utf8Z(tag);
+        var tagZ = Utf8Z(tag);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pt = nt) { Check(calteto_set_locale(handle.Value, pt, Utf8Len(nt))); } }
+            unsafe { fixed (byte* tagPtr = tagZ) { Check(calteto_set_locale(handle.Value, tagPtr, Utf8Len(tagZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetNamedStyle(NativeHandle handle, string name, int styleId)
     {
-        var nn = Utf8Z(name);
+        var nameZ = Utf8Z(name);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // styleId is sent as given, with no check on this side that such a style exists.
-            unsafe { fixed (byte* pn = nn) { Check(calteto_set_named_style(handle.Value, pn, Utf8Len(nn), styleId)); } }
+            unsafe { fixed (byte* namePtr = nameZ) { Check(calteto_set_named_style(handle.Value, namePtr, Utf8Len(nameZ), styleId)); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -270,7 +270,7 @@ internal static partial class CaltetoNative
             // The count passed is the number of doubles, not bytes. A 2-by-3 block gives
             // data.Length 6, so 6 is sent, though the buffer spans 48 bytes. A null array is
             // pinned as a null pointer and sent with a count of 0.
-            unsafe { fixed (double* p = data) { Check(calteto_set_numbers(handle.Value, sheet, r1, c1, r2, c2, p, (nuint)(data?.Length ?? 0))); } }
+            unsafe { fixed (double* dataPtr = data) { Check(calteto_set_numbers(handle.Value, sheet, r1, c1, r2, c2, dataPtr, (nuint)(data?.Length ?? 0))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -282,7 +282,7 @@ internal static partial class CaltetoNative
             handle.DangerousAddRef(ref added);
             // A null data array is pinned as a null pointer and sent with a length of 0, like the
             // other byte buffers.
-            unsafe { fixed (byte* pd = data) { byte ok; Check(calteto_set_ole_data(handle.Value, index, pd, (nuint)(data?.Length ?? 0), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* dataPtr = data) { byte ok; Check(calteto_set_ole_data(handle.Value, index, dataPtr, (nuint)(data?.Length ?? 0), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -320,26 +320,26 @@ internal static partial class CaltetoNative
     }
     internal static bool SetPictureLinkTarget(NativeHandle handle, int sheet, int index, string target)
     {
-        var nt = Utf8Z(target);
+        var targetZ = Utf8Z(target);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // The result comes from ok, which is separate from the status that Check receives.
-            unsafe { fixed (byte* pt = nt) { byte ok; Check(calteto_set_picture_link_target(handle.Value, sheet, index, pt, Utf8Len(nt), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* targetPtr = targetZ) { byte ok; Check(calteto_set_picture_link_target(handle.Value, sheet, index, targetPtr, Utf8Len(targetZ), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetPivotFieldSort(NativeHandle handle, int sheet, int index, string field, int ascending, int byValueDataField)
     {
-        var nf = Utf8Z(field);
+        var fieldZ = Utf8Z(field);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // ascending and byValueDataField are ints, not bools, so any value, not only 0 or 1,
             // reaches the native side unchanged.
-            unsafe { fixed (byte* pf = nf) { byte ok; Check(calteto_set_pivot_field_sort(handle.Value, sheet, index, pf, Utf8Len(nf), ascending, byValueDataField, &ok)); return ok != 0; } }
+            unsafe { fixed (byte* fieldPtr = fieldZ) { byte ok; Check(calteto_set_pivot_field_sort(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldZ), ascending, byValueDataField, &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -347,96 +347,96 @@ internal static partial class CaltetoNative
     {
         // visible is packed into one blob, as in SetFormulas, and its byte length is sent rather
         // than the number of items.
-        var nf = Utf8Z(field); var blob = EncodeStrings(visible);
+        var fieldZ = Utf8Z(field); var blob = EncodeStrings(visible);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // The result is ok from the native call, kept separate from the status that Check
             // receives.
-            unsafe { fixed (byte* pf = nf) fixed (byte* pb = blob) { byte ok; Check(calteto_set_pivot_item_filter(handle.Value, sheet, index, pf, Utf8Len(nf), pb, (nuint)(blob?.Length ?? 0), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* fieldPtr = fieldZ) fixed (byte* blobPtr = blob) { byte ok; Check(calteto_set_pivot_item_filter(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldZ), blobPtr, (nuint)(blob?.Length ?? 0), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetPivotLabelFilter(NativeHandle handle, int sheet, int index, string field, string op, string value)
     {
-        var nf = Utf8Z(field); var no = Utf8Z(op); var nv = Utf8Z(value);
+        var fieldZ = Utf8Z(field); var opZ = Utf8Z(op); var valueZ = Utf8Z(value);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pf = nf) fixed (byte* po = no) fixed (byte* pv = nv) { byte ok; Check(calteto_set_pivot_label_filter(handle.Value, sheet, index, pf, Utf8Len(nf), po, Utf8Len(no), pv, Utf8Len(nv), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* fieldPtr = fieldZ) fixed (byte* opPtr = opZ) fixed (byte* valuePtr = valueZ) { byte ok; Check(calteto_set_pivot_label_filter(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldZ), opPtr, Utf8Len(opZ), valuePtr, Utf8Len(valueZ), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetPivotPageFilter(NativeHandle handle, int sheet, int index, string field, string item)
     {
-        var nf = Utf8Z(field); var ni = Utf8Z(item);
+        var fieldZ = Utf8Z(field); var itemZ = Utf8Z(item);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pf = nf) fixed (byte* pi = ni) { byte ok; Check(calteto_set_pivot_page_filter(handle.Value, sheet, index, pf, Utf8Len(nf), pi, Utf8Len(ni), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* fieldPtr = fieldZ) fixed (byte* itemPtr = itemZ) { byte ok; Check(calteto_set_pivot_page_filter(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldZ), itemPtr, Utf8Len(itemZ), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetPivotShowDataAs(NativeHandle handle, int sheet, int index, int position, string mode, string baseField, string baseItem)
     {
-        var nm = Utf8Z(mode); var nbf = Utf8Z(baseField); var nbi = Utf8Z(baseItem);
+        var modeZ = Utf8Z(mode); var baseFieldZ = Utf8Z(baseField); var baseItemZ = Utf8Z(baseItem);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // mode, baseField and baseItem are always all sent, each with its own length, whatever
             // mode holds.
-            unsafe { fixed (byte* pm = nm) fixed (byte* pbf = nbf) fixed (byte* pbi = nbi) { byte ok; Check(calteto_set_pivot_show_data_as(handle.Value, sheet, index, position, pm, Utf8Len(nm), pbf, Utf8Len(nbf), pbi, Utf8Len(nbi), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* modePtr = modeZ) fixed (byte* baseFieldPtr = baseFieldZ) fixed (byte* baseItemPtr = baseItemZ) { byte ok; Check(calteto_set_pivot_show_data_as(handle.Value, sheet, index, position, modePtr, Utf8Len(modeZ), baseFieldPtr, Utf8Len(baseFieldZ), baseItemPtr, Utf8Len(baseItemZ), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetPivotStyle(NativeHandle handle, int sheet, int index, string name, bool rowHeaders, bool colHeaders, bool rowStripes, bool colStripes, bool lastColumn)
     {
-        var nn = Utf8Z(name);
+        var nameZ = Utf8Z(name);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // Each of the five flags becomes its own 0 or 1 byte, in parameter order. Swapping two
             // arguments would swap the settings without raising any error.
-            unsafe { fixed (byte* pn = nn) { byte ok; Check(calteto_set_pivot_style(handle.Value, sheet, index, pn, Utf8Len(nn), rowHeaders ? (byte)1 : (byte)0, colHeaders ? (byte)1 : (byte)0, rowStripes ? (byte)1 : (byte)0, colStripes ? (byte)1 : (byte)0, lastColumn ? (byte)1 : (byte)0, &ok)); return ok != 0; } }
+            unsafe { fixed (byte* namePtr = nameZ) { byte ok; Check(calteto_set_pivot_style(handle.Value, sheet, index, namePtr, Utf8Len(nameZ), rowHeaders ? (byte)1 : (byte)0, colHeaders ? (byte)1 : (byte)0, rowStripes ? (byte)1 : (byte)0, colStripes ? (byte)1 : (byte)0, lastColumn ? (byte)1 : (byte)0, &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetPivotTopNFilter(NativeHandle handle, int sheet, int index, string field, int dataField, double value, bool byPercent, bool bottom)
     {
-        var nf = Utf8Z(field);
+        var fieldZ = Utf8Z(field);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pf = nf) { byte ok; Check(calteto_set_pivot_top_n_filter(handle.Value, sheet, index, pf, Utf8Len(nf), dataField, value, byPercent ? (byte)1 : (byte)0, bottom ? (byte)1 : (byte)0, &ok)); return ok != 0; } }
+            unsafe { fixed (byte* fieldPtr = fieldZ) { byte ok; Check(calteto_set_pivot_top_n_filter(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldZ), dataField, value, byPercent ? (byte)1 : (byte)0, bottom ? (byte)1 : (byte)0, &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetPivotValueFilter(NativeHandle handle, int sheet, int index, string field, int dataField, string op, double v1, double v2)
     {
-        var nf = Utf8Z(field); var no = Utf8Z(op);
+        var fieldZ = Utf8Z(field); var opZ = Utf8Z(op);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // v1 and v2 are always both sent, whatever op holds.
-            unsafe { fixed (byte* pf = nf) fixed (byte* po = no) { byte ok; Check(calteto_set_pivot_value_filter(handle.Value, sheet, index, pf, Utf8Len(nf), dataField, po, Utf8Len(no), v1, v2, &ok)); return ok != 0; } }
+            unsafe { fixed (byte* fieldPtr = fieldZ) fixed (byte* opPtr = opZ) { byte ok; Check(calteto_set_pivot_value_filter(handle.Value, sheet, index, fieldPtr, Utf8Len(fieldZ), dataField, opPtr, Utf8Len(opZ), v1, v2, &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetPrintArea(NativeHandle handle, int sheet, string area)
     {
-        var na = Utf8Z(area);
+        var areaZ = Utf8Z(area);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pa = na) { Check(calteto_set_print_area(handle.Value, sheet, pa, Utf8Len(na))); } }
+            unsafe { fixed (byte* areaPtr = areaZ) { Check(calteto_set_print_area(handle.Value, sheet, areaPtr, Utf8Len(areaZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -494,23 +494,23 @@ internal static partial class CaltetoNative
     }
     internal static void SetPrintTitleColumns(NativeHandle handle, int sheet, string cols)
     {
-        var nc = Utf8Z(cols);
+        var colsZ = Utf8Z(cols);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pc = nc) { Check(calteto_set_print_title_columns(handle.Value, sheet, pc, Utf8Len(nc))); } }
+            unsafe { fixed (byte* colsPtr = colsZ) { Check(calteto_set_print_title_columns(handle.Value, sheet, colsPtr, Utf8Len(colsZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetPrintTitleRows(NativeHandle handle, int sheet, string rows)
     {
-        var nr = Utf8Z(rows);
+        var rowsZ = Utf8Z(rows);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pr = nr) { Check(calteto_set_print_title_rows(handle.Value, sheet, pr, Utf8Len(nr))); } }
+            unsafe { fixed (byte* rowsPtr = rowsZ) { Check(calteto_set_print_title_rows(handle.Value, sheet, rowsPtr, Utf8Len(rowsZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -524,13 +524,13 @@ internal static partial class CaltetoNative
     }
     internal static void SetRichText(NativeHandle handle, int sheet, int row, int col, string runsJson)
     {
-        var nj = Utf8Z(runsJson);
+        var runsJsonZ = Utf8Z(runsJson);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // runsJson is sent as encoded text and is not parsed on this side.
-            unsafe { fixed (byte* pj = nj) { Check(calteto_set_rich_text(handle.Value, sheet, row, col, pj, Utf8Len(nj))); } }
+            unsafe { fixed (byte* runsJsonPtr = runsJsonZ) { Check(calteto_set_rich_text(handle.Value, sheet, row, col, runsJsonPtr, Utf8Len(runsJsonZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -581,23 +581,23 @@ internal static partial class CaltetoNative
     }
     internal static void SetShapeAltText(NativeHandle handle, int sheet, int index, string text)
     {
-        var nt = Utf8Z(text);
+        var textZ = Utf8Z(text);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pt = nt) { Check(calteto_set_shape_alt_text(handle.Value, sheet, index, pt, Utf8Len(nt))); } }
+            unsafe { fixed (byte* textPtr = textZ) { Check(calteto_set_shape_alt_text(handle.Value, sheet, index, textPtr, Utf8Len(textZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetShapeFillColor(NativeHandle handle, int sheet, int index, string hex)
     {
-        var nh = Utf8Z(hex);
+        var hexZ = Utf8Z(hex);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* ph = nh) { Check(calteto_set_shape_fill_color(handle.Value, sheet, index, ph, Utf8Len(nh))); } }
+            unsafe { fixed (byte* hexPtr = hexZ) { Check(calteto_set_shape_fill_color(handle.Value, sheet, index, hexPtr, Utf8Len(hexZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -611,36 +611,36 @@ internal static partial class CaltetoNative
     }
     internal static void SetShapeHyperlink(NativeHandle handle, int sheet, int index, string url)
     {
-        var nu = Utf8Z(url);
+        var urlZ = Utf8Z(url);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pu = nu) { Check(calteto_set_shape_hyperlink(handle.Value, sheet, index, pu, Utf8Len(nu))); } }
+            unsafe { fixed (byte* urlPtr = urlZ) { Check(calteto_set_shape_hyperlink(handle.Value, sheet, index, urlPtr, Utf8Len(urlZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetShapeLineColor(NativeHandle handle, int sheet, int index, string hex)
     {
-        var nh = Utf8Z(hex);
+        var hexZ = Utf8Z(hex);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* ph = nh) { Check(calteto_set_shape_line_color(handle.Value, sheet, index, ph, Utf8Len(nh))); } }
+            unsafe { fixed (byte* hexPtr = hexZ) { Check(calteto_set_shape_line_color(handle.Value, sheet, index, hexPtr, Utf8Len(hexZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static bool SetShapeName(NativeHandle handle, int sheet, int index, string name)
     {
-        var nn = Utf8Z(name);
+        var nameZ = Utf8Z(name);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // The result comes from ok, so a rename the native side declines returns false rather
             // than failing in Check.
-            unsafe { fixed (byte* pn = nn) { byte ok; Check(calteto_set_shape_name(handle.Value, sheet, index, pn, Utf8Len(nn), &ok)); return ok != 0; } }
+            unsafe { fixed (byte* namePtr = nameZ) { byte ok; Check(calteto_set_shape_name(handle.Value, sheet, index, namePtr, Utf8Len(nameZ), &ok)); return ok != 0; } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
@@ -653,37 +653,37 @@ internal static partial class CaltetoNative
     }
     internal static void SetShapeStyleXml(NativeHandle handle, int sheet, int index, string xml)
     {
-        var nx = Utf8Z(xml);
+        var xmlZ = Utf8Z(xml);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // The XML is sent as encoded text and is not parsed on this side.
-            unsafe { fixed (byte* px = nx) { Check(calteto_set_shape_style_xml(handle.Value, sheet, index, px, Utf8Len(nx))); } }
+            unsafe { fixed (byte* xmlPtr = xmlZ) { Check(calteto_set_shape_style_xml(handle.Value, sheet, index, xmlPtr, Utf8Len(xmlZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetShapeText(NativeHandle handle, int sheet, int index, string text)
     {
-        var nt = Utf8Z(text);
+        var textZ = Utf8Z(text);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
-            unsafe { fixed (byte* pt = nt) { Check(calteto_set_shape_text(handle.Value, sheet, index, pt, Utf8Len(nt))); } }
+            unsafe { fixed (byte* textPtr = textZ) { Check(calteto_set_shape_text(handle.Value, sheet, index, textPtr, Utf8Len(textZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
     internal static void SetSheetBackground(NativeHandle handle, int sheet, byte[] data, string format)
     {
-        var nf = Utf8Z(format);
+        var formatZ = Utf8Z(format);
         bool added = false;
         try
         {
             handle.DangerousAddRef(ref added);
             // The image bytes and the format string are pinned together, and a null image array is
             // sent as a null pointer with a length of 0.
-            unsafe { fixed (byte* pd = data) fixed (byte* pf = nf) { Check(calteto_set_sheet_background(handle.Value, sheet, pd, (nuint)(data?.Length ?? 0), pf, Utf8Len(nf))); } }
+            unsafe { fixed (byte* dataPtr = data) fixed (byte* formatPtr = formatZ) { Check(calteto_set_sheet_background(handle.Value, sheet, dataPtr, (nuint)(data?.Length ?? 0), formatPtr, Utf8Len(formatZ))); } }
         }
         finally { if (added) handle.DangerousRelease(); }
     }
