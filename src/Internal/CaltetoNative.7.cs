@@ -385,15 +385,15 @@ internal static partial class CaltetoNative
 
     internal static unsafe int StreamAddStyle(NativeHandle handle, string numberFormat, bool bold, bool italic)
     {
-        byte[] nfBytes = Utf8Z(numberFormat);
+        byte[] numberFormatBytes = Utf8Z(numberFormat);
         int raw;
         bool lockTaken = false;
         try
         {
             handle.DangerousAddRef(ref lockTaken);
-            fixed (byte* pNf = nfBytes)
+            fixed (byte* pNumberFormat = numberFormatBytes)
             {
-                Check(calteto_stream_add_style(handle.Value, pNf, Utf8Len(nfBytes), bold ? (byte)1 : (byte)0, italic ? (byte)1 : (byte)0, &raw));
+                Check(calteto_stream_add_style(handle.Value, pNumberFormat, Utf8Len(numberFormatBytes), bold ? (byte)1 : (byte)0, italic ? (byte)1 : (byte)0, &raw));
             }
         }
         finally
@@ -602,15 +602,15 @@ internal static partial class CaltetoNative
     /// </summary>
     internal static unsafe int TextToColumns(NativeHandle handle, int sheet, int r1, int col, int r2, int destRow, int destCol, string delimiters, bool consecutiveAsOne)
     {
-        byte[] dlimBytes = Utf8Z(delimiters);
+        byte[] delimitersBytes = Utf8Z(delimiters);
         int raw;
         bool lockTaken = false;
         try
         {
             handle.DangerousAddRef(ref lockTaken);
-            fixed (byte* pDlim = dlimBytes)
+            fixed (byte* pDelimiters = delimitersBytes)
             {
-                Check(calteto_text_to_columns(handle.Value, sheet, r1, col, r2, destRow, destCol, pDlim, Utf8Len(dlimBytes), consecutiveAsOne ? (byte)1 : (byte)0, &raw));
+                Check(calteto_text_to_columns(handle.Value, sheet, r1, col, r2, destRow, destCol, pDelimiters, Utf8Len(delimitersBytes), consecutiveAsOne ? (byte)1 : (byte)0, &raw));
             }
         }
         finally
