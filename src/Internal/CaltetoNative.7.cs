@@ -1121,7 +1121,7 @@ internal static partial class CaltetoNative
             fixed (byte* pEncoded = encoded)
             {
                 // Any nonzero status from set_result becomes UdfFailed.
-                return calteto_udf_set_result(result, pEncoded, (nuint)encoded.Length) == 0
+                return calteto_udf_set_result(result, pEncoded, (nuint)encoded.Length) == StatusOk
                     ? UdfOk
                     : UdfFailed;
             }
