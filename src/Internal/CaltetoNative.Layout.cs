@@ -507,15 +507,15 @@ internal static partial class CaltetoNative
         try
         {
             handle.DangerousAddRef(ref held);
-            fixed (byte* t = tableNameBytes)
-            fixed (byte* col = columnNameBytes)
-            fixed (byte* f = functionBytes)
-            fixed (byte* l = labelBytes)
-            fixed (byte* form = formulaBytes)
+            fixed (byte* tableNamePtr = tableNameBytes)
+            fixed (byte* columnNamePtr = columnNameBytes)
+            fixed (byte* functionPtr = functionBytes)
+            fixed (byte* labelPtr = labelBytes)
+            fixed (byte* formulaPtr = formulaBytes)
             {
                 // Each string goes with its own length from its own array. Keep the pointer and
                 // length pairs in the same order as the native signature.
-                Check(calteto_set_table_column_totals(handle.Value, sheet, t, Utf8Len(tableNameBytes), col, Utf8Len(columnNameBytes), f, Utf8Len(functionBytes), l, Utf8Len(labelBytes), form, Utf8Len(formulaBytes), &found));
+                Check(calteto_set_table_column_totals(handle.Value, sheet, tableNamePtr, Utf8Len(tableNameBytes), columnNamePtr, Utf8Len(columnNameBytes), functionPtr, Utf8Len(functionBytes), labelPtr, Utf8Len(labelBytes), formulaPtr, Utf8Len(formulaBytes), &found));
             }
         }
         finally
@@ -608,13 +608,13 @@ internal static partial class CaltetoNative
         try
         {
             handle.DangerousAddRef(ref held);
-            fixed (byte* c = colorBytes)
-            fixed (byte* j = majorBytes)
-            fixed (byte* n = minorBytes)
+            fixed (byte* colorPtr = colorBytes)
+            fixed (byte* majorPtr = majorBytes)
+            fixed (byte* minorPtr = minorBytes)
             {
                 // colors is packed by EncodeStrings like the slicer values. A null buffer goes as
                 // a null pointer with length 0.
-                Check(calteto_set_theme(handle.Value, c, (nuint)(colorBytes?.Length ?? 0), j, Utf8Len(majorBytes), n, Utf8Len(minorBytes)));
+                Check(calteto_set_theme(handle.Value, colorPtr, (nuint)(colorBytes?.Length ?? 0), majorPtr, Utf8Len(majorBytes), minorPtr, Utf8Len(minorBytes)));
             }
         }
         finally
