@@ -1103,14 +1103,14 @@ internal static partial class CaltetoNative
             }
             // The casts are checked. A length above int.MaxValue throws OverflowException, which
             // the catch below turns into UdfFailed.
-            string formula = Encoding.UTF8.GetString(name, checked((int)nameLen));
+            string functionName = Encoding.UTF8.GetString(name, checked((int)nameLen));
             // The span aliases native memory. It is valid only during this callback and must not
             // be stored past the return.
             ReadOnlySpan<byte> arguments = new(args, checked((int)argsLen));
             // Any kind other than UdfKindTyped takes the numeric path.
             byte[]? encoded = kind == UdfKindTyped
-                ? functions.CallTyped(formula, arguments)
-                : functions.CallNumeric(formula, arguments);
+                ? functions.CallTyped(functionName, arguments)
+                : functions.CallNumeric(functionName, arguments);
             // A null result from the function table becomes UdfNotFound, not UdfFailed.
             if (encoded is null)
             {
