@@ -45,7 +45,7 @@ public sealed class ShapeCollection : IReadOnlyList<Shape>
 
     /// <summary>Add an autoshape by preset geometry name.
     /// <code>
-    /// sheet.Shapes.Add(PresetGeometry.Star5, DrawingAnchor.Between(1, 1, 5, 8), "Launch");
+    /// sheet.Shapes.Add(PresetGeometry.Star5, DrawingAnchor.Cover(1, 1, 5, 8), "Launch");
     /// </code></summary>
     /// <param name="geometry"><c>geometry</c>.</param>
     /// <param name="anchor">A <see cref="DrawingAnchor"/> value.</param>
