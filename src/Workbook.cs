@@ -720,8 +720,8 @@ public sealed class Workbook : IDisposable
         ArgumentOutOfRangeException.ThrowIfNegative(anchorColumn);
         // The accepted anchors are rows 0 to 1,048,575 and columns 0 to 16,383, checked before the
         // native call.
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(anchorRow, 1_048_576);
-        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(anchorColumn, 16_384);
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(anchorRow, Grid.MaxRows);
+        ArgumentOutOfRangeException.ThrowIfGreaterThanOrEqual(anchorColumn, Grid.MaxColumns);
         // The native converter takes one-based positions. Anchor (0, 0) is sent as (1, 1), the
         // cell A1.
         return CaltetoNative.ConvertFormula(formula, anchorRow + 1, anchorColumn + 1, toR1C1);
