@@ -401,14 +401,14 @@ public sealed class Sheet
         get
         {
             int[] flat = CaltetoNative.MergedRegions(H, Index);
-            var region = new List<CellRange>(flat.Length / 4);
+            var regions = new List<CellRange>(flat.Length / 4);
             // Each region is four ints: first row, first column, last row, last column. The i + 3
             // bound drops a trailing group that is not complete.
             for (int i = 0; i + 3 < flat.Length; i += 4)
             {
-                region.Add(new CellRange(this, flat[i], flat[i + 1], flat[i + 2], flat[i + 3]));
+                regions.Add(new CellRange(this, flat[i], flat[i + 1], flat[i + 2], flat[i + 3]));
             }
-            return region;
+            return regions;
         }
     }
 
@@ -462,11 +462,11 @@ public sealed class Sheet
                     // The tint is scaled by 10000 and rounded half up. For example, 0.4 becomes
                     // 4000, and theme index 1 gives "theme:1:4000". -0.25 becomes -2500. -0.00005
                     // becomes floor(-0.5 + 0.5) = 0.
-                    long tintMillis = (long)Math.Floor(value.Tint * 10000.0 + 0.5);
+                    long tintTenThousandths = (long)Math.Floor(value.Tint * 10000.0 + 0.5);
                     token = "theme:"
                         + value.ThemeIndex.ToString(System.Globalization.CultureInfo.InvariantCulture)
                         + ":"
-                        + tintMillis.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                        + tintTenThousandths.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 }
             }
             CaltetoNative.SetSheetTabColorToken(H, Index, token);
