@@ -252,13 +252,13 @@ public sealed class Color : IEquatable<Color>
     /// <summary>
     /// The unsigned shift keeps the top byte from spreading its sign: 0x80FF0000 gives A = 128.
     /// </summary>
-    public int A => (int)((ToArgb() >>> 24) & 0xFF);
+    public int A => (ToArgb() >>> 24) & 0xFF;
 
-    public int R => (int)((ToArgb() >>> 16) & 0xFF);
+    public int R => (ToArgb() >>> 16) & 0xFF;
 
-    public int G => (int)((ToArgb() >>> 8) & 0xFF);
+    public int G => (ToArgb() >>> 8) & 0xFF;
 
-    public int B => (int)(ToArgb() & 0xFF);
+    public int B => ToArgb() & 0xFF;
 
     /// <summary>A <c>#AARRGGBB</c> hex string, opacity first.</summary>
     public string ToHex() => "#" + ((uint)ToArgb()).ToString("X8", CultureInfo.InvariantCulture);

@@ -88,13 +88,13 @@ public sealed partial record Fill
         RuntimeHelpers.EnsureSufficientExecutionStack();
 
         builder.Append("Pattern = ");
-        builder.Append((object)Pattern);
+        builder.Append(Pattern);
         builder.Append(", Foreground = ");
-        builder.Append((object?)Foreground);
+        builder.Append(Foreground);
         builder.Append(", Background = ");
-        builder.Append((object?)Background);
+        builder.Append(Background);
         builder.Append(", Gradient = ");
-        builder.Append((object?)Gradient);
+        builder.Append(Gradient);
         return true;
     }
 }

@@ -105,29 +105,29 @@ public sealed partial record Font
         RuntimeHelpers.EnsureSufficientExecutionStack();
 
         builder.Append("Name = ");
-        builder.Append((object?)Name);
+        builder.Append(Name);
         builder.Append(", Size = ");
         // Doubles print through their own ToString, so the decimal separator follows the current
         // culture.
-        builder.Append((object)Size);
+        builder.Append(Size);
         builder.Append(", Bold = ");
-        builder.Append((object)Bold);
+        builder.Append(Bold);
         builder.Append(", Italic = ");
-        builder.Append((object)Italic);
+        builder.Append(Italic);
         builder.Append(", Strikethrough = ");
-        builder.Append((object)Strikethrough);
+        builder.Append(Strikethrough);
         builder.Append(", Underline = ");
-        builder.Append((object)Underline);
+        builder.Append(Underline);
         builder.Append(", Color = ");
-        builder.Append((object?)Color);
+        builder.Append(Color);
         builder.Append(", Vertical = ");
-        builder.Append((object)Vertical);
+        builder.Append(Vertical);
         builder.Append(", Charset = ");
-        builder.Append((object)Charset);
+        builder.Append(Charset);
         builder.Append(", Family = ");
-        builder.Append((object)Family);
+        builder.Append(Family);
         builder.Append(", Scheme = ");
-        builder.Append((object?)Scheme);
+        builder.Append(Scheme);
         return true;
     }
 

@@ -183,19 +183,19 @@ public sealed partial record GradientFill
         RuntimeHelpers.EnsureSufficientExecutionStack();
 
         builder.Append("Type = ");
-        builder.Append((object)Type);
+        builder.Append(Type);
         builder.Append(", Degree = ");
-        builder.Append((object)Degree);
+        builder.Append(Degree);
         builder.Append(", Stops = ");
-        builder.Append((object)Stops);
+        builder.Append(Stops);
         builder.Append(", Left = ");
-        builder.Append((object?)Left);
+        builder.Append(Left);
         builder.Append(", Right = ");
-        builder.Append((object?)Right);
+        builder.Append(Right);
         builder.Append(", Top = ");
-        builder.Append((object?)Top);
+        builder.Append(Top);
         builder.Append(", Bottom = ");
-        builder.Append((object?)Bottom);
+        builder.Append(Bottom);
         return true;
     }
 }
