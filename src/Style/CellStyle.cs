@@ -149,7 +149,7 @@ public sealed record CellStyle
         // keeps the default of true.
         var locked = parsed.GetValueOrDefault("locked");
 
-        var style = new CellStyle
+        return new CellStyle
         {
             // Font
             Font = new Font
@@ -202,7 +202,6 @@ public sealed record CellStyle
             Hidden = Truthy("hidden"),
             QuotePrefix = Truthy("quotePrefix"),
         };
-        return style;
     }
 
     private static BorderEdge ReadEdge(IReadOnlyDictionary<string, object?> map, Side side)

@@ -104,8 +104,7 @@ internal static class PropertyPath
         // Names already upper-case are returned unchanged. ToUpperInvariant keeps the result
         // independent of the current culture, e.g. Turkish dotted i.
         if (name.Length == 0 || char.IsUpper(name[0])) return name;
-        var c = char.ToUpperInvariant(name[0]);
-        return c + name.Substring(1);
+        return char.ToUpperInvariant(name[0]) + name.Substring(1);
     }
 
     internal interface IMapView
