@@ -70,9 +70,9 @@ public sealed class FunctionCollection : IReadOnlyCollection<string>
         // either tier.
         if (_table is null)
         {
-            NativeHandle workbook = _workbook.Handle;
-            _table = new UdfTable(workbook.Value);
-            CaltetoNative.InstallUdfResolver(workbook, _table);
+            NativeHandle handle = _workbook.Handle;
+            _table = new UdfTable(handle.Value);
+            CaltetoNative.InstallUdfResolver(handle, _table);
             _table.Installed = true;
         }
         return _table;

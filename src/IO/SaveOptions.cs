@@ -41,13 +41,13 @@ public sealed record SaveOptions
         if (FormulaPolicy is not IO.FormulaPolicy.Keep) return;
         // Mirrors the engine's export policy: Keep promises formulas, and a
         // flat text output cannot keep them.
-        var flat = extension.TrimStart('.').ToLowerInvariant();
-        if (flat is "csv" or "tsv" or "txt")
+        var ext = extension.TrimStart('.').ToLowerInvariant();
+        if (ext is "csv" or "tsv" or "txt")
             throw new ArgumentException(
-                $"FormulaPolicy.Keep was requested, but .{flat} output cannot keep formulas " +
+                $"FormulaPolicy.Keep was requested, but .{ext} output cannot keep formulas " +
                 "(they would be written as values); save as .xlsx to keep them, or ask for " +
                 "FormulaPolicy.ValuesOnly");
-        if (flat == "ods") {
+        if (ext == "ods") {
             // .ods keeps only the entries OpenFormula has a translation for, as
             // OpenFormula rather than OOXML — which means the check belongs
             // where the OOXML syntax meets its OpenFormula translation, not an

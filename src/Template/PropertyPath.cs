@@ -13,7 +13,7 @@ namespace Calteto.Sheets.Template;
 /// </summary>
 internal static class PropertyPath
 {
-    private const BindingFlags Instance = BindingFlags.Instance | BindingFlags.Public;
+    private const BindingFlags PublicInstance = BindingFlags.Instance | BindingFlags.Public;
 
     /// <summary>
     /// from skips leading segments, e.g. 1 skips a scope root name. A from at or past the end
@@ -49,7 +49,7 @@ internal static class PropertyPath
         if (prop != null)
             return Invoke(() => prop.GetValue(obj));
         // Fields are consulted only when no property matched. Static members are never found.
-        var field = type.GetField(name, Instance) ?? type.GetField(capital, Instance);
+        var field = type.GetField(name, PublicInstance) ?? type.GetField(capital, PublicInstance);
         if (field != null)
             return Invoke(() => field.GetValue(obj));
 
@@ -64,7 +64,7 @@ internal static class PropertyPath
         PropertyInfo? prop = null;
         try
         {
-            prop = type.GetProperty(name, Instance);
+            prop = type.GetProperty(name, PublicInstance);
         }
         catch (AmbiguousMatchException)
         {
