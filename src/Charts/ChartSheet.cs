@@ -31,8 +31,8 @@ public sealed class ChartSheet
             throw new System.ArgumentOutOfRangeException(nameof(index), index, $"chart sheet index {index} is out of range");
         // Chart-sheet positions differ from tab positions, so the tab is found by name to get its
         // runtime id; a missing tab gives -1 and throws below.
-        int log = CaltetoNative.SheetIndex(workbook.Handle, name);
-        _id = log < 0 ? -1 : CaltetoNative.SheetRuntimeId(workbook.Handle, log);
+        int tab = CaltetoNative.SheetIndex(workbook.Handle, name);
+        _id = tab < 0 ? -1 : CaltetoNative.SheetRuntimeId(workbook.Handle, tab);
         if (_id < 0)
             throw new System.InvalidOperationException($"chart sheet {name} has no tab");
     }
@@ -62,10 +62,10 @@ public sealed class ChartSheet
     private int Resolve()
     {
         NativeHandle h = _workbook.Handle;
-        int log = CaltetoNative.SheetIndexOfRuntimeId(h, _id);
-        if (log >= 0)
+        int tab = CaltetoNative.SheetIndexOfRuntimeId(h, _id);
+        if (tab >= 0)
         {
-            string? name = CaltetoNative.SheetName(h, log);
+            string? name = CaltetoNative.SheetName(h, tab);
             if (name is not null)
             {
                 int n = CaltetoNative.ChartSheetCount(h);
