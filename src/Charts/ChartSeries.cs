@@ -230,8 +230,8 @@ public sealed class ChartSeriesCollection : IReadOnlyList<ChartSeries>
         var (kind, secondary) = AxisOf(list[index]);
         foreach (var s in list)
         {
-            var (k, onOther) = AxisOf(s);
-            if (onOther == secondary && k != kind)
+            var (k, otherSecondary) = AxisOf(s);
+            if (otherSecondary == secondary && k != kind)
             {
                 var mine = secondary ? "secondary" : "primary";
                 var other = secondary ? "primary" : "secondary";
