@@ -6,7 +6,7 @@ namespace Calteto.Sheets.Charts;
 
 /// <summary>
 /// A chart: its kind, titles, legend, axes, fills and series. Charts are added with
-/// <see cref="WorksheetCharts.Add"/> and located with a <see cref="DrawingAnchor"/>.
+/// <see cref="ChartCollection.Add"/> and located with a <see cref="DrawingAnchor"/>.
 /// </summary>
 public sealed class Chart
 {
@@ -279,7 +279,7 @@ public sealed class Chart
 
     /// <summary>
     /// The modern COMBINATION charts' defining parts — used only when <see cref="Type"/>
-    /// is <see cref="ChartType.Combination"/>: a rewritten plot part must carry them into
+    /// is <see cref="ChartType.Combo"/>: a rewritten plot part must carry them into
     /// the new chart space, or Excel opens it as an empty chart. Their grammar belongs to
     /// the chart layer (Calteto.Sheets.Ext), which builds the value at the entry point;
     /// setting them here is how that value arrives. Each part is Base64 XML.

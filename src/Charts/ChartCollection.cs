@@ -41,7 +41,7 @@ public sealed class ChartCollection : System.Collections.Generic.IReadOnlyList<C
     }
 
     /// <summary>
-    /// Adds an empty chart to the sheet — add <see cref="Chart.AddSeries"/> afterwards.
+    /// Adds an empty chart to the sheet — add <see cref="ChartSeriesCollection.Add"/> afterwards.
     /// </summary>
     /// <param name="type">The chart type.</param>
     /// <param name="anchor">Where the chart sits on the sheet.</param>
