@@ -1,6 +1,6 @@
 namespace Calteto.Sheets.Pivots;
 
-/// <summary>Maps <see cref="PivotDateGroupBy"/> to and from the grouping tokens the pivot JNI scalar carries.</summary>
+/// <summary>Maps <see cref="PivotDateGroupBy"/> to and from the grouping tokens the native pivot calls carry.</summary>
 internal static class PivotDateGroupByExtensions
 {
     internal static string Wire(this PivotDateGroupBy by) => by switch

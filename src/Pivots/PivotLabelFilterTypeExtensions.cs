@@ -1,6 +1,6 @@
 namespace Calteto.Sheets.Pivots;
 
-/// <summary>Maps <see cref="PivotLabelFilterType"/> to and from the op tokens the pivot JNI scalar carries for a label filter.</summary>
+/// <summary>Maps <see cref="PivotLabelFilterType"/> to and from the op tokens the native pivot calls carry for a label filter.</summary>
 [System.Diagnostics.CodeAnalysis.SuppressMessage("Performance", "CA1861:Avoid constant arrays as arguments", Justification = "Invariant across input,including default; Span overload not available on all targets")]
 internal static class PivotLabelFilterTypeExtensions
 {

@@ -1,6 +1,6 @@
 namespace Calteto.Sheets.Pivots;
 
-/// <summary>Maps <see cref="PivotLayout"/> to and from the layout mode the pivot JNI scalar carries.</summary>
+/// <summary>Maps <see cref="PivotLayout"/> to and from the layout mode the native pivot calls carry.</summary>
 internal static class PivotLayoutExtensions
 {
     internal static string EngineName(this PivotLayout layout) => layout switch
