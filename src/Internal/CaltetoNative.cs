@@ -16,7 +16,7 @@
 //      side's numeric width is never the contract — only the values are.
 //
 // Every native method is declared [DllImport("calteto")]. The resolver installed in
-// CaltetoNative.2.cs loads the file CALTETO_NATIVE_PATH names, if set, and otherwise
+// CaltetoNative.Marshalling.cs loads the file CALTETO_NATIVE_PATH names, if set, and otherwise
 // leaves the runtime's ordinary P/Invoke lookup to find the library.
 using System;
 using System.Runtime.CompilerServices;
